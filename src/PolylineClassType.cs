@@ -1,0 +1,12 @@
+namespace Galmevo.EVLibrary
+{
+    public enum PolylineClassType
+    {
+        /// <summary>
+        /// Values are explicit and may be stored.
+        /// </summary>
+        Points = 0,
+        Polyline = 1,
+        Polygon = 2
+    }
+}
