@@ -6,9 +6,8 @@ using DevExpress.XtraPrinting;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils;
-using Galmevo.Utils.Serialization;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Classes;
@@ -179,7 +178,7 @@ namespace Galmevo.EVLibrary
 
         public override bool Edit(ToolManager manager, List<BaseEntity> group, IViewObject editViewObj, int grip)
         {
-            return frmEditArrowDlg.Execute(Adapa.WinForms.AppUtils.MainForm, Owner, group);
+            return frmEditArrowDlg.Execute(Galmevo.WinForms.AppUtils.MainForm, Owner, group);
         }
 
         #endregion
@@ -247,7 +246,7 @@ namespace Galmevo.EVLibrary
         {
             // A user-stored default overrides the 8 set on the field, and this runs in every
             // constructor.
-            _HeadSize = Adapa.WinForms.AppUtils.UserData.asDouble("ArrowHeadDefaultSize", _HeadSize);
+            _HeadSize = Galmevo.WinForms.AppUtils.UserData.asDouble("ArrowHeadDefaultSize", _HeadSize);
             // Arrows can be rotated.
             _CanRotate = true;
         }

@@ -7,11 +7,10 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Adapa.Utils;
-using Adapa.Utils.IO;
-using Adapa.WinForms;
-using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
+using Galmevo.EVLibrary.Properties;
 
 namespace Galmevo.EVLibrary
 {

@@ -4,8 +4,8 @@ using System.Xml;
 using System.Linq;
 using System.Drawing;
 
-using Calnoza.Utils.IO;
-using Calnoza.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;

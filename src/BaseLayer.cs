@@ -9,9 +9,8 @@ using System.Windows.Forms;
 using System.Drawing;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
-using Calnoza.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 
 using Galmevo.EVLibrary.Properties;
 

@@ -5,10 +5,9 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
-using Adapa.Utils;
-using Adapa.Utils.IO;
-
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
+
 using System.Windows.Forms;
 using Galmevo.EVLibrary.Forms;
 

@@ -8,9 +8,9 @@ using System.Xml.Serialization;
 
 using C5;
 
-using Adapa.Utils;
-using Adapa.Utils.IO;
-using Adapa.WinForms;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 using System.Runtime.InteropServices;
 using Galmevo.EVLibrary.Forms;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
-using Adapa.Utils.IO;
 
 namespace Galmevo.EVLibrary
 {
@@ -426,7 +425,7 @@ namespace Galmevo.EVLibrary
 		public override void Unlink()
 		{
 			base.Unlink();
-			Adapa.WinForms.NotificationMgr.PostNotification( new NotificationAddDeleteEntity( this ) );
+			Galmevo.WinForms.NotificationMgr.PostNotification( new NotificationAddDeleteEntity( this ) );
 		}
 		#region Extent calculations
 		/// <summary>

@@ -4,8 +4,7 @@ using Galmevo.Utils;
 using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
 
-using Adapa.Utils.IO;
-using Adapa.WinForms;
+using Galmevo.WinForms;
 
 
 namespace Galmevo.EVLibrary

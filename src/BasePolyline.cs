@@ -1,5 +1,5 @@
-using Adapa.Utils;
-using Adapa.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,8 @@
-using Adapa.Utils;
-using Adapa.Utils.Geometry;
-using Adapa.WinForms;
+using Galmevo.Utils;
+using Galmevo.Utils.Geometry;
+using Galmevo.WinForms;
 using DevExpress.XtraBars;
 using Galmevo.EVLibrary.Properties;
-using Galmevo.Utils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

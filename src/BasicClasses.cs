@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 using System.Xml;
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 
 using DevExpress.XtraPrinting;
 using Galmevo.EVLibrary;
@@ -14,7 +14,7 @@ using Galmevo.EVLibrary.Properties;
 
 using Galmevo.Utils.UndoManager;
 using Galmevo.WinForms;
-using AppUtils = Calnoza.WinForms.AppUtils;
+using AppUtils = Galmevo.WinForms.AppUtils;
 
 namespace Galmevo.EVLibrary
 {

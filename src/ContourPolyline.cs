@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Adapa.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

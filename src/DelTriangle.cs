@@ -6,7 +6,7 @@ using System.Xml;
 using GalmevoDrawing;
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.Geometry;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 
 namespace Galmevo.EVLibrary
 {

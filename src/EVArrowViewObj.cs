@@ -3,7 +3,7 @@ using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
 using Adapa;
-using Adapa.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

@@ -5,7 +5,7 @@ using OpenTK.Graphics.OpenGL;
 using System.Drawing;
 using Matrix = OpenTK.Matrix4;
 using Vector3 = OpenTK.Vector3;
-using Adapa.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

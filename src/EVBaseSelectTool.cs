@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using DevExpress.XtraBars;
 using Adapa;
-using Adapa.WinForms;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 

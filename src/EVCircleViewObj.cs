@@ -6,7 +6,7 @@ using Matrix = OpenTK.Matrix4;
 using Vector3 = OpenTK.Vector3;
 using glpolygonmode = OpenTK.Graphics.OpenGL.PolygonMode;
 using Adapa;
-using Adapa.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

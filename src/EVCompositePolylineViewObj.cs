@@ -45,7 +45,7 @@ namespace Galmevo.EVLibrary
             }
         }
 
-        public override void Draw(Calnoza.Utils.Set<ViewObjectMode> mode)
+        public override void Draw(Galmevo.Utils.Set<ViewObjectMode> mode)
         {
             // Built lazily on first draw because a current GL context is needed to compile the
             // list.

@@ -1,5 +1,5 @@
 #region TeEVGeometry Record
-using Adapa.WinForms;
+using Galmevo.WinForms;
 using BitMiracle.LibTiff.Classic;
 using System.Windows.Forms;
 using Adapa;

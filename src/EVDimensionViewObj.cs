@@ -45,7 +45,7 @@ namespace Galmevo.EVLibrary
             }
         }
 
-        public override void Draw(Calnoza.Utils.Set<ViewObjectMode> mode)
+        public override void Draw(Galmevo.Utils.Set<ViewObjectMode> mode)
         {
             GL.Color3(glControl.GetColor(Layer.LayerColor));
             GL.LineWidth(1);

@@ -51,7 +51,7 @@ namespace Galmevo.EVLibrary
             }
         }
 
-        public override void Draw(Calnoza.Utils.Set<ViewObjectMode> mode)
+        public override void Draw(Galmevo.Utils.Set<ViewObjectMode> mode)
         {
             RenderImage();
         }

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 
 namespace Galmevo.EVLibrary
 {

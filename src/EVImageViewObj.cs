@@ -1,12 +1,11 @@
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 using System;
 using System.Drawing;
 
 using DevExpress.XtraEditors;
 
-using Galmevo.Utils;
-using Adapa.WinForms;
+using Galmevo.WinForms;
 using System.Drawing.Imaging;
 using OpenTK;
 

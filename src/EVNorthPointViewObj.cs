@@ -1,4 +1,4 @@
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 using System;
 using System.Text;
@@ -6,8 +6,7 @@ using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using System.Globalization;
 
-using Galmevo.Utils;
-using Adapa.WinForms;
+using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary
 {

@@ -252,7 +252,7 @@ namespace Galmevo.EVLibrary
             GL.MatrixMode( MatrixMode.Modelview);
             GL.PointSize( 2);
 
-            RenderData( new Adapa.Utils.Set<ViewObjectMode>( ViewObjectMode.Selection), selectedOnly, true);
+            RenderData( new Galmevo.Utils.Set<ViewObjectMode>( ViewObjectMode.Selection), selectedOnly, true);
             GL.Flush();
 
             GL.MatrixMode( MatrixMode.Projection);
@@ -375,7 +375,7 @@ namespace Galmevo.EVLibrary
             if (Perspective)
                 throw new Exception("Perhaps the code above is correct for perspective mode?");
 
-            if( Adapa.WinForms.AppUtils.Full3DRotate)
+            if( Galmevo.WinForms.AppUtils.Full3DRotate)
                 _Viewport.OrthoRotate( deltaX, deltaY);
             else
                 _Viewport.OrthoRotateConstrained( deltaX, deltaY, OpenTK.Vector3.UnitZ);

@@ -87,7 +87,7 @@ namespace Galmevo.EVLibrary
         private string _UniqueID = "";
         private bool _ShowAxes = true;
         private EVGridObject _GridObject = new EVGridObject();
-        private Adapa.Utils.Set<ViewObjectMode> _ViewMode = new Adapa.Utils.Set<ViewObjectMode>(ViewObjectMode.Full);
+        private Galmevo.Utils.Set<ViewObjectMode> _ViewMode = new Galmevo.Utils.Set<ViewObjectMode>(ViewObjectMode.Full);
         private ZoomMode _Zoomable;
         private float _MinimumZoomSize = 10;
         private bool _NoDataToDisplay;
@@ -656,7 +656,7 @@ namespace Galmevo.EVLibrary
                 // Each notch scales the view by 1.10 or 0.9, and the user setting swaps which
                 // direction zooms in. The zoom timer is restarted on every notch, so OnZoomTimer
                 // fires only 300 ms after the last wheel movement.
-                double scaleFactor = Adapa.WinForms.AppUtils.ReverseMouseWheelZoom ? (e.Delta < 0 ? 1.10 : 0.9) : (e.Delta < 0 ? 0.9 : 1.10);
+                double scaleFactor = Galmevo.WinForms.AppUtils.ReverseMouseWheelZoom ? (e.Delta < 0 ? 1.10 : 0.9) : (e.Delta < 0 ? 0.9 : 1.10);
                 _Zooming = true;
                 _ZoomTimer.Stop();
                 _ZoomTimer.Start();

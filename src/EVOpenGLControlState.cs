@@ -4,7 +4,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.ComponentModel;
 
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary

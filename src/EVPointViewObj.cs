@@ -1,9 +1,8 @@
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 using System.Linq;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
-using Galmevo.Utils;
 using Galmevo.WinForms;
 using System;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Xml;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Clipper;
 

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using Calnoza.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

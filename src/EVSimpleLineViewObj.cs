@@ -1,4 +1,4 @@
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 
 namespace Galmevo.EVLibrary

@@ -1,6 +1,6 @@
 using System.Drawing;
 using System;
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 
 namespace Galmevo.EVLibrary

@@ -1,5 +1,5 @@
 using System;
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK.Graphics.OpenGL;
 using System.Drawing;
 

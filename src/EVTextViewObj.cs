@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using Adapa.Utils;
+using Galmevo.Utils;
 using OpenTK;
 using System.Drawing.Imaging;
 using OpenTK.Graphics.OpenGL;

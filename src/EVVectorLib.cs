@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using DxSP;
-using Adapa.Utils;
+using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary
 {

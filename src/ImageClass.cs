@@ -5,13 +5,12 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Xml;
 using System.Xml.Schema;
-using Adapa.Utils.IO;
-using Adapa.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary
 {

@@ -1,4 +1,4 @@
-using Calnoza.WinForms;
+using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary
 {

@@ -214,11 +214,11 @@ namespace Galmevo.EVLibrary
             {
                 _Workbox = new frmMeasurementWorkbox(this);
                 // Falls back to the application's main form when the manager has no parent form.
-                _Workbox.Owner = Manager._ParentForm != null ? Manager._ParentForm : Calnoza.WinForms.AppUtils.MainForm;
+                _Workbox.Owner = Manager._ParentForm != null ? Manager._ParentForm : Galmevo.WinForms.AppUtils.MainForm;
             }
             _Workbox.WindowState = System.Windows.Forms.FormWindowState.Normal;
             _Workbox.Text = _IsDimensionTool ? Galmevo.EVLibrary.Properties.strResources.stDimensionToolCaption : Galmevo.EVLibrary.Properties.strResources.stMeasurementToolCaption;
-            _Workbox.Show(Manager._ParentForm != null ? Manager._ParentForm : Calnoza.WinForms.AppUtils.MainForm);
+            _Workbox.Show(Manager._ParentForm != null ? Manager._ParentForm : Galmevo.WinForms.AppUtils.MainForm);
         }
 
         protected override void mnuClose_Click(object sender, EventArgs e)

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Adapa.Utils.IO;
-using Adapa.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Galmevo.WinForms;
 using Galmevo.WinForms.ExtCanvas;
 using System.Xml;
 using DevExpress.Utils;

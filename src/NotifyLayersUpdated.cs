@@ -1,4 +1,4 @@
-using Adapa.WinForms;
+using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary
 {

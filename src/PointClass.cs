@@ -4,8 +4,8 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.Text;
 using System.Xml;
-using Adapa.Properties;
-using Adapa.Utils.IO;
+using Galmevo.Properties;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils.UndoManager;
@@ -122,7 +122,7 @@ namespace Galmevo.EVLibrary
 
         public override bool Edit(ToolManager manager, List<BaseEntity> group, IViewObject editViewObj, int grip)
         {
-            return frmEditPointDlg.Execute(Adapa.WinForms.AppUtils.MainForm, this.Owner, group);
+            return frmEditPointDlg.Execute(Galmevo.WinForms.AppUtils.MainForm, this.Owner, group);
         }
 
         public override void PrintRender(Graphics gr, Rectangle rect, IScalePrintViewport viewport, float screenPrint)

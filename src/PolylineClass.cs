@@ -1,5 +1,5 @@
-using Calnoza.Utils.IO;
-using Calnoza.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 using DevExpress.XtraPrinting;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Forms;
@@ -7,7 +7,6 @@ using Galmevo.EVLibrary.Outlook.Model;
 using Galmevo.Prot;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Galmevo.WinForms;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -584,7 +584,7 @@ namespace Galmevo.EVLibrary
         {
             get
             {
-                return System.IO.Path.Combine(Adapa.WinForms.AppUtils.UserData.asString("Files/LastFilePath", ""),
+                return System.IO.Path.Combine(Galmevo.WinForms.AppUtils.UserData.asString("Files/LastFilePath", ""),
                                               String.Format(Properties.strResources.stUnnamedBlast, DateTime.Now.ToString("HHmmss")) + ".pdf");
             }
         }
@@ -619,7 +619,7 @@ namespace Galmevo.EVLibrary
                 _PrintableComponentLink.Margins.Bottom = 40;
                 _PrintableComponentLink.Margins.Left = 40;
                 // Orientation comes from stored user data, landscape when none is stored.
-                _PrintableComponentLink.Landscape = Adapa.WinForms.AppUtils.UserData.asBool("PrintPlanLandscape", true);
+                _PrintableComponentLink.Landscape = Galmevo.WinForms.AppUtils.UserData.asBool("PrintPlanLandscape", true);
             }
         }
 

@@ -1,5 +1,5 @@
-using Adapa.Utils;
-using Adapa.WinForms;
+using Galmevo.Utils;
+using Galmevo.WinForms;
 using DevExpress.XtraBars;
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Linq;
 using System.Timers;
 using System.Windows.Forms;
-using Galmevo.Utils;
 using MIConvexHull;
 
 namespace Galmevo.EVLibrary

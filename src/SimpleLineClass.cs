@@ -8,7 +8,7 @@ using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 using System.Xml;
 using Galmevo.Utils.UndoManager;
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils;
 
 

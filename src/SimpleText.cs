@@ -7,11 +7,10 @@ using System.Collections;
 using System.Xml;
 using System.Drawing;
 
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.Utils.UndoManager;
 using Galmevo.WinForms;
-using Calnoza.WinForms;
 
 namespace Galmevo.EVLibrary
 {

@@ -5,7 +5,7 @@
 using System;
 using System.Xml;
 using System.Xml.Serialization;
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
 

@@ -4,8 +4,7 @@ using System.Xml.Serialization;
 using Galmevo.Utils;
 using Galmevo.WinForms;
 using Galmevo.Utils.UndoManager;
-using Adapa.Utils;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using OpenTK;
 
 namespace Galmevo.EVLibrary

@@ -2,11 +2,9 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
-using Galmevo.Utils.Serialization;
 using Galmevo.Utils;
-using Adapa.Utils;
 
 namespace Galmevo.EVLibrary
 {

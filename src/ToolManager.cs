@@ -5,7 +5,7 @@ using System.Timers;
 using System.Windows.Forms;
 using System.ComponentModel;
 using DevExpress.XtraBars;
-using Calnoza.WinForms;
+using Galmevo.WinForms;
 using DevExpress.XtraEditors;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.Utils;

@@ -5,9 +5,8 @@
 using System;
 using System.Drawing;
 using System.Xml;
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
 
 #endregion  /////////////////////////////////////////////////////////////////////////////////////////////////////////////////

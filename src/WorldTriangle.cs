@@ -3,11 +3,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils;
-using Galmevo.Utils.Serialization;
 using Galmevo.Utils.UndoManager;
-using Adapa.Utils;
 using Vec = Galmevo.EVLibrary.T3DVector;
 using MIConvexHull;
 

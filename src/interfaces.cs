@@ -4,9 +4,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using Calnoza.Utils;
-using Galmevo.EVLibrary.Classes;
 using Galmevo.Utils;
+using Galmevo.EVLibrary.Classes;
 
 namespace Galmevo.EVLibrary
 {

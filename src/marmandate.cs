@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using Calnoza;
 using Galmevo.Utils.UndoManager;
-using Calnoza.Utils;
+using Galmevo.Utils;
 
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
-using Adapa.Utils;
-using Adapa.Utils.IO;
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
 
 namespace Galmevo.EVLibrary.Classes
 {

@@ -1,5 +1,5 @@
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +12,6 @@ using OpenTK;
 using Galmevo.EVLibrary.ViewObjects;
 using Galmevo.EVLibrary.Tiles;
 using Galmevo.EVLibrary.Drawing;
-using Galmevo.Utils;
 using System.Drawing;
 using Galmevo.Surfaces;
 

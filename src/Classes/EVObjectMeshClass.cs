@@ -6,8 +6,8 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 
-using Adapa.Utils;
-using Adapa.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.ViewObjects;
 
 namespace Galmevo.EVLibrary.Classes

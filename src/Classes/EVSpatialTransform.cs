@@ -6,7 +6,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Coordinates;
 using System.Reflection;
 

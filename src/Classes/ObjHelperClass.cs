@@ -6,10 +6,10 @@ using System.Xml.Serialization;
 
 using OpenTK;
 
-using Adapa.Utils;
-using Adapa.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
-using Adapa.WinForms;
+using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary.Classes
 {

@@ -7,7 +7,7 @@ using System.Windows.Forms;                     // App.DoEvents()
 
 using OpenTK;
 
-using Adapa.WinForms;
+using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary.Classes
 {

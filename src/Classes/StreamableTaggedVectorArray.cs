@@ -5,7 +5,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
-using Adapa.Utils.IO;
+using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary.Classes

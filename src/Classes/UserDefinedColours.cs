@@ -3,8 +3,8 @@ using System.Drawing;
 using System.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Calnoza.Utils.IO;
-using Calnoza.WinForms.AppUtils;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms.AppUtils;
 using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary.Classes

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Media.Imaging;
 using System.Drawing;
-using Adapa.Utils;
+using Galmevo.Utils;
 using BitMiracle.LibTiff.Classic;
 using ProjNetNS = ProjNet;
 using ProjNetFactory = ProjNet.CoordinateSystems.CoordinateSystemFactory;

@@ -6,14 +6,13 @@ using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Adapa.Utils;
-using Adapa.Utils.IO;
+using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.ViewObjects;
-using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Adapa.WinForms;
+using Galmevo.WinForms;
 namespace Galmevo.EVLibrary.Entities
 {
     /// <summary>

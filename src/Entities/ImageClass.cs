@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using Galmevo.WinForms;
@@ -398,7 +398,7 @@ namespace Galmevo.EVLibrary.Entities
 
         public override bool Edit(ToolManager manager, List<BaseEntity> group, IViewObject editViewObj, int grip)
         {
-            return Forms.frmEditImageClassDlg.Execute(Calnoza.WinForms.AppUtils.MainForm, Owner, group);
+            return Forms.frmEditImageClassDlg.Execute(Galmevo.WinForms.AppUtils.MainForm, Owner, group);
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Galmevo.EVLibrary.Entities
     /// North-arrow marker. Bearing is in radians clockwise from the Y axis, and the reference pairs
     /// and EPSG code carry map data for the drawing.
     /// </summary>
-    [Calnoza.Utils.IO.XSerializable]
+    [Galmevo.Utils.IO.XSerializable]
     public class NorthPointClass : BasePoint
     {
         public NorthPointClass() : base() { }
@@ -171,7 +171,7 @@ namespace Galmevo.EVLibrary.Entities
         {
             base.ReadXml(reader);
 
-            Calnoza.Utils.IO.XmlExtendedReader xr = reader as Calnoza.Utils.IO.XmlExtendedReader;
+            Galmevo.Utils.IO.XmlExtendedReader xr = reader as Galmevo.Utils.IO.XmlExtendedReader;
 
             _Bearing = xr.ReadDouble("Bearing");
             _Radius = xr.ReadDouble("Radius");
@@ -192,7 +192,7 @@ namespace Galmevo.EVLibrary.Entities
         public override void WriteXml(System.Xml.XmlWriter writer)
         {
             base.WriteXml(writer);
-            Calnoza.Utils.IO.XmlExtendedWriter w = writer as Calnoza.Utils.IO.XmlExtendedWriter;
+            Galmevo.Utils.IO.XmlExtendedWriter w = writer as Galmevo.Utils.IO.XmlExtendedWriter;
 
             w.WriteValue("Bearing", _Bearing);
             w.WriteValue("Radius", _Radius);
@@ -314,7 +314,7 @@ namespace Galmevo.EVLibrary.Entities
 
         public override bool Edit(ToolManager manager, List<BaseEntity> group, IViewObject editViewObj, int grip)
         {
-            return Galmevo.EVLibrary.Forms.frmEditNorthPointDlg.Execute(Calnoza.WinForms.AppUtils.MainForm, Owner, group);
+            return Galmevo.EVLibrary.Forms.frmEditNorthPointDlg.Execute(Galmevo.WinForms.AppUtils.MainForm, Owner, group);
         }
 
         /// <summary>

@@ -4,14 +4,13 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
-using Calnoza.Utils.IO;
-using Calnoza.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 using Galmevo.EVLibrary.DataViews.ViewObjects;
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Forms;
-using Galmevo.WinForms;
 
 
 namespace Galmevo.EVLibrary.Entities

@@ -5,7 +5,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using OpenTK.Graphics.OpenGL;
 
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
@@ -261,7 +261,7 @@ namespace Galmevo.EVLibrary.Entities
 		#region Editing
 		public override bool Edit(ToolManager manager,List<BaseEntity>  group,IViewObject editViewObj,int grip)
 		{
-			return frmEditPolyline.Execute(Calnoza.WinForms.AppUtils.MainForm,Owner,group,editViewObj,grip);
+			return frmEditPolyline.Execute(Galmevo.WinForms.AppUtils.MainForm,Owner,group,editViewObj,grip);
 		}
 		#endregion
 

@@ -6,10 +6,9 @@ using System.Xml.Serialization;
 using OpenTK.Graphics.OpenGL;
 using IOPath = System.IO.Path;
 
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
-
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
+
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.Drawing;
 using Galmevo.Utils.Drawing.OpenGL;
@@ -150,7 +149,7 @@ namespace Galmevo.EVLibrary.Entities
 
 		public override bool Edit(ToolManager manager,List<BaseEntity>  group,IViewObject editViewObj,int grip)
 		{
-			return frmEditSimpleLineClassDlg.Execute(Calnoza.WinForms.AppUtils.MainForm,Owner,group);
+			return frmEditSimpleLineClassDlg.Execute(Galmevo.WinForms.AppUtils.MainForm,Owner,group);
 		}
 		#endregion
 

@@ -7,10 +7,9 @@ using System.Xml.Serialization;
 using OpenTK.Graphics.OpenGL;
 using DevExpress.XtraPrinting;
 
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
-
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
+
 using Galmevo.Utils.Drawing;
 using Galmevo.Utils.Drawing.OpenGL;
 using Galmevo.Utils.Drawing.DirectX;
@@ -231,7 +230,7 @@ namespace Galmevo.EVLibrary.Entities
 
 		public override bool Edit(ToolManager manager,List<BaseEntity>  group,IViewObject editViewObj,int grip)
 		{
-			return frmEditSimpleTextDlg.Execute(Calnoza.WinForms.AppUtils.MainForm, Owner, group);
+			return frmEditSimpleTextDlg.Execute(Galmevo.WinForms.AppUtils.MainForm, Owner, group);
 		}
 		#endregion
 

@@ -1,7 +1,7 @@
 using System.Xml.Serialization;
 using OpenTK.Graphics.OpenGL;
 
-using Calnoza.Utils.IO;
+using Galmevo.Utils.IO;
 
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;

@@ -6,10 +6,9 @@ using System.Xml.Serialization;
 using IOPath = System.IO.Path;
 using OpenTK.Graphics.OpenGL;
 
-using Calnoza.Utils;
-using Calnoza.Utils.IO;
-
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
+
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.Drawing;
 using Galmevo.Utils.Drawing.OpenGL;

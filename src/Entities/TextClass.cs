@@ -6,8 +6,8 @@ using System.Text;
 using System.Windows.Forms;
 using DevExpress.XtraPrinting;
 
-using Calnoza.Utils.IO;
-using Calnoza.WinForms;
+using Galmevo.Utils.IO;
+using Galmevo.WinForms;
 
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Forms;
@@ -17,7 +17,6 @@ using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils.MapView;
 
 using Galmevo.Utils.UndoManager;
-using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary.Entities
 {

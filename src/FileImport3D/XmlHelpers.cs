@@ -67,7 +67,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             XmlElement child = Get(element, name);
             if (child == null)
             {
-                Adapa.Utils.IO.LogFile.Add(Adapa.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
+                Galmevo.Utils.IO.LogFile.Add(Galmevo.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
                 return defaultValue;
             }
             // InvariantCulture makes "1.5" parse the same way whatever the machine locale is. A
@@ -80,7 +80,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             XmlElement child = Get(element, name);
             if (child == null)
             {
-                Adapa.Utils.IO.LogFile.Add(Adapa.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
+                Galmevo.Utils.IO.LogFile.Add(Galmevo.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
                 return defaultValue;
             }
             // Unlike GetDouble, this parse uses the current culture.
@@ -92,7 +92,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             XmlElement child = Get(element, name);
             if (child == null)
             {
-                Adapa.Utils.IO.LogFile.Add(Adapa.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
+                Galmevo.Utils.IO.LogFile.Add(Galmevo.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
                 return defaultValue;
             }
             // Only "1" or a case-insensitive "true" counts as true. Any other text, including
@@ -105,7 +105,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             XmlElement child = Get(element, name);
             if (child == null)
             {
-                Adapa.Utils.IO.LogFile.Add(Adapa.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
+                Galmevo.Utils.IO.LogFile.Add(Galmevo.Utils.IO.LogLevel.INFO, "Element " + name + " not found");
                 return defaultValue;
             }
             // RoundtripKind keeps the Kind shown by the text, for example UTC for a trailing "Z".

@@ -13,7 +13,7 @@ namespace Galmevo.EVLibrary.Forms
 	//!< <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
 	protected override void Dispose(bool disposing)
 	{
-            Calnoza.WinForms.NotificationMgr.UnRegisterObserver(this);
+            Galmevo.WinForms.NotificationMgr.UnRegisterObserver(this);
 
 		if (disposing && (components != null)) {
 			components.Dispose();

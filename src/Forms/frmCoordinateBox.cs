@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using SHOTPlus.Services;
 using Galmevo.WinForms;
 
-using Calnoza.WinForms;
 
 
 namespace Galmevo.EVLibrary.Forms

@@ -4,11 +4,10 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using Calnoza.WinForms;
+using Galmevo.WinForms;
 using DevExpress.XtraEditors;
 using OpenTK.Graphics.OpenGL;
 using Galmevo.Utils;
-using Galmevo.WinForms;
 
 
 

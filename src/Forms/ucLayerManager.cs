@@ -1,5 +1,5 @@
-using Adapa.Utils;
-using Adapa.WinForms;
+using Galmevo.Utils;
+using Galmevo.WinForms;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
@@ -7,7 +7,6 @@ using DevExpress.XtraTreeList;
 using DevExpress.XtraTreeList.Columns;
 using DevExpress.XtraTreeList.Nodes;
 using Galmevo.EVLibrary.Properties;
-using Galmevo.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,4 @@
-using Adapa.Utils;
+using Galmevo.Utils;
 using Galmevo.EVLibrary.Classes;
 using OpenTK.Graphics.OpenGL;
 

@@ -1,0 +1,1 @@
+// Stand-ins for outside code: see README.md.
