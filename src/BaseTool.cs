@@ -349,6 +349,11 @@ namespace Galmevo.EVLibrary
         public virtual void OnClick() { }
 
         /// <summary>
+        /// A state tool shows its setting on its button (ToolManager.SetStates).
+        /// </summary>
+        public virtual void SetState() { }
+
+        /// <summary>
         /// Handle esc / rmb
         /// </summary>
         public virtual void OnCancelEntry(bool esc) { }

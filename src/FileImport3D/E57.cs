@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.IO;
-using Adapa;
 using System.Runtime.InteropServices;
 
 namespace Galmevo.EVLibrary.FileImport3D

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using Galmevo.ShotPlus.FileHandling;
 
 namespace Galmevo.EVLibrary.FileImport3D
 {
@@ -112,7 +111,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             return DateTime.Parse(child.InnerText, null, System.Globalization.DateTimeStyles.RoundtripKind);
         }
 
-        public static string GetAttribute(XmlElement element, string attributeName, bool mandatory, string defaultValue)
+        public static string GetAttribute(XmlElement element, string attributeName, bool mandatory = false, string defaultValue = null)
         {
             // The attribute lookup is case sensitive. A null element throws here before the
             // mandatory check is reached.
@@ -206,7 +205,7 @@ namespace Galmevo.EVLibrary.FileImport3D
         /// A negative default or stored value is cast without range checking, so -1 becomes
         /// 4294967295.
         /// </summary>
-        public static UInt32 GetUInt32(XmlElement element, string name, bool mandatory, int defaultValue)
+        public static UInt32 GetUInt32(XmlElement element, string name, bool mandatory, int defaultValue = 0)
         {
             return (UInt32)XmlHelpers.GetInt32(element, name, mandatory, defaultValue);
         }
@@ -276,7 +275,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             return Int64.Parse(el.InnerText, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static double GetFloat(XmlElement element, string name, bool mandatory, double defaultValue)
+        public static double GetFloat(XmlElement element, string name, bool mandatory = false, double defaultValue = 0)
         {
             XmlElement child = Get(element, name);
             if (child == null)
@@ -354,7 +353,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             }
         }
 
-        public static string GetString(XmlElement element, string name, bool mandatory, string defaultValue)
+        public static string GetString(XmlElement element, string name, bool mandatory = false, string defaultValue = null)
         {
             XmlElement child = Get(element, name);
             if (child == null)
@@ -377,7 +376,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             return el.InnerText;
         }
 
-        public static DateTime GetDateTime(XmlElement element, string name, bool mandatory, DateTime defaultValue)
+        public static DateTime GetDateTime(XmlElement element, string name, bool mandatory = false, DateTime defaultValue = default)
         {
             //<DateTime name="Last_Updated_Time" type="Structure">
             //    <Float name="dateTimeValue" type="double">360900176.000000</Float>
