@@ -14,12 +14,6 @@ using OpenTK.Graphics.OpenGL;
 
 namespace Galmevo.EVLibrary
 {
-	#region Delegates
-	public delegate void AfterRenderDelegate(EVOpenGLControl control); // need full class defn for overviewlib stuff
-	public delegate List<IObjectProxy> GetViewObjectsDelegate(object userData);
-    public delegate void ViewportChangedDelegate(EVOpenGLControl caller);
-    #endregion
-
     /// <summary>
     /// Implementation of OpenGL control
     /// </summary>

@@ -227,7 +227,7 @@ namespace Galmevo.EVLibrary
 			// Undo on an empty stack does nothing.
 			if (_ViewportStack.Count == 0) return;
 
-			_Viewport.AssignData(_ViewportStack.Pop());
+			_Viewport.AssignData(_ViewportStack.Pop(), AssignDataType.Undo);
 		
 			// Only the orthographic mode calls SetupViewport after the restore.
 			if (!_Viewport.Perspective)

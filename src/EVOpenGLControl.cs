@@ -18,8 +18,6 @@ using DevExpress.XtraPrinting;
 
 namespace Galmevo.EVLibrary
 {
-	public delegate void ViewportChangedDelegate();
-
 	public partial class EVOpenGLControl : GLControl, IEditView, IDataView, IScalePrintViewport, IPrintable
 	{
         /// <summary>

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Clipper;
-using _Polygon = ClipperLib.Polygon;
 using Galmevo.Utils;
 using Galmevo.Utils.Galmevo;
 

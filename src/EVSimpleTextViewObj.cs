@@ -94,7 +94,7 @@ namespace Galmevo.EVLibrary
             GL.LineWidth(1);
             // The text's bounding box is drawn as a dashed outline in screen space. Polygon mode
             // is set to Line so the quad is not filled.
-            glControl.SetLineStyle(BaseDB.Layers.BaseLayer.LayerLineStyle.Dashed);
+            glControl.SetLineStyle(BaseLayer.LayerLineStyle.Dashed);
             GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Line);
 
             GL.Enable(EnableCap.PolygonOffsetFill);
@@ -109,7 +109,7 @@ namespace Galmevo.EVLibrary
             GL.End();
             glControl.End2DGraphics();
             // The dash style is restored here, but polygon mode is left as Line.
-            glControl.SetLineStyle(BaseDB.Layers.BaseLayer.LayerLineStyle.Solid);
+            glControl.SetLineStyle(BaseLayer.LayerLineStyle.Solid);
             GL.Disable(EnableCap.PolygonOffsetFill);
         }
 

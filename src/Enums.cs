@@ -37,7 +37,8 @@ namespace Galmevo.EVLibrary
         Skewed,   // the view is not aligned so there is a default view (the old mode)
         XAxis,    // the view is aligned (roughly) along the X axis
         YAxis,    // the view is aligned (roughly) along the Y axis
-        ZAxis     // the view is aligned down the screen normal - orthgonal view
+        ZAxis,    // the view is aligned down the screen normal - orthgonal view
+        ISOMETRIC // the view is an isometric view (no grid labels on a single axis)
     }
 
     public enum ZoomMode
@@ -45,7 +46,8 @@ namespace Galmevo.EVLibrary
         Full,            // zoom in/out/rotate all allowed
         None,            // zoom in/out/rotate not allowed
         FixedCentre,     // zoom in/out only allowed - no rotation allowed
-        Restrict2D       // zoom in/out/pan allowed with no rotation allowed
+        Restrict2D,      // zoom in/out/pan allowed with no rotation allowed
+        XyZoom           // wheel zoom re-centres towards the mouse position
     }
 
     // delaunay algorithms and presets

@@ -14,8 +14,6 @@ using System.Windows.Forms;
 
 namespace Galmevo.EVLibrary
 {
-    public delegate void AfterBrickPaint(System.Drawing.Graphics gr, System.Drawing.RectangleF rect, System.Object data);
-
     //=================================================================
     /// <summary>Sets up the infrastructure</summary>
     [Serializable]

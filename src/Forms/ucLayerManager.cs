@@ -1167,14 +1167,17 @@ namespace Galmevo.EVLibrary.Forms
             _ReBuild = false; // Clear requests.
         }
 
+        private ToolManager _ToolManager;
+
         public ToolManager ToolManager
         {
             get
             {
-                return null;
+                return _ToolManager;
             }
             set
             {
+                _ToolManager = value;
             }
         }
 

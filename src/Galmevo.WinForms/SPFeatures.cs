@@ -1,0 +1,17 @@
+namespace Galmevo.WinForms
+{
+    /// <summary>
+    /// The edition of the program the library runs in; some features show only in some editions.
+    /// </summary>
+    public static class SPFeatures
+    {
+        public enum SPVariant
+        {
+            Standard,
+            Perception,
+            Galmevo
+        }
+
+        public static SPVariant Variant { get; set; } = SPVariant.Galmevo;
+    }
+}
