@@ -8,6 +8,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Properties;
@@ -436,7 +437,7 @@ namespace Galmevo.EVLibrary
 		/// will assign the contents of the object to the object referenced
 		/// </summary>
 		/// <param name="anObj">object to copy to</param>
-		public virtual void AssignData(object anObj, UndoManager.AssignDataType assignType)
+		public virtual void AssignData(object anObj, AssignDataType assignType)
 		{
 			// Only BaseEntity sources are accepted; anything else throws. Report data, flags and
 			// the rotate setting are not copied.
@@ -460,7 +461,7 @@ namespace Galmevo.EVLibrary
 
 		public void AssignData(object anObj)
 		{
-			AssignData(anObj, UndoManager.AssignDataType.Undo);
+			AssignData(anObj, AssignDataType.Undo);
 		}
 
 		public virtual object Clone()

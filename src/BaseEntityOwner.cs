@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using DevExpress.XtraEditors;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Classes;
@@ -73,6 +74,7 @@ namespace Galmevo.EVLibrary
             _NextHandle = 0;
 			_IsDirty = false;
             MakeDefaultLayers();
+            NotificationMgr.RegisterObserver(this);
 		}
 
         public IEnumerable<IDataView> Views()
@@ -120,6 +122,7 @@ namespace Galmevo.EVLibrary
                 throw new ArgumentNullException("Added entity has null layer");
 
 			entity.Owner = this;
+			_Entities.Add(entity);
             entity.AddToLayer();
 
             entity.Selected = true;
@@ -133,6 +136,7 @@ namespace Galmevo.EVLibrary
 
 		public virtual void RemoveEntity(BaseEntity entity, bool massive)
 		{
+			_Entities.Remove(entity);
 			if (massive == false)
 			{
 				if (_OrderedSelectedEntities != null)
@@ -166,7 +170,7 @@ namespace Galmevo.EVLibrary
 
         #region UNDO
 
-		public Galmevo.Utils.IUndoManager UndoManager
+		public IUndoManager UndoManager
 		{
 			get
 			{
@@ -883,6 +887,20 @@ namespace Galmevo.EVLibrary
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Deletes the selected entities (one undo transaction when allowUndo) and leaves nothing
+		/// selected.
+		/// </summary>
+		public virtual void Delete(bool allowUndo = true)
+		{
+			DeleteRange(_SelectedEntities.ToArray(), allowUndo, () => SelectNone());
+		}
+
+		protected virtual int GetCount()
+		{
+			return _Entities.Count;
+		}
 
 		public virtual IEnumerable<BaseEntity> Entities()
 		{

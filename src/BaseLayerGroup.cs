@@ -6,6 +6,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
 
 using System.Windows.Forms;
@@ -374,7 +375,7 @@ namespace Galmevo.EVLibrary
         /// This serves both undo restore and Clone. Layers are deep-copied and then pointed back at
         /// this group, so none still refer to the source group. The manager is not copied.
         /// </summary>
-        public void AssignData(Object anObj, UndoManager.AssignDataType assignType)
+        public void AssignData(Object anObj, AssignDataType assignType)
         {
             BaseLayerGroup latralGrp = anObj as BaseLayerGroup;
             if (latralGrp == null)
@@ -396,7 +397,7 @@ namespace Galmevo.EVLibrary
             BaseLayerGroup aCopy = new BaseLayerGroup();
             // The copy keeps ID, name, sort order and copied layers, but has no manager until one
             // is assigned.
-            aCopy.AssignData(this, UndoManager.AssignDataType.CloneData);
+            aCopy.AssignData(this, AssignDataType.CloneData);
             return (aCopy);
         }
 

@@ -1,5 +1,4 @@
 using Galmevo.Utils;
-using Galmevo.Utils.Geometry;
 using Galmevo.WinForms;
 using DevExpress.XtraBars;
 using Galmevo.EVLibrary.Properties;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
 using System.Xml;
-using GalmevoDrawing;
 using Galmevo.Utils.UndoManager;
-using Galmevo.Utils.Geometry;
 using Galmevo.Utils.IO;
 
 namespace Galmevo.EVLibrary

@@ -1,9 +1,7 @@
 using Galmevo.EVLibrary.Clipper;
-using GalmevoUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TNTLib;
 
 namespace Galmevo.EVLibrary
 {

@@ -2,7 +2,6 @@ using System;
 using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
-using Adapa;
 using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary

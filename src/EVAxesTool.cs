@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using DevExpress.XtraBars;
-using DevExpress.XtraGrid;
 using DevExpress.XtraTreeList;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Properties;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using DevExpress.XtraBars;
-using Adapa;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Forms;
 

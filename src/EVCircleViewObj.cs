@@ -5,7 +5,6 @@ using OpenTK.Graphics.OpenGL;
 using Matrix = OpenTK.Matrix4;
 using Vector3 = OpenTK.Vector3;
 using glpolygonmode = OpenTK.Graphics.OpenGL.PolygonMode;
-using Adapa;
 using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary

@@ -2,7 +2,6 @@
 using Galmevo.WinForms;
 using BitMiracle.LibTiff.Classic;
 using System.Windows.Forms;
-using Adapa;
 #endregion TeEVGeometry Record
 
 #region TEVClassIDs

@@ -7,13 +7,10 @@ using System.Drawing.Drawing2D;
 using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.Utils;
-using Galmevo.Utils.MathEx;
-using Galmevo.Utils.Orebody;
 using Galmevo.Utils.UndoManager;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.EVLibrary.Forms;
-using Galmevo.EVLibrary.Utils;
 
 namespace Galmevo.EVLibrary {
 	#region EVDimensionClass

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using OpenTK.Graphics.OpenGL;
 using Galmevo.Utils.IO;
 
@@ -1079,7 +1080,7 @@ namespace Galmevo.EVLibrary
         /// Copies only the persisted settings. ShowGridLabels and _LastGridSpacing are left alone,
         /// and assignType does not change what is copied.
         /// </summary>
-        public void AssignData(object anObj, UndoManager.AssignDataType assignType)
+        public void AssignData(object anObj, AssignDataType assignType)
         {
             var aGrid = anObj as EVGridObject;
 
@@ -1123,7 +1124,7 @@ namespace Galmevo.EVLibrary
         {
             // Clone goes through AssignData, so it copies exactly what AssignData copies.
             var retVal = new EVGridObject();
-            retVal.AssignData(this, UndoManager.AssignDataType.Basic);
+            retVal.AssignData(this, AssignDataType.Basic);
             return retVal;
         }
 

@@ -2,7 +2,6 @@ using OpenTK;
 using OpenTK.Graphics;
 using IO = System.IO;
 using DevExpress.XtraEditors;
-using DevExpress.LookAndFeel;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors.Controls;
 using Galmevo.Utils;

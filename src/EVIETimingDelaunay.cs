@@ -1,6 +1,5 @@
 using System;
 using System.Collections; //for ArrayList
-using Adapa;
 
 namespace Galmevo.EVLibrary
 {

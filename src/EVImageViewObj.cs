@@ -7,6 +7,7 @@ using DevExpress.XtraEditors;
 
 using Galmevo.WinForms;
 using System.Drawing.Imaging;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using OpenTK;
 
 namespace Galmevo.EVLibrary
@@ -187,7 +188,7 @@ namespace Galmevo.EVLibrary
             GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
 
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 			
 			T3DVector pos = new T3DVector(_Image.Coords);
 			GL.Enable(EnableCap.Texture2D);

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using OpenTK;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Calnoza;
 using Galmevo.Utils;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Properties;
@@ -670,7 +669,7 @@ namespace Galmevo.EVLibrary
 
 			GL.Enable(EnableCap.DepthTest);
 			GL.Enable(EnableCap.Blend);
-			GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+			GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 			GL.RenderMode(RenderingMode.Render);
 
 			//Init OpenGL
@@ -698,7 +697,7 @@ namespace Galmevo.EVLibrary
 
 			GL.Enable(EnableCap.DepthTest);
 			GL.Enable(EnableCap.Blend);
-			GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+			GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 			GL.RenderMode(RenderingMode.Render);
 
 			//Init OpenGL
@@ -732,7 +731,7 @@ namespace Galmevo.EVLibrary
 
 			GL.Enable(EnableCap.DepthTest);
 			GL.Enable(EnableCap.Blend);
-			GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+			GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 			GL.RenderMode(RenderingMode.Render);
 
             //Init OpenGL
@@ -804,6 +803,7 @@ namespace Galmevo.EVLibrary
 				}
 
 				_GridObject.DisplayGrid(this);
+				DisplayGradeLines();
 
                 if (_ShowAxes)
                     DisplayAxes();

@@ -6,14 +6,14 @@ using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using OpenTK.Input;
 
-using Galmevo.EVLibrary.TextPrinter;
+using Galmevo.EVLibrary.TextPrinter.Graphics;
 
 using DevExpress.XtraPrinting;
 using Galmevo.EVLibrary;
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils;
 
-using TextAlignment = Galmevo.EVLibrary.TextPrinter.TextAlignment;
+using TextAlignment = Galmevo.EVLibrary.TextPrinter.Graphics.TextAlignment;
 
 
 namespace Galmevo.EVLibrary

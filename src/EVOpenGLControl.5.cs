@@ -219,7 +219,7 @@ namespace Galmevo.EVLibrary
             GL.Enable(EnableCap.Blend);
             // This is standard alpha blending, where colour alpha decides how much of the
             // background shows through. It is paired with SetBlendOff.
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha); 
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha); 
         }
 
         public void SetBlendOff()

@@ -9,14 +9,9 @@ using System.Drawing;
 using Galmevo.Utils;
 using System.ComponentModel;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraPrinting.Drawing;
-using DevExpress.XtraPrinting.Native;
 using System.Windows.Forms;
-using DevExpress.XtraPrinting.Control;
-using DevExpress.XtraPrinting.Preview;
-using DevExpress.XtraPrintingLinks;
 using System.Xml.Schema;
-using Galmevo.EVLibrary.TextPrinter;
+using Galmevo.EVLibrary.TextPrinter.Graphics;
 
 namespace Galmevo.EVLibrary
 {
@@ -306,7 +301,7 @@ namespace Galmevo.EVLibrary
 
             GL.Color4(GetColor(color));    //label color
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             GL.Begin(PrimitiveType.Quads);
 
             // Vertex.TexCoord is the position on the texture with which this vertex is associated.
@@ -588,7 +583,7 @@ namespace Galmevo.EVLibrary
         public void DrawFilledConvexPolygon(List<T3DVector> coords, Color borderColor, Color fillColor)
         {
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
             // The fill is pushed back (+1) and the outline pulled forward (-1) in depth, so the
             // border stays visible over the fill and neither flickers against coplanar geometry.

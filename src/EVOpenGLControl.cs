@@ -13,7 +13,8 @@ using OpenTK.Graphics;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Linq;
-using Galmevo.EVLibrary.TextPrinter;
+using ITextPrinter = Galmevo.EVLibrary.TextPrinter.Graphics.ITextPrinter;
+using TextPrinterOptions = Galmevo.EVLibrary.TextPrinter.Graphics.TextPrinterOptions;
 using DevExpress.XtraPrinting;
 
 namespace Galmevo.EVLibrary

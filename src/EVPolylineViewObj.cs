@@ -155,7 +155,7 @@ namespace Galmevo.EVLibrary
                             Color col = Color.FromArgb(32, glControl.GetColor(Entity.GetColor(glControl.BlackAndWhite, glControl.UseLayerColor)));
                             GL.Color4(col);
                             GL.Enable(EnableCap.Blend);
-                            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+                            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
                         }
                         else
                         {
@@ -262,7 +262,7 @@ namespace Galmevo.EVLibrary
                         !mode.Contains(ViewObjectMode.Overview) &&
                         _Polyline.CoordsList.Count > 0)
                     {
-                        if (_Polyline.DisplayTextLoc == PolylineClass.DisplayTextLocType.InCentre)
+                        if (_Polyline.DisplayTextLoc == PolylineClass.DisplayTextLocation.centre)
                         {
                             var centre = EVGeometricAlgor.CentreOfMass(_Polyline.CoordsList);
                             glControl.SaveTextPrintFont();

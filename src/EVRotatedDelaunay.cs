@@ -8,7 +8,7 @@ using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Clipper;
 using Galmevo.Utils;
-using Galmevo.Utils.Galmevo;
+using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary
 {
@@ -833,7 +833,7 @@ namespace Galmevo.EVLibrary
                 transformProfile.Add(_Transform.Transform(vec));
             foreach (BaseTriangle tri in _Tri)
             {
-                if (!EVGeometricAlgor.Is2DPtInside(transformProfile, (tri as WorldTriangle).MidPt))
+                if (!EVGeometricAlgor.Is2DPtInside(transformProfile, (tri as WorldTriangle).MidPt, EVDelStruct.ISPOINTINSIDE_TOLERANCE))
                 {
                     (tri as BaseTriangle).Hide();
                 }
@@ -892,7 +892,7 @@ namespace Galmevo.EVLibrary
                 {
                     List<List<T3DVector>> pls;
                     if (boundary != null && boundary.CoordsList.Count > 2 && !ReferenceEquals(pl, boundary))
-                        EVGeometricAlgor.ClipPolylinePolygon(boundary.CoordsList, pl.CoordsList, pl.PolylineType == PolylineClassType.Polygon, out pls, _Transform);
+                        EVGeometricAlgor.ClipPolylinePolygon(boundary.CoordsList, pl.CoordsList, pl.PolylineType == PolylineClassType.Polygon, out pls, _Transform, EVDelStruct.ISPOINTINSIDE_TOLERANCE);
                     else
                     {
                         pls = new List<List<T3DVector>>();
@@ -1002,7 +1002,7 @@ namespace Galmevo.EVLibrary
         public override object Clone()
         {
             EVRotatedDelaunay newObj = new EVRotatedDelaunay();
-            newObj.AssignData(this, UndoManager.AssignDataType.NewObject);
+            newObj.AssignData(this, AssignDataType.NewObject);
             return newObj;
         }
 
@@ -1010,7 +1010,7 @@ namespace Galmevo.EVLibrary
         /// The transform is cloned, so a copy can be changed without affecting the source. Any
         /// object that is not an EVRotatedDelaunay is rejected before the base data is copied.
         /// </summary>
-        public override void AssignData(object anObj, UndoManager.AssignDataType assignType)
+        public override void AssignData(object anObj, AssignDataType assignType)
         {
             EVRotatedDelaunay aRot = anObj as EVRotatedDelaunay;
             if (aRot == null)

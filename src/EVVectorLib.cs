@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using DxSP;
 using Galmevo.Utils;
 
 namespace Galmevo.EVLibrary

@@ -8,10 +8,8 @@ using System.Drawing.Imaging;
 using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using Galmevo.Utils;
-using Galmevo.Utils.Orebody;
 using Galmevo.Utils.UndoManager;
 using Galmevo.EVLibrary.Classes;
-using Galmevo.Utils.MathEx;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 

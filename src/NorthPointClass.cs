@@ -7,7 +7,6 @@ using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Galmevo.WinForms.ExtCanvas;
 using System.Xml;
 using DevExpress.Utils;
 using DevExpress.XtraPrinting;

@@ -4,13 +4,11 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.Text;
 using System.Xml;
-using Galmevo.Properties;
 using Galmevo.Utils.IO;
 using Galmevo.EVLibrary.Forms;
 using Galmevo.EVLibrary.Properties;
 using Galmevo.Utils.UndoManager;
 using Galmevo.EVLibrary.Classes;
-using Galmevo.Reporting;
 using Galmevo.WinForms;
 
 namespace Galmevo.EVLibrary

@@ -3,8 +3,6 @@ using Galmevo.WinForms;
 using DevExpress.XtraPrinting;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.EVLibrary.Forms;
-using Galmevo.EVLibrary.Outlook.Model;
-using Galmevo.Prot;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
 using System;

@@ -7,6 +7,8 @@ namespace Galmevo.EVLibrary
         /// </summary>
         Points = 0,
         Polyline = 1,
-        Polygon = 2
+        Polygon = 2,
+        /// <summary>A contour line: drawn as a polyline, never used as a breakline.</summary>
+        Contour = 3
     }
 }

@@ -1,4 +1,3 @@
-using EvolutionUtils;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,5 @@
-using Adapa;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraPrinting.BrickExporters;
-using DevExpress.XtraPrinting.Preview;
 using OpenTK.Graphics.OpenGL;
 using System;
 using System.Collections.Generic;

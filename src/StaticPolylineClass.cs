@@ -1,4 +1,3 @@
-using Galmevo.Prot;
 using Galmevo.Utils.UndoManager;
 using Galmevo.WinForms;
 

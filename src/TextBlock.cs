@@ -94,18 +94,18 @@ namespace Galmevo.EVLibrary
 
             // This alignment must match the offsets above. Far puts right-aligned text to the left
             // of the point, and Near puts left-aligned text to the right.
-            TextPrinter.TextAlignment GetAlignment()
+            TextPrinter.Graphics.TextAlignment GetAlignment()
             {
                 switch (_TextBlockStyle)
                 {
                     case TextBlockStyle.Left:
-                        return TextPrinter.TextAlignment.Far;
+                        return TextPrinter.Graphics.TextAlignment.Far;
                     case TextBlockStyle.Right:
-                        return TextPrinter.TextAlignment.Near;
+                        return TextPrinter.Graphics.TextAlignment.Near;
                     case TextBlockStyle.Top:
-                        return TextPrinter.TextAlignment.Center;
+                        return TextPrinter.Graphics.TextAlignment.Center;
                     default:
-                        return TextPrinter.TextAlignment.Near;
+                        return TextPrinter.Graphics.TextAlignment.Near;
                 }
 
             }

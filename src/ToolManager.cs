@@ -70,6 +70,7 @@ namespace Galmevo.EVLibrary
             _AllowSnap = AppUtils.UserData.asBool("General/SnapObjects", true);
             _ShowHints = AppUtils.UserData.asBool("General/ShowHints", true);
             _SnapSelectedOnly = AppUtils.UserData.asBool("General/SnapSelectedOnly", true);
+            NotificationMgr.RegisterObserver(this);
         }
 
         // Timers

@@ -5,6 +5,7 @@
 using System;
 using System.Drawing;
 using System.Xml;
+using System.Xml.Serialization;
 using Galmevo.Utils;
 using Galmevo.Utils.IO;
 using Galmevo.Utils.UndoManager;

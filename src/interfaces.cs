@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.EVLibrary.Classes;
 
 namespace Galmevo.EVLibrary
@@ -246,6 +247,7 @@ namespace Galmevo.EVLibrary
         ILayer CreateNewLayer();                    // find the first available layer id and create a new layer
         bool LayerValid(ILayer aLayer);             // verifies layer is valid and group layer is also valid
         ILayer GetVisibleLayer();                   // get the first visible layer - to be used when reselecting layers if current layer is deleted
+        IEnumerable<BaseEntity> EnumerateVisibleEntities(); // the visible entities of the visible layers
     }
 
     // all typically undoable items must implement data with IViewobject (see EVBaseViewObject for implementation)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Calnoza;
 using Galmevo.Utils.UndoManager;
 using Galmevo.Utils;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
 
 namespace Galmevo.EVLibrary.Classes
@@ -83,7 +84,7 @@ namespace Galmevo.EVLibrary.Classes
         {
             return face.GetVertices(_Vertices);
         }
-        public override void AssignData(object anObj, UndoManager.AssignDataType assignType)
+        public override void AssignData(object anObj, AssignDataType assignType)
         {
             EVConnectedFacets cF = anObj as EVConnectedFacets;
             if (cF == null)
@@ -127,7 +128,7 @@ namespace Galmevo.EVLibrary.Classes
         public override object Clone()
         {
             EVConnectedFacets retValue = new EVConnectedFacets();
-            retValue.AssignData(this, UndoManager.AssignDataType.Copy);
+            retValue.AssignData(this, AssignDataType.Copy);
             return retValue;
         }
 
@@ -182,7 +183,7 @@ namespace Galmevo.EVLibrary.Classes
                 yield return points[v];
         }
 
-        public void AssignData(object anObj, UndoManager.AssignDataType assignType)
+        public void AssignData(object anObj, AssignDataType assignType)
         {
             Facet f = anObj as Facet;
             if (f == null) throw new ArgumentException("Attempted AssignData from non Facet object");
@@ -195,7 +196,7 @@ namespace Galmevo.EVLibrary.Classes
         public object Clone()
         {
             Facet tFacet = new Facet();
-            tFacet.AssignData(this, UndoManager.AssignDataType.Copy);
+            tFacet.AssignData(this, AssignDataType.Copy);
             return tFacet;
         }
         public System.Xml.Schema.XmlSchema GetSchema() { return null; }

@@ -1,4 +1,5 @@
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 using Galmevo.Utils.IO;
 using System;
 using System.Collections;
@@ -10,10 +11,7 @@ using System.Linq;
 using OpenTK;
 
 using Galmevo.EVLibrary.ViewObjects;
-using Galmevo.EVLibrary.Tiles;
-using Galmevo.EVLibrary.Drawing;
 using System.Drawing;
-using Galmevo.Surfaces;
 
 namespace Galmevo.EVLibrary.Classes
 {
@@ -287,7 +285,7 @@ namespace Galmevo.EVLibrary.Classes
         }
 
         #region BaseEntity Compliance
-        public override void AssignData(object anObj, UndoManager.AssignDataType assignType)
+        public override void AssignData(object anObj, AssignDataType assignType)
         {
             EVConnectedMesh cm = anObj as EVConnectedMesh;
             if (cm == null)
@@ -345,7 +343,7 @@ namespace Galmevo.EVLibrary.Classes
         public override object Clone()
         {
             EVConnectedMesh c = new EVConnectedMesh();
-            c.AssignData(this, UndoManager.AssignDataType.Clone);
+            c.AssignData(this, AssignDataType.Clone);
             return c;
         }
         #endregion BaseEntity Compliance

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Galmevo.Utils.IO;
-using Galmevo.WinForms.AppUtils;
+using static Galmevo.WinForms.AppUtils;
 using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary.Classes

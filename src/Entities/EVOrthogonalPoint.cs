@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Galmevo.EVLibrary.ViewObjects;
 using Galmevo.Utils;
 using Galmevo.Utils.UndoManager;
-using Galmevo.Utils.XMLElements;
 using Galmevo.WinForms;
 using Galmevo.EVLibrary.Properties;
 namespace Galmevo.EVLibrary.Entities

@@ -1,7 +1,4 @@
-using Galmevo.EVLibrary.Documentation;
-using Galmevo.EVLibrary.Documentation.Forms;
 using Galmevo.Utils;
-using GalmevoUtils.LogService;
 using System.Drawing;
 using MyResource = Galmevo.EVLibrary.Properties.Resources;
 

@@ -8,6 +8,7 @@ using Galmevo.WinForms;
 using DevExpress.XtraEditors;
 using OpenTK.Graphics.OpenGL;
 using Galmevo.Utils;
+using Galmevo.Utils.UndoManager;
 
 
 
@@ -80,7 +81,7 @@ namespace Galmevo.EVLibrary.Forms
                 {
                     // Restore is needed because Apply may already have written into the live
                     // object; without it a cancelled dialog would leave the preview in place.
-                    glControl.GradeLineObject.AssignData(endGradeLine, UndoManager.AssignDataType.All);
+                    glControl.GradeLineObject.AssignData(endGradeLine, AssignDataType.All);
                     // Redraw at once so the view no longer shows the rolled-back preview.
                     glControl.RefreshViewImmediate();
                     return (false);

@@ -69,7 +69,7 @@ namespace Galmevo.WinForms
         public static string ShowVector(string caption, double length, double bearing, double dip)
         {
             return caption + ShowMeasure("{0} {1}", length)
-                + "  " + UnitsMgr.Convert(bearing, UnitType.Bearing).ToString(UINumberFormat("BEARING")) + UnitsMgr.UnitStr(UnitType.Bearing)
+                + "  " + UnitsMgr.Convert(UnitsMgr.BearingAngleRange(bearing), UnitType.Bearing).ToString(UINumberFormat("BEARING")) + UnitsMgr.UnitStr(UnitType.Bearing)
                 + " / " + UnitsMgr.Convert(dip, UnitType.Angle).ToString(UINumberFormat("DIP_ANGLE")) + UnitsMgr.UnitStr(UnitType.Angle);
         }
 

@@ -1,5 +1,3 @@
-using Galmevo.EVTool.EntityModel;
-
 namespace Galmevo.EVLibrary.Import
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using Galmevo.Utils;
 using Galmevo.EVLibrary.Classes;
 using OpenTK;
+using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
 using System.Collections.Generic;
 using System.Drawing;
