@@ -1108,7 +1108,7 @@ namespace Galmevo.EVLibrary
         {
             if (mask.IsInvalid(SPInvalidationSet.INVLD_LAYERS))
                 return true;
-            foreach (var layer in _LayerManager.VisibleLayers)
+            foreach (ILayer layer in _LayerManager.VisibleLayers)
                 if (layer.DataState.IsInvalid(mask))
                     return true;
             return false;

@@ -1182,7 +1182,7 @@ namespace Galmevo.EVLibrary
                                     {
                                         if (!entity.MovedFlag)
                                         {
-                                            entity.Move(destCoord);
+                                            entity.Move(destCoord, -1);
                                         }
                                     }
                                     _Manager.EntityOwner.UndoManager.CommitTransaction();

@@ -32,6 +32,7 @@ namespace Galmevo.EVLibrary
 
         public T3DVector() { }
         public T3DVector(double ax, double ay, double az) { xCoord = ax; yCoord = ay; zCoord = az; }
+        public T3DVector(double ax, double ay) { xCoord = ax; yCoord = ay; }
         public T3DVector(T3DVector aPt) { xCoord = aPt.X; yCoord = aPt.Y; zCoord = aPt.Z; }
         /// <summary>
         /// Holds the displacement from aPt1 to aPt2, not a copy of either point; for example

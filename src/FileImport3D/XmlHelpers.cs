@@ -219,6 +219,11 @@ namespace Galmevo.EVLibrary.FileImport3D
             return (UInt32)XmlHelpers.GetInt32(element, name, mandatory, defaultValue);
         }
 
+        public static UInt32 GetUInt32(XmlElement element, string name, bool mandatory, UInt32 defaultValue)
+        {
+            return (UInt32)XmlHelpers.GetInt64(element, name, mandatory, defaultValue);
+        }
+
         public static Int32 GetInt32(XmlElement element, string name, bool mandatory, Int32 defaultValue)
         {
             XmlElement child = Get(element, name);
@@ -248,7 +253,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             return int.Parse(el.InnerText, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static Int64 GetInt64(XmlElement element, string name, bool mandatory, Int64 defaultValue)
+        public static Int64 GetInt64(XmlElement element, string name, bool mandatory = false, Int64 defaultValue = 0)
         {
             XmlElement child = Get(element, name);
             if (child == null)

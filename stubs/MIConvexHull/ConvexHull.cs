@@ -224,5 +224,26 @@ namespace MIConvexHull
         {
             return Dot(Cross(Sub(b, a), Sub(c, a)), Sub(d, a));
         }
+
+        /// <summary>
+        /// The determinant of the rows (p - e, |p - e|²) for p = a, b, c, d: its sign times that
+        /// of Orient(a, b, c, d) is negative when e is inside the sphere through a, b, c, d.
+        /// </summary>
+        public static double InSphere(double[] a, double[] b, double[] c, double[] d, double[] e)
+        {
+            double aex = a[0] - e[0], aey = a[1] - e[1], aez = a[2] - e[2];
+            double bex = b[0] - e[0], bey = b[1] - e[1], bez = b[2] - e[2];
+            double cex = c[0] - e[0], cey = c[1] - e[1], cez = c[2] - e[2];
+            double dex = d[0] - e[0], dey = d[1] - e[1], dez = d[2] - e[2];
+            double ab = aex * bey - bex * aey, bc = bex * cey - cex * bey, cd = cex * dey - dex * cey;
+            double da = dex * aey - aex * dey, ac = aex * cey - cex * aey, bd = bex * dey - dex * bey;
+            double abc = aez * bc - bez * ac + cez * ab;
+            double bcd = bez * cd - cez * bd + dez * bc;
+            double cda = cez * da + dez * ac + aez * cd;
+            double dab = dez * ab + aez * bd + bez * da;
+            double alift = aex * aex + aey * aey + aez * aez, blift = bex * bex + bey * bey + bez * bez;
+            double clift = cex * cex + cey * cey + cez * cez, dlift = dex * dex + dey * dey + dez * dez;
+            return (dlift * abc - clift * dab) + (blift * cda - alift * bcd);
+        }
     }
 }

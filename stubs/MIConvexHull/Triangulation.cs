@@ -55,10 +55,18 @@ namespace MIConvexHull
                 Centre = new[] { p[a][0] + x[0], p[a][1] + x[1], p[a][2] + x[2] };
             }
 
-            public bool InSphere(double[] q)
+            public bool InSphere(double[] q, double[][] p)
             {
+                // The centre decides unless q is near the sphere; there (and for the long thin
+                // tetrahedra with a far corner, whose centre is imprecise) the sign of the lifted
+                // determinant decides.
                 double[] d = Geometry.Sub(q, Centre);
-                return Geometry.Dot(d, d) < Radius2;
+                double d2 = Geometry.Dot(d, d);
+                if (d2 < Radius2 * (1 - 1e-6))
+                    return true;
+                if (d2 > Radius2 * (1 + 1e-6))
+                    return false;
+                return Geometry.InSphere(p[V[0]], p[V[1]], p[V[2]], p[V[3]], q) * Geometry.Orient(p[V[0]], p[V[1]], p[V[2]], p[V[3]]) < 0;
             }
 
             /// <summary>
@@ -143,7 +151,7 @@ namespace MIConvexHull
                 Tet start = null;
                 foreach (Tet t in tets)
                 {
-                    if (t.Dead || !t.InSphere(p[i]))
+                    if (t.Dead || !t.InSphere(p[i], p))
                         continue;
                     if (start == null)
                         start = t;
@@ -164,7 +172,7 @@ namespace MIConvexHull
                     for (int k = 0; k < 4; k++)
                     {
                         Tet other = Neighbour(cavity[c], k, faceMap, faceKey);
-                        if (other != null && !inCavity.Contains(other) && other.InSphere(p[i]))
+                        if (other != null && !inCavity.Contains(other) && other.InSphere(p[i], p))
                         {
                             cavity.Add(other);
                             inCavity.Add(other);
@@ -194,7 +202,7 @@ namespace MIConvexHull
                             if (so * sp > 0)
                                 continue;
                             bool holds = Contains(t, p[i], p);
-                            if (other != null && !givenBack.Contains(other) && (holds || other.InSphere(p[i])))
+                            if (other != null && !givenBack.Contains(other) && (holds || other.InSphere(p[i], p)))
                             {
                                 cavity.Add(other);
                                 inCavity.Add(other);

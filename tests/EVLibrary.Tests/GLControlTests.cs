@@ -15,7 +15,7 @@ namespace EVLibrary.Tests
     public class GLControlTests
     {
         /// <summary>
-        /// A shown Form holding one or more EVOpenGLControls (orthographic, no axes, no grid), and
+        /// A shown Form holding one or more EVOpenGLControls (orthographic, white, no axes, no grid), with
         /// a BaseEntityOwner attached to the first one when asked.
         /// </summary>
         private sealed class GLView : IDisposable
@@ -44,6 +44,7 @@ namespace EVLibrary.Tests
                 glc.Perspective = false;
                 glc.ShowAxes = false;
                 glc.ShowGrid = false;
+                glc.BlackBackground = false;
                 return glc;
             }
 
