@@ -134,7 +134,7 @@ namespace EVLibrary.Tests
             WithView((form, glc) =>
             {
                 var owner = new BaseEntityOwner();
-                var textLayer = (BaseLayer)owner.LayerManager.EnsureLayerExists(1, 7, "Text");
+                var textLayer = (BaseLayer)((BaseLayerManager)owner.LayerManager).EnsureLayerExists(1, 7, "Text");
                 var manager = new ToolManager { EntityOwner = owner, EditView = glc };
                 owner.AttachView(glc);
                 var click = new MouseEventArgs(MouseButtons.Left, 1, glc.Width / 2, glc.Height / 2, 0);
