@@ -129,7 +129,7 @@ namespace Galmevo.EVLibrary.FileImport3D
                 return null;
             }
             RigidBodyTransform ret = new RigidBodyTransform();
-            ret.rotation = Quaternion.CreateFromXml(el, "rotation", true);
+            ret.rotation = Quaternion.CreateFromXml(el, "rotation", false) ?? new Quaternion { w = 1 }; // no rotation: identity
             ret.translation = Translation.CreateFromXml(el, "translation", true);
             ret.MakeTransform();
             return ret;

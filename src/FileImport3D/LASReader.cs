@@ -170,7 +170,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             try
             {
                 reader.BaseStream.Seek((long) _Header.Start_of_first_Extended_Variable_Length_Record, SeekOrigin.Begin);
-                WriteStatus(string.Format(strResources.stLasReadExtVariablePositionFmt, reader.BaseStream.Position));
+                WriteStatus(string.Format(strResources.stLasReadExtVariablePositionFmt, reader.BaseStream.Position, reader.BaseStream.Position));
                 WriteStatus(string.Format(strResources.stLasNumExtVariableFmt,_Header.Number_of_Extended_Variable_Length_Records));
                 for (int i = 0; i < (long) _Header.Number_of_Extended_Variable_Length_Records; i++)
                 {
@@ -190,7 +190,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             try
             {
                 reader.BaseStream.Seek((long) _Header.Start_of_first_Variable_Length_Record, SeekOrigin.Begin);
-                WriteStatus(string.Format(strResources.stLasReadVariablePositionFmt, reader.BaseStream.Position));
+                WriteStatus(string.Format(strResources.stLasReadVariablePositionFmt, reader.BaseStream.Position, reader.BaseStream.Position));
                 WriteStatus(string.Format(strResources.stLasNumVariableFmt, _Header.Number_of_Variable_Length_Records));
                 for (int i = 0; i < (long) _Header.Number_of_Variable_Length_Records; i++)
                 {

@@ -228,6 +228,17 @@ namespace EVLibrary.Tests
         public void GeoTiffSizeAndCornersComeFromItsTags()
         {
             string file = Path.Combine(_Dir, "geo.tif");
+            // LibTiff writes the GeoTIFF tags once it knows them; the reader reads them as unknown tags.
+            Tiff.TiffExtendProc previous = null;
+            previous = Tiff.SetTagExtender(t =>
+            {
+                t.MergeFieldInfo(new[]
+                {
+                    new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
+                    new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale")
+                }, 2);
+                previous?.Invoke(t);
+            });
             using (Tiff tif = Tiff.Open(file, "w"))
             {
                 tif.SetField(TiffTag.IMAGEWIDTH, 20);
@@ -240,6 +251,7 @@ namespace EVLibrary.Tests
                 tif.SetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG, 3, new double[] { 0.5, 2, 0 });
                 tif.WriteEncodedStrip(0, new byte[200], 200);
             }
+            Tiff.SetTagExtender(previous);
 
             Assert.True(GeoTiffImporter.GetImageSize(file, out long width, out long height, out T3DVector c1, out T3DVector c2, out bool geoCoords));
             Assert.Equal(20, width);
