@@ -209,6 +209,8 @@ namespace Galmevo.EVLibrary
                 DeattachMouseActions();
                 _Window = value;
                 AttachMouseActions();
+                if (_Window != null)
+                    SetStates();
             }
         }
 
@@ -303,6 +305,8 @@ namespace Galmevo.EVLibrary
                     _StateTools.Add(aTool);
                     aTool.Manager = this;
                     aTool.Button.ItemClick += new ItemClickEventHandler(ClickStateButton);
+                    if (_Window != null)
+                        aTool.SetState();
                     break;
                 default:
                     break;

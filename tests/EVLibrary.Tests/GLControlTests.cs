@@ -14,54 +14,13 @@ namespace EVLibrary.Tests
 {
     public class GLControlTests
     {
-        /// <summary>
-        /// A shown Form holding one or more EVOpenGLControls (orthographic, white, no axes, no grid), with
-        /// a BaseEntityOwner attached to the first one when asked.
-        /// </summary>
-        private sealed class GLView : IDisposable
-        {
-            public readonly Form Form;
-            public readonly EVOpenGLControl Control;
-            public readonly BaseEntityOwner Owner = new BaseEntityOwner();
-
-            public GLView(bool attach = true)
-            {
-                AppUtils.UserData = new UserDataStore(null);
-                Form = new Form { StartPosition = FormStartPosition.Manual, Location = Point.Empty, ClientSize = new Size(620, 220) };
-                Control = AddControl();
-                if (attach)
-                    Owner.AttachView(Control);
-            }
-
-            public EVOpenGLControl AddControl()
-            {
-                EVOpenGLControl glc = new EVOpenGLControl { Size = new Size(300, 200), Location = new Point(310 * Form.Controls.Count, 0) };
-                Form.Controls.Add(glc);
-                if (!Form.Visible)
-                    Form.Show();
-                glc.CreateControl();
-                Application.DoEvents();
-                glc.Perspective = false;
-                glc.ShowAxes = false;
-                glc.ShowGrid = false;
-                glc.BlackBackground = false;
-                return glc;
-            }
-
-            public void Dispose()
-            {
-                Form.Close();
-                Form.Dispose();
-            }
-        }
-
         private static readonly Color LayerColour = Color.Red;
 
         /// <summary>
         /// Adds a point at (10,20,0) and a polyline (0,0,0)-(40,0,0)-(40,30,0) on layer 1, in red,
         /// unselected, and zooms to them.
         /// </summary>
-        private static PointClass AddPointAndPolyline(GLView view)
+        internal static PointClass AddPointAndPolyline(GLView view)
         {
             ILayer layer = view.Owner.LayerManager.LayerByID(1);
             layer.LayerColor = LayerColour;
@@ -96,6 +55,7 @@ namespace EVLibrary.Tests
             {
                 PointClass point = AddPointAndPolyline(view);
                 Bitmap bmp = view.Control.GetScreenBitmap();
+                Assert.Equal(view.Control.ClientSize, bmp.Size);
 
                 Assert.True(HasColourNear(bmp, view.Control.WorldToScreen(point.Coords), LayerColour));
                 Assert.True(HasColourNear(bmp, Screen(view, 20, 0, 0), LayerColour));
