@@ -513,6 +513,8 @@ namespace Galmevo.EVLibrary
 					_SelectedEntities.Add(entity);
                     AddToOrderedSelection(entity);
                 }
+				else
+					_OrderedSelectedEntities?.Remove(entity);
 				if (redraw ?? true)
 					LayerManager.Invalidate(SPInvalidationSet.INVLD_SELECTION);
 			}
@@ -530,6 +532,8 @@ namespace Galmevo.EVLibrary
 						_SelectedEntities.Add(entity);
                         AddToOrderedSelection(entity);
                     }
+					else
+						_OrderedSelectedEntities?.Remove(entity);
                 }
 
 				if (redraw ?? true)

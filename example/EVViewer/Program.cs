@@ -44,7 +44,9 @@ namespace EVViewer
             _Bar = new Bar(BarManager, "Tools") { DockStyle = BarDockStyle.Top };
             Controls.Add(View);
             Controls.Add(LayerPanel);
-            Controls.Add(new BarDockControl { Manager = BarManager, Dock = DockStyle.Top });
+            BarDockControl barDock = new BarDockControl { Dock = DockStyle.Top };
+            BarManager.DockControls.Add(barDock);
+            Controls.Add(barDock);
 
             SPLayerDefs.EnsureSPStandardLayersPresent(Owner.LayerManager);
             Owner.AttachView(View);
@@ -71,6 +73,12 @@ namespace EVViewer
             Item("mnuViewPlanView", "Plan view").ItemClick += (s, e) => View.SetViewByIndex(1);
             Item("mnuPrintPreview", "Print preview").ItemClick += (s, e) =>
                 new ViewPrintManager(new PrintingSystem(), new EntityPrinter(Owner, View), View).ShowPreview(this);
+            // The tools fill the context menu; the host shows it on a right click, as a bar manager does.
+            View.MouseUp += (s, e) =>
+            {
+                if (e.Button == MouseButtons.Right)
+                    Tools.ContextMenu.ShowPopup(MousePosition);
+            };
             View.ToolManager = Tools;
             LayerPanel.ToolManager = Tools;
             View._ViewportChanged = Tools.ViewportChanged;

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using DevExpress.XtraBars;
+using Galmevo.EVLibrary;
+using Xunit;
+
+namespace EVLibrary.Tests
+{
+    /// <summary>
+    /// Each tool's job driven through the ToolManager: its bar item is clicked, then mouse and key
+    /// input is raised on the view.
+    /// </summary>
+    public class ToolTests
+    {
+        private static readonly Point P1 = new Point(120, 100), P2 = new Point(260, 110), P3 = new Point(250, 220), P4 = new Point(130, 200);
+
+        private static void Near(T3DVector expected, T3DVector actual, double tolerance = 1e-6)
+        {
+            Assert.True(expected.Equals(actual, tolerance), $"expected {expected.X},{expected.Y},{expected.Z} got {actual.X},{actual.Y},{actual.Z}");
+        }
+
+        /// <summary>
+        /// One case per design tool: how to make it, the gesture, and the points its entity must
+        /// hold (as world points of the clicks).
+        /// </summary>
+        public static IEnumerable<object[]> DesignCases()
+        {
+            yield return new object[] { "point" };
+            yield return new object[] { "polyline" };
+            yield return new object[] { "polygon" };
+            yield return new object[] { "line" };
+            yield return new object[] { "arrow" };
+            yield return new object[] { "circle" };
+            yield return new object[] { "north" };
+            yield return new object[] { "dimension" };
+        }
+
+        [Theory]
+        [MemberData(nameof(DesignCases))]
+        public void DesignToolAddsItsEntityAtTheClicksAsOneUndoableStep(string kind)
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                BarButtonItem item = f.Item("mnu" + kind);
+                ILayer layer = f.Owner.LayerManager.DefaultLayer;
+                Point[] clicks = { P1, P2 };
+                Func<BaseEntity, T3DVector[]> points = e => new[] { ((BaseLineObj)e).StartCoords, ((BaseLineObj)e).EndCoords };
+                Type type;
+                switch (kind)
+                {
+                    case "point": f.Add(new PointTool(item)); type = typeof(PointClass); clicks = new[] { P1 }; points = e => new[] { ((PointClass)e).Coords }; break;
+                    case "polyline":
+                    case "polygon":
+                        f.Add(new PolylineTool(item, kind == "polygon" ? PolylineClassType.Polygon : PolylineClassType.Polyline));
+                        type = typeof(PolylineClass); clicks = new[] { P1, P2, P3, P4 }; points = e => ((PolylineClass)e).CoordsList.ToArray(); break;
+                    case "line": f.Add(new SimpleLineTool(item)); type = typeof(SimpleLineClass); break;
+                    case "arrow": f.Add(new ArrowTool(item)); type = typeof(ArrowClass); break;
+                    case "circle":
+                        f.Add(new CircleTool(item)); type = typeof(CircleClass); clicks = new[] { P1 };
+                        points = e => new[] { ((CircleClass)e).Coords }; break;
+                    case "north": f.Add(new EVNorthPointTool(item)); type = typeof(NorthPointClass); clicks = new[] { P1 }; points = e => new[] { ((NorthPointClass)e).Coords }; break;
+                    default:
+                        layer = f.Owner.LayerManager.LayerByID(7);
+                        f.Add(new MeasurementTool(item, true, layer)); type = typeof(EVDimensionClass);
+                        points = e => new[] { ((EVDimensionClass)e).Coords, ((EVDimensionClass)e).EndCoords }; break;
+                }
+                T3DVector[] expected = clicks.Select(f.World).ToArray();
+                ViewFixture.Press(item);
+                Assert.Equal(item, f.Tm.CurrentTool.Button);
+
+                if (kind == "polyline" || kind == "polygon")
+                {
+                    foreach (Point p in clicks.Take(clicks.Length - 1))
+                        f.Click(p);
+                    f.DoubleClick(clicks.Last());
+                }
+                else if (kind == "circle")
+                {
+                    f.Click(P1);
+                    f.Click(P2);
+                }
+                else
+                    foreach (Point p in clicks)
+                        f.Click(p);
+
+                BaseEntity entity = Assert.Single(f.Owner.Entities());
+                Assert.IsType(type, entity);
+                Assert.Same(layer, entity.Layer);
+                T3DVector[] actual = points(entity);
+                Assert.Equal(expected.Length, actual.Length);
+                for (int i = 0; i < expected.Length; i++)
+                    Near(expected[i], actual[i]);
+                if (kind == "circle")
+                    Assert.Equal(T3DVector.Distance3D(f.World(P1), f.World(P2)), ((CircleClass)entity).Radius, 6);
+                if (kind == "north")
+                    Assert.Same(f.Select, f.Tm.CurrentTool);
+
+                f.Owner.UndoManager.Undo();
+                Assert.Empty(f.Owner.Entities());
+            }
+        }
+
+        [Fact]
+        public void PolylineFinishNeedsTwoPointsAndAPolygonThree()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                BarButtonItem lineItem = f.Item("mnuPolylineTool"), polygonItem = f.Item("mnuPolygonTool");
+                f.Add(new PolylineTool(lineItem, PolylineClassType.Polyline));
+                f.Add(new PolylineTool(polygonItem, PolylineClassType.Polygon));
+
+                ViewFixture.Press(lineItem);
+                f.DoubleClick(P1);
+                Assert.Empty(f.Owner.Entities());
+                Assert.False(f.Tm.CurrentTool.ToolBusy());
+
+                ViewFixture.Press(polygonItem);
+                f.Click(P1);
+                f.DoubleClick(P2);
+                Assert.Empty(f.Owner.Entities());
+                Assert.False(f.Owner.UndoManager.CanUndo);
+            }
+        }
+
+        [Fact]
+        public void TypedCoordinatesReachTheDesignTool()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                BarButtonItem item = f.Item("mnuPointTool");
+                f.Add(new PointTool(item));
+                ViewFixture.Press(item);
+                f.Tm.MarkPoint(new T3DVector(1, 2, 3));
+                Near(new T3DVector(1, 2, 3), ((PointClass)Assert.Single(f.Owner.Entities())).Coords);
+            }
+        }
+
+        [Fact]
+        public void SelectToolSelectsTogglesLassoesMovesAndDeletes()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                Point pa = P1, pb = new Point(300, 220), l1 = new Point(150, 200), l2 = new Point(250, 200), lm = new Point(200, 200);
+                ILayer layer = f.Owner.LayerManager.DefaultLayer;
+                PointClass a = new PointClass(f.World(pa), layer), b = new PointClass(f.World(pb), layer);
+                PolylineClass line = new PolylineClass(PolylineClassType.Polyline, layer, new[] { f.World(l1), f.World(l2) });
+                foreach (BaseEntity e in new BaseEntity[] { a, b, line })
+                    f.Owner.AddEntity(e);
+                f.Owner.SelectNone();
+                f.Owner.RefreshViews();
+                Func<BaseEntity[]> selected = () => f.Owner.Selected().ToArray();
+
+                f.Click(pa);
+                Assert.Equal(new BaseEntity[] { a }, selected());
+                ViewFixture.SetCtrl(true);
+                f.Click(pb);
+                Assert.Equal(2, f.Owner.SelectionCount);
+                f.Click(pa);
+                ViewFixture.SetCtrl(false);
+                Assert.Equal(new BaseEntity[] { b }, selected());
+                f.Click(new Point(350, 40));
+                Assert.Empty(selected());
+
+                // Lasso: press and drag to start it, click its corners, and cross its first side to close it.
+                f.Drag(new Point(90, 70), new Point(160, 70));
+                foreach (Point p in new[] { new Point(160, 70), new Point(160, 130), new Point(90, 130), new Point(100, 40) })
+                    f.Click(p);
+                Assert.Equal(new BaseEntity[] { a }, selected());
+
+                // Drag the line's body: the whole selection moves by the dragged world offset.
+                f.Click(lm);
+                ViewFixture.SetCtrl(true);
+                f.Click(pb);
+                ViewFixture.SetCtrl(false);
+                T3DVector bBefore = new T3DVector(b.Coords), offset = f.World(new Point(200, 160));
+                offset.SubVector(f.World(lm));
+                f.Drag(lm, new Point(200, 160));
+                Near(bBefore.Add(offset), b.Coords);
+                Near(f.World(l1).Add(offset), line.CoordsList[0]);
+                f.Owner.UndoManager.Undo();
+                Near(bBefore, b.Coords);
+                Near(f.World(l1), line.CoordsList[0]);
+
+                f.Click(pa);
+                f.Glc.Key(Keys.Delete);
+                Assert.DoesNotContain(a, f.Owner.Entities());
+                f.Owner.UndoManager.Undo();
+                Assert.Contains(a, f.Owner.Entities());
+            }
+        }
+
+        [Fact]
+        public void ViewToolsZoomPanAndStepBack()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                BarButtonItem zoom = f.Item("mnuZoomTool"), pan = f.Item("mnuPanTool");
+                f.Add(new EVZoomTool(zoom));
+                f.Add(new EVPanTool(pan));
+                f.Add(new EVZoomAllTool(f.Bars.Items["mnuZoomAllTool"] as BarButtonItem));
+                f.Add(new EVUndoZoomTool(f.Bars.Items["mnuUndoZoomTool"] as BarButtonItem));
+                ILayer layer = f.Owner.LayerManager.DefaultLayer;
+                f.Owner.AddEntity(new PointClass(new T3DVector(-40, -40, 0), layer));
+                f.Owner.AddEntity(new PointClass(new T3DVector(40, 40, 0), layer));
+                f.Owner.RefreshViews();
+
+                double scale = f.Glc.OrthoScale;
+                T3DVector rectCentre = f.World(new Point(150, 140));
+                ViewFixture.Press(zoom);
+                Assert.Same(f.Tm.CurrentViewTool, f.Tm.AllTools().First(t => t is EVZoomTool));
+                f.Drag(new Point(100, 100), new Point(200, 180));
+                Assert.True(f.Glc.OrthoScale < scale / 2);
+                T3DVector centre = f.World(f.Glc.ScreenCentre);
+                Assert.True(Math.Abs(rectCentre.X - centre.X) < 0.5 && Math.Abs(rectCentre.Y - centre.Y) < 0.5);
+
+                ViewFixture.Press(f.Bars.Items["mnuUndoZoomTool"]);
+                Assert.Equal(scale, f.Glc.OrthoScale, 6);
+
+                ViewFixture.Press(pan);
+                T3DVector grabbed = f.World(new Point(100, 100));
+                f.Drag(new Point(100, 100), new Point(180, 140));
+                Near(grabbed, f.World(new Point(180, 140)), 0.05);
+
+                ViewFixture.Press(pan);
+                Assert.Null(f.Tm.CurrentViewTool);
+                f.Glc.ZoomToRect(new Rectangle(180, 130, 40, 40));
+                ViewFixture.Press(f.Bars.Items["mnuZoomAllTool"]);
+                foreach (BaseEntity e in f.Owner.Entities())
+                    Assert.True(f.Glc.ClientRectangle.Contains(f.Glc.WorldToScreen(((PointClass)e).Coords)));
+            }
+        }
+
+        [Fact]
+        public void GridAndAxesToolsToggleTheViewAndTheirButtons()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                BarCheckItem grid = f.Item("mnuGridTool", new BarCheckItem(f.Bars, false));
+                BarCheckItem axes = f.Item("mnuAxesTool", new BarCheckItem(f.Bars, false));
+                f.Add(new EVGridTool(grid));
+                f.Add(new EVAxesTool(axes));
+                Assert.Equal(f.Glc.ShowAxes, axes.Checked);
+                Assert.Equal(f.Glc.ShowGrid, grid.Checked);
+
+                foreach (var (item, state) in new (BarCheckItem, Func<bool>)[] { (grid, () => f.Glc.ShowGrid), (axes, () => f.Glc.ShowAxes) })
+                {
+                    bool before = state();
+                    ViewFixture.Press(item);
+                    Assert.Equal(!before, state());
+                    Assert.Equal(state(), item.Checked);
+                    ViewFixture.Press(item);
+                    Assert.Equal(before, state());
+                }
+            }
+        }
+    }
+}
