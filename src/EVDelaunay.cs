@@ -1209,21 +1209,11 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// If the point misses the surface, a second try is made 0.1 units toward the world centre.
+        /// The elevation of a point that may sit on the outer edge (EVRotatedDelaunay retries inside).
         /// </summary>
         public virtual bool CalcElevationSpecial(T3DVector APt, ref int StartTri)
         {
-            if (APt == null)
-                return false;
-            if (CalcElevation(APt, ref StartTri))
-                return true;
-            T3DVector tempPt = T3DVector.FindIntermediateAtStep(APt, WorldCentre, 0.1);
-            if (CalcElevation(tempPt, ref StartTri))
-            {
-                APt.Z = tempPt.Z;
-                return true;
-            }
-            return false;
+            return CalcElevation(APt, ref StartTri);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.XtraBars;
 using Galmevo.EVLibrary;
@@ -133,7 +134,12 @@ namespace EVLibrary.Tests
                 BarButtonItem item = f.Item("mnuPointTool");
                 f.Add(new PointTool(item));
                 ViewFixture.Press(item);
-                f.Tm.MarkPoint(new T3DVector(1, 2, 3));
+                f.Tm.ShowCoordinates = true;
+                Application.DoEvents();
+                Form box = Application.OpenForms.OfType<Galmevo.EVLibrary.Forms.frmCoordinateBox>().Single();
+                T Field<T>(string name) => (T)box.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                Field<Galmevo.EVLibrary.Forms.ucCoordsEdit>("ucCoords").Coords = new T3DVector(1, 2, 3);
+                Field<Button>("btnMark").PerformClick();
                 Near(new T3DVector(1, 2, 3), ((PointClass)Assert.Single(f.Owner.Entities())).Coords);
             }
         }
@@ -145,6 +151,7 @@ namespace EVLibrary.Tests
             {
                 Point pa = P1, pb = new Point(300, 220), l1 = new Point(150, 200), l2 = new Point(250, 200), lm = new Point(200, 200);
                 ILayer layer = f.Owner.LayerManager.DefaultLayer;
+                layer.Locked = false; // layers start locked, and entities on a locked layer don't move
                 PointClass a = new PointClass(f.World(pa), layer), b = new PointClass(f.World(pb), layer);
                 PolylineClass line = new PolylineClass(PolylineClassType.Polyline, layer, new[] { f.World(l1), f.World(l2) });
                 foreach (BaseEntity e in new BaseEntity[] { a, b, line })
@@ -175,6 +182,7 @@ namespace EVLibrary.Tests
                 ViewFixture.SetCtrl(true);
                 f.Click(pb);
                 ViewFixture.SetCtrl(false);
+                Assert.Equal(new BaseEntity[] { line, b }, selected());
                 T3DVector bBefore = new T3DVector(b.Coords), offset = f.World(new Point(200, 160));
                 offset.SubVector(f.World(lm));
                 f.Drag(lm, new Point(200, 160));
