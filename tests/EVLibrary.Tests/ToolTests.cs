@@ -16,7 +16,7 @@ namespace EVLibrary.Tests
     /// </summary>
     public class ToolTests
     {
-        private static readonly Point P1 = new Point(120, 100), P2 = new Point(260, 110), P3 = new Point(250, 220), P4 = new Point(130, 200);
+        private static readonly Point P1 = new Point(80, 60), P2 = new Point(200, 70), P3 = new Point(190, 150), P4 = new Point(90, 140);
 
         private static void Near(T3DVector expected, T3DVector actual, double tolerance = 1e-6)
         {
@@ -24,8 +24,8 @@ namespace EVLibrary.Tests
         }
 
         /// <summary>
-        /// One case per design tool: how to make it, the gesture, and the points its entity must
-        /// hold (as world points of the clicks).
+        /// One case per design tool; the test below makes the tool, clicks, and compares the
+        /// entity's points with the world points of the clicks.
         /// </summary>
         public static IEnumerable<object[]> DesignCases()
         {
@@ -149,7 +149,7 @@ namespace EVLibrary.Tests
         {
             using (ViewFixture f = new ViewFixture())
             {
-                Point pa = P1, pb = new Point(300, 220), l1 = new Point(150, 200), l2 = new Point(250, 200), lm = new Point(200, 200);
+                Point pa = P1, pb = new Point(230, 160), l1 = new Point(110, 140), l2 = new Point(190, 140), lm = new Point(150, 140), to = new Point(150, 110);
                 ILayer layer = f.Owner.LayerManager.DefaultLayer;
                 layer.Locked = false; // layers start locked, and entities on a locked layer don't move
                 PointClass a = new PointClass(f.World(pa), layer), b = new PointClass(f.World(pb), layer);
@@ -168,12 +168,12 @@ namespace EVLibrary.Tests
                 f.Click(pa);
                 ViewFixture.SetCtrl(false);
                 Assert.Equal(new BaseEntity[] { b }, selected());
-                f.Click(new Point(350, 40));
+                f.Click(new Point(270, 20));
                 Assert.Empty(selected());
 
                 // Lasso: press and drag to start it, click its corners, and cross its first side to close it.
-                f.Drag(new Point(90, 70), new Point(160, 70));
-                foreach (Point p in new[] { new Point(160, 70), new Point(160, 130), new Point(90, 130), new Point(100, 40) })
+                f.Drag(new Point(60, 40), new Point(120, 40));
+                foreach (Point p in new[] { new Point(120, 40), new Point(120, 90), new Point(60, 90), new Point(70, 20) })
                     f.Click(p);
                 Assert.Equal(new BaseEntity[] { a }, selected());
 
@@ -183,9 +183,9 @@ namespace EVLibrary.Tests
                 f.Click(pb);
                 ViewFixture.SetCtrl(false);
                 Assert.Equal(new BaseEntity[] { line, b }, selected());
-                T3DVector bBefore = new T3DVector(b.Coords), offset = f.World(new Point(200, 160));
+                T3DVector bBefore = new T3DVector(b.Coords), offset = f.World(to);
                 offset.SubVector(f.World(lm));
-                f.Drag(lm, new Point(200, 160));
+                f.Drag(lm, to);
                 Near(bBefore.Add(offset), b.Coords);
                 Near(f.World(l1).Add(offset), line.CoordsList[0]);
                 f.Owner.UndoManager.Undo();
@@ -193,10 +193,20 @@ namespace EVLibrary.Tests
                 Near(f.World(l1), line.CoordsList[0]);
 
                 f.Click(pa);
-                f.Glc.Key(Keys.Delete);
+                f.Key(Keys.Delete);
                 Assert.DoesNotContain(a, f.Owner.Entities());
                 f.Owner.UndoManager.Undo();
+                f.Owner.RefreshViews();
                 Assert.Contains(a, f.Owner.Entities());
+
+                // The same through the tool's popup menu: BeforePopup enables Delete for a selection.
+                f.Click(pa);
+                Assert.Equal(new BaseEntity[] { a }, selected());
+                f.Tm.ContextMenu.ShowPopup(f.Glc.PointToScreen(pa));
+                BarItem delete = f.Tm.ContextMenu.ItemLinks.Select(l => l.Item).Single(i => i?.Caption == Galmevo.EVLibrary.Properties.strResources.stDelete);
+                Assert.True(delete.Enabled);
+                ViewFixture.Press(delete);
+                Assert.DoesNotContain(a, f.Owner.Entities());
             }
         }
 
@@ -216,10 +226,10 @@ namespace EVLibrary.Tests
                 f.Owner.RefreshViews();
 
                 double scale = f.Glc.OrthoScale;
-                T3DVector rectCentre = f.World(new Point(150, 140));
+                T3DVector rectCentre = f.World(new Point(110, 95));
                 ViewFixture.Press(zoom);
                 Assert.Same(f.Tm.CurrentViewTool, f.Tm.AllTools().First(t => t is EVZoomTool));
-                f.Drag(new Point(100, 100), new Point(200, 180));
+                f.Drag(new Point(70, 60), new Point(150, 130));
                 Assert.True(f.Glc.OrthoScale < scale / 2);
                 T3DVector centre = f.World(f.Glc.ScreenCentre);
                 Assert.True(Math.Abs(rectCentre.X - centre.X) < 0.5 && Math.Abs(rectCentre.Y - centre.Y) < 0.5);
@@ -228,13 +238,14 @@ namespace EVLibrary.Tests
                 Assert.Equal(scale, f.Glc.OrthoScale, 6);
 
                 ViewFixture.Press(pan);
-                T3DVector grabbed = f.World(new Point(100, 100));
-                f.Drag(new Point(100, 100), new Point(180, 140));
-                Near(grabbed, f.World(new Point(180, 140)), 0.05);
+                Assert.Contains(f.Bars.Items["mnuViewPlanView"], f.Tm.ContextMenu.ItemLinks.Select(l => l.Item));
+                T3DVector grabbed = f.World(new Point(70, 70));
+                f.Drag(new Point(70, 70), new Point(130, 100));
+                Near(grabbed, f.World(new Point(130, 100)), 0.05);
 
                 ViewFixture.Press(pan);
                 Assert.Null(f.Tm.CurrentViewTool);
-                f.Glc.ZoomToRect(new Rectangle(180, 130, 40, 40));
+                f.Glc.ZoomToRect(new Rectangle(130, 80, 40, 40));
                 ViewFixture.Press(f.Bars.Items["mnuZoomAllTool"]);
                 foreach (BaseEntity e in f.Owner.Entities())
                     Assert.True(f.Glc.ClientRectangle.Contains(f.Glc.WorldToScreen(((PointClass)e).Coords)));

@@ -4,54 +4,30 @@ using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.XtraBars;
 using Galmevo.EVLibrary;
-using Galmevo.WinForms;
 
 namespace EVLibrary.Tests
 {
     /// <summary>
-    /// A host as jobs.md §1 sets one up: a shown Form with a BarManager, an EVOpenGLControl, a
-    /// BaseEntityOwner with the standard layers, and a ToolManager with the select tool as default.
-    /// Mouse and key input is raised through the control's own On* methods, as the control would.
+    /// A host as jobs.md §1 sets one up, on a GLView (shown Form, EVOpenGLControl, BaseEntityOwner):
+    /// a BarManager, the standard layers, and a ToolManager with the select tool as default. Mouse
+    /// and key input is raised through the control's own On* methods, as the control would.
     /// </summary>
-    public sealed class ViewFixture : IDisposable
+    internal sealed class ViewFixture : IDisposable
     {
-        public sealed class InputGLControl : EVOpenGLControl
-        {
-            public void Down(MouseEventArgs e) => OnMouseDown(e);
-            public void Up(MouseEventArgs e) => OnMouseUp(e);
-            public void MoveMouse(MouseEventArgs e) => OnMouseMove(e);
-            public void Clicked(MouseEventArgs e) => OnMouseClick(e);
-            public void DoubleClicked(MouseEventArgs e) { OnDoubleClick(e); OnMouseDoubleClick(e); }
-            public void Key(Keys key) => OnKeyDown(new KeyEventArgs(key));
-        }
-
-        public readonly Form Form = new Form { StartPosition = FormStartPosition.Manual, Location = Point.Empty, ClientSize = new Size(400, 300) };
+        public readonly GLView View = new GLView();
         public readonly BarManager Bars = new BarManager();
-        public readonly InputGLControl Glc = new InputGLControl { Dock = DockStyle.Fill };
-        public readonly BaseEntityOwner Owner = new BaseEntityOwner();
         public readonly ToolManager Tm = new ToolManager();
         public readonly SelectTool Select;
 
-        static ViewFixture()
-        {
-            AppUtils.UserData = new UserDataStore(null);
-            EVDefinitions.InitialiseDefaults();
-        }
-
         public ViewFixture()
         {
-            Bars.Form = Form;
+            EVDefinitions.InitialiseDefaults();
+            Bars.Form = View.Form;
             foreach (string name in new[] { "mnuZoomAllTool", "mnuZoomInTool", "mnuZoomOutTool", "mnuUndoZoomTool", "mnuViewPlanView" })
                 Item(name);
-            Form.Controls.Add(Glc);
-            Form.Show();
-            Application.DoEvents();
-            Glc.Perspective = false;
-
             SPLayerDefs.EnsureSPStandardLayersPresent(Owner.LayerManager);
-            Owner.AttachView(Glc);
             Tm._BarManager = Bars;
-            Tm._ParentForm = Form;
+            Tm._ParentForm = View.Form;
             Tm.ContextMenu = new PopupMenu { Manager = Bars };
             Tm.EntityOwner = Owner;
             Tm.EditView = Glc;
@@ -66,6 +42,10 @@ namespace EVLibrary.Tests
             area.Include(50, 50, 0);
             Glc.ZoomAll(area);
         }
+
+        public EVOpenGLControl Glc => View.Control;
+
+        public BaseEntityOwner Owner => View.Owner;
 
         public T Item<T>(string name, T item) where T : BarItem
         {
@@ -90,33 +70,39 @@ namespace EVLibrary.Tests
 
         private static MouseEventArgs Args(Point p, MouseButtons b = MouseButtons.Left, int clicks = 1) => new MouseEventArgs(b, clicks, p.X, p.Y, 0);
 
-        public void MoveTo(Point p, MouseButtons b = MouseButtons.None) => Glc.MoveMouse(Args(p, b, 0));
+        /// <summary>Raises a control event through its protected On* method.</summary>
+        private void Raise(string method, EventArgs e) => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Glc, new object[] { e });
+
+        public void MoveTo(Point p, MouseButtons b = MouseButtons.None) => Raise("OnMouseMove", Args(p, b, 0));
+
+        public void Key(Keys key) => Raise("OnKeyDown", new KeyEventArgs(key));
 
         /// <summary>Move onto the point, press, click and release.</summary>
         public void Click(Point p)
         {
             MoveTo(p);
-            Glc.Down(Args(p));
-            Glc.Clicked(Args(p));
-            Glc.Up(Args(p));
+            Raise("OnMouseDown", Args(p));
+            Raise("OnMouseClick", Args(p));
+            Raise("OnMouseUp", Args(p));
         }
 
         public void DoubleClick(Point p)
         {
             Click(p);
-            Glc.Down(Args(p, MouseButtons.Left, 2));
-            Glc.DoubleClicked(Args(p, MouseButtons.Left, 2));
-            Glc.Up(Args(p, MouseButtons.Left, 2));
+            Raise("OnMouseDown", Args(p, MouseButtons.Left, 2));
+            Raise("OnDoubleClick", Args(p, MouseButtons.Left, 2));
+            Raise("OnMouseDoubleClick", Args(p, MouseButtons.Left, 2));
+            Raise("OnMouseUp", Args(p, MouseButtons.Left, 2));
         }
 
         /// <summary>Press at one point, move in steps to the other and release there.</summary>
         public void Drag(Point from, Point to)
         {
             MoveTo(from);
-            Glc.Down(Args(from));
+            Raise("OnMouseDown", Args(from));
             for (int i = 1; i <= 4; i++)
                 MoveTo(new Point(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4), MouseButtons.Left);
-            Glc.Up(Args(to));
+            Raise("OnMouseUp", Args(to));
         }
 
         public T3DVector World(Point p) => Glc.ScreenToWorld(p);
@@ -135,9 +121,9 @@ namespace EVLibrary.Tests
         public void Dispose()
         {
             SetCtrl(false);
+            Tm.OwnerForceClose = true;
             Tm.Dispose();
-            Form.Close();
-            Form.Dispose();
+            View.Dispose();
         }
     }
 }
