@@ -110,19 +110,9 @@ namespace Galmevo.EVLibrary
             return _State != STATE_HIDDEN && !HasSuperVertex();
         }
 
-        public bool IsHidden()
-        {
-            return _State == STATE_HIDDEN;
-        }
-
         public void Hide()
         {
             _State = STATE_HIDDEN;
-        }
-
-        public void Show()
-        {
-            _State = STATE_DEFAULT;
         }
 
         /// <summary>

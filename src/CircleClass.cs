@@ -53,16 +53,10 @@ namespace Galmevo.EVLibrary
             set { _Radius = Math.Min(MAX_RADIUS, value); }
         }
 
-        public T3DVector Normal
-        {
-            get { return _Normal; }
-        }
-
         /// <summary>Whether a cross marks the centre.</summary>
         public bool CentreCross
         {
             get { return _CentreCross; }
-            set { _CentreCross = value; }
         }
 
         /// <summary>A circle always closes on itself.</summary>

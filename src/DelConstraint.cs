@@ -27,14 +27,6 @@ namespace Galmevo.EVLibrary
             v2 = av2;
         }
 
-        /// <summary>
-        /// True when this constraint joins a and b, in either direction.
-        /// </summary>
-        public bool Joins(int a, int b)
-        {
-            return (v1 == a && v2 == b) || (v1 == b && v2 == a);
-        }
-
         public XmlSchema GetSchema()
         {
             return null;

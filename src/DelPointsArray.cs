@@ -31,11 +31,6 @@ namespace Galmevo.EVLibrary
             get { return _Points.Count; }
         }
 
-        public int SuperCount
-        {
-            get { return _SuperPoints.Count; }
-        }
-
         /// <summary>
         /// The stored point itself (not a copy): index &gt;= 0 is a data point, -1 the first super
         /// corner, -2 the second, and so on.

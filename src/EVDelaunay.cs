@@ -18,11 +18,6 @@ namespace Galmevo.EVLibrary
     {
         private List<int> _Ref = new List<int>();
 
-        public int Count
-        {
-            get { return _Ref.Count; }
-        }
-
         public int Get(int vertex)
         {
             return (vertex >= 0 && vertex < _Ref.Count) ? _Ref[vertex] : -1;
@@ -113,7 +108,6 @@ namespace Galmevo.EVLibrary
         /// </summary>
         protected double _AverageFrameZ;
         protected List<ContourPolyline> _Contours = new List<ContourPolyline>();
-        protected double _ContourInterval;
 
         private int _TriLocSeed;
         private HashSet<long> _ConstraintEdges = new HashSet<long>();
@@ -162,32 +156,12 @@ namespace Galmevo.EVLibrary
             get { return _Tri; }
         }
 
-        public List<DelConstraint> Constraints
-        {
-            get { return _Constraints; }
-        }
-
         /// <summary>
         /// Contours made by the last build (CalcDefaultContours), in world coordinates.
         /// </summary>
         public List<ContourPolyline> Contours
         {
             get { return _Contours; }
-        }
-
-        public double ContourInterval
-        {
-            get { return _ContourInterval; }
-        }
-
-        public T3DRectPrism DataExtents
-        {
-            get { return _DataExtents; }
-        }
-
-        public double AverageWorldZ
-        {
-            get { return _AverageWorldZ; }
         }
 
         /// <summary>
@@ -318,7 +292,7 @@ namespace Galmevo.EVLibrary
                 int a = O.v[ichg], b = O.v[iip1], c = O.v[iip2];
                 if (IsConstrainedEdge(a, b))
                     continue;
-                if (!InCircle(GetPt(a), GetPt(b), GetPt(c), p))
+                if (!EVDelStruct.swap(GetPt(a), GetPt(b), GetPt(c), p))
                     continue;
 
                 int ibi = O.e[iip1];
@@ -346,30 +320,6 @@ namespace Galmevo.EVLibrary
                 RefTri(itri);
             }
             _TriLocSeed = t;
-        }
-
-        /// <summary>
-        /// True when pp lies inside the circle through p1, p2 and p3, so the edge p1-p2 between the
-        /// triangle (p1, p2, p3) and pp should be flipped: the angles at p3 and pp add up to more
-        /// than a half turn.
-        /// </summary>
-        protected static bool InCircle(T3DVector p1, T3DVector p2, T3DVector p3, T3DVector pp)
-        {
-            double x13 = p1.X - p3.X;
-            double y13 = p1.Y - p3.Y;
-            double x23 = p2.X - p3.X;
-            double y23 = p2.Y - p3.Y;
-            double x1p = p1.X - pp.X;
-            double y1p = p1.Y - pp.Y;
-            double x2p = p2.X - pp.X;
-            double y2p = p2.Y - pp.Y;
-            double costheta = x13 * x23 + y13 * y23;
-            double cospfi = x2p * x1p + y1p * y2p;
-            if (costheta >= 0.0 && cospfi >= 0.0)
-                return false;
-            if (costheta < 0.0 && cospfi < 0.0)
-                return true;
-            return (x13 * y23 - x23 * y13) * cospfi + (x2p * y1p - x1p * y2p) * costheta < 0.0;
         }
 
         private void RefTri(int t)
@@ -1085,10 +1035,10 @@ namespace Galmevo.EVLibrary
             }
             if (maxZ <= minZ)
                 return;
-            _ContourInterval = RoundInterval((maxZ - minZ) / 10.0);
-            long first = (long)Math.Ceiling(minZ / _ContourInterval);
-            for (long k = first; k * _ContourInterval <= maxZ; k++)
-                _Contours.AddRange(CalcContours(k * _ContourInterval));
+            double interval = RoundInterval((maxZ - minZ) / 10.0);
+            long first = (long)Math.Ceiling(minZ / interval);
+            for (long k = first; k * interval <= maxZ; k++)
+                _Contours.AddRange(CalcContours(k * interval));
         }
 
         private static double RoundInterval(double raw)
@@ -1962,7 +1912,6 @@ namespace Galmevo.EVLibrary
             _AverageWorldZ = other._AverageWorldZ;
             _AverageFrameZ = other._AverageFrameZ;
             _Contours = other._Contours.Select(c => (ContourPolyline)c.Clone()).ToList();
-            _ContourInterval = other._ContourInterval;
             _TriLocSeed = other._TriLocSeed;
         }
         #endregion

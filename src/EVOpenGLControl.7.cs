@@ -222,25 +222,19 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// Draws the view objects in draw order. With forSelection set, each selectable object
-        /// draws its picking form under a selection name instead.
+        /// Draws each selectable view object, in draw order, in its picking form under a selection
+        /// name. Its one caller, SelectAt, always asks for the selection form (forSelection).
         /// </summary>
         public void RenderData(Set<ViewObjectMode> mode, bool selectedOnly, bool forSelection)
         {
-            if (forSelection)
-                ClearSelectNames();
+            ClearSelectNames();
             foreach (EVBaseViewObject obj in _RevDrawOrder ? _RevViewObjects : _ViewObjects)
             {
                 if (selectedOnly && !obj.Entity.Selected)
                     continue;
-                if (forSelection)
-                {
-                    if (obj.Entity.UnSelectable)
-                        continue;
-                    obj.DrawForPicking();
-                }
-                else
-                    obj.Draw(mode);
+                if (obj.Entity.UnSelectable)
+                    continue;
+                obj.DrawForPicking();
             }
         }
 

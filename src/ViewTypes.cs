@@ -13,14 +13,6 @@ namespace Galmevo.EVLibrary
         public byte G;
         public byte B;
         public byte A;
-
-        public Byte4(byte r, byte g, byte b, byte a)
-        {
-            R = r;
-            G = g;
-            B = b;
-            A = a;
-        }
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ namespace Galmevo.EVLibrary.Forms
 
         private readonly TableLayoutPanel _Rows;
         protected readonly Button btnOk;
-        protected readonly Button btnCancel;
 
         public frmDlgBase()
         {
@@ -38,7 +37,7 @@ namespace Galmevo.EVLibrary.Forms
 
             _Rows = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill };
             btnOk = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+            Button btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             FlowLayoutPanel buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill };
             buttons.Controls.Add(btnCancel);
             buttons.Controls.Add(btnOk);

@@ -94,11 +94,6 @@ namespace Galmevo.EVLibrary
                 GL.GetString(StringName.Vendor), GL.GetString(StringName.Renderer), GL.GetString(StringName.Version));
         }
 
-        internal string ConsoleText
-        {
-            get { return _Text.Text; }
-        }
-
         private void UpdateText()
         {
             ReadDriverInfo();

@@ -36,14 +36,8 @@ namespace Galmevo.EVLibrary.Forms
             {
                 if (dlg.ShowModal(owner) != DialogResult.OK)
                     return false;
-                T3DVector from = dlg.ucFrom.Coords;
-                T3DVector to = dlg.ucTo.Coords;
-                origin.X = from.X;
-                origin.Y = from.Y;
-                origin.Z = from.Z;
-                destination.X = to.X;
-                destination.Y = to.Y;
-                destination.Z = to.Z;
+                origin.AssignValues(dlg.ucFrom.Coords);
+                destination.AssignValues(dlg.ucTo.Coords);
                 angle = (double)dlg.numAngle.Value * Math.PI / 180.0;
                 scale = (double)dlg.numScale.Value;
                 return true;

@@ -58,14 +58,6 @@ namespace Galmevo.EVLibrary.ViewObjects
             GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
         }
 
-        public override void DrawStretchOutline(int gripIndex, T3DVector offset)
-        {
-        }
-
-        public override void DrawDragOutline(T3DVector offset)
-        {
-        }
-
         /// <summary>
         /// World position of a mesh corner: turned by ManualAngle about the mesh origin and moved
         /// by ManualTranslate.

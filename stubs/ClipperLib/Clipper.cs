@@ -10,15 +10,15 @@ using C2 = Clipper2Lib;
 
 namespace ClipperLib
 {
-    public enum ClipType { ctIntersection, ctUnion, ctDifference, ctXor }
+    public enum ClipType { ctIntersection, ctUnion, ctDifference }
 
     public enum PolyType { ptSubject, ptClip }
 
-    public enum PolyFillType { pftEvenOdd, pftNonZero, pftPositive, pftNegative }
+    public enum PolyFillType { pftEvenOdd, pftNonZero }
 
-    public enum JoinType { jtSquare, jtRound, jtMiter }
+    public enum JoinType { jtRound, jtMiter }
 
-    public enum EndType { etClosedPolygon, etClosedLine, etOpenButt, etOpenSquare, etOpenRound }
+    public enum EndType { etClosedPolygon, etOpenButt }
 
     /// <summary>
     /// An integer vertex with an elevation.
@@ -29,7 +29,7 @@ namespace ClipperLib
         public long Y;
         public long Z;
 
-        public IntPoint(long x, long y, long z = 0)
+        public IntPoint(long x, long y, long z)
         {
             X = x;
             Y = y;
@@ -39,7 +39,7 @@ namespace ClipperLib
         /// <summary>
         /// Truncates towards zero, as ClipperLib does.
         /// </summary>
-        public IntPoint(double x, double y, double z = 0)
+        public IntPoint(double x, double y, double z)
         {
             X = (long)x;
             Y = (long)y;
@@ -57,7 +57,6 @@ namespace ClipperLib
     /// </summary>
     public class PolyTree
     {
-        internal List<List<IntPoint>> _Closed = new List<List<IntPoint>>();
         internal List<List<IntPoint>> _Open = new List<List<IntPoint>>();
     }
 
@@ -215,12 +214,10 @@ namespace ClipperLib
         /// <summary>
         /// Adds a path; note that ClipperLib's flag says closed where Clipper2's says open.
         /// </summary>
-        public bool AddPath(List<IntPoint> pg, PolyType polyType, bool Closed)
+        public void AddPath(List<IntPoint> pg, PolyType polyType, bool Closed)
         {
-            if (!Closed && polyType == PolyType.ptClip)
-                throw new ArgumentException("AddPath: Open paths must be subject.");
             if (pg.Count < (Closed ? 3 : 2))
-                return false;
+                return;
             C2.Path64 path = ZEdges.ToPath64(pg);
             if (polyType == PolyType.ptClip)
                 _Clipper.AddClip(path);
@@ -229,7 +226,6 @@ namespace ClipperLib
             else
                 _Clipper.AddOpenSubject(path);
             _ZEdges.Add(pg, polyType == PolyType.ptClip, Closed);
-            return true;
         }
 
         private static C2.ClipType ToClipType(ClipType clipType)
@@ -238,20 +234,13 @@ namespace ClipperLib
             {
                 case ClipType.ctIntersection: return C2.ClipType.Intersection;
                 case ClipType.ctUnion: return C2.ClipType.Union;
-                case ClipType.ctDifference: return C2.ClipType.Difference;
-                default: return C2.ClipType.Xor;
+                default: return C2.ClipType.Difference;
             }
         }
 
         private static C2.FillRule ToFillRule(PolyFillType fillType)
         {
-            switch (fillType)
-            {
-                case PolyFillType.pftEvenOdd: return C2.FillRule.EvenOdd;
-                case PolyFillType.pftNonZero: return C2.FillRule.NonZero;
-                case PolyFillType.pftPositive: return C2.FillRule.Positive;
-                default: return C2.FillRule.Negative;
-            }
+            return fillType == PolyFillType.pftEvenOdd ? C2.FillRule.EvenOdd : C2.FillRule.NonZero;
         }
 
         private List<IntPoint> FromPath64(C2.Path64 path)
@@ -262,42 +251,28 @@ namespace ClipperLib
             return ret;
         }
 
-        private void AddClosed(C2.PolyPath64 node, List<List<IntPoint>> to)
-        {
-            for (int i = 0; i < node.Count; i++)
-            {
-                C2.PolyPath64 child = node.Child(i);
-                to.Add(FromPath64(child.Polygon));
-                AddClosed(child, to);
-            }
-        }
-
-        public bool Execute(ClipType clipType, List<List<IntPoint>> solution, PolyFillType fillType = PolyFillType.pftEvenOdd)
+        public void Execute(ClipType clipType, List<List<IntPoint>> solution, PolyFillType fillType)
         {
             C2.Paths64 closed = new C2.Paths64();
-            bool ok = _Clipper.Execute(ToClipType(clipType), ToFillRule(fillType), closed);
+            _Clipper.Execute(ToClipType(clipType), ToFillRule(fillType), closed);
             solution.Clear();
             foreach (C2.Path64 path in closed)
                 solution.Add(FromPath64(path));
-            return ok;
         }
 
-        public bool Execute(ClipType clipType, PolyTree polytree, PolyFillType fillType = PolyFillType.pftEvenOdd)
+        public void Execute(ClipType clipType, PolyTree polytree, PolyFillType fillType)
         {
             C2.PolyTree64 tree = new C2.PolyTree64();
             C2.Paths64 open = new C2.Paths64();
-            bool ok = _Clipper.Execute(ToClipType(clipType), ToFillRule(fillType), tree, open);
-            polytree._Closed.Clear();
+            _Clipper.Execute(ToClipType(clipType), ToFillRule(fillType), tree, open);
             polytree._Open.Clear();
-            AddClosed(tree, polytree._Closed);
             foreach (C2.Path64 path in open)
                 polytree._Open.Add(FromPath64(path));
-            return ok;
         }
 
         public static List<List<IntPoint>> OpenPathsFromPolyTree(PolyTree polytree)
         {
-            return new List<List<IntPoint>>(polytree._Open);
+            return polytree._Open;
         }
 
         /// <summary>
@@ -317,7 +292,7 @@ namespace ClipperLib
         /// Removes vertices closer than distance to a neighbour or to the line through their
         /// neighbours; the kept vertices keep their Z. Fewer than three left gives an empty path.
         /// </summary>
-        public static List<IntPoint> CleanPolygon(List<IntPoint> path, double distance = 1.415)
+        public static List<IntPoint> CleanPolygon(List<IntPoint> path, double distance)
         {
             ZEdges z = new ZEdges();
             z.Add(path, false, true);
@@ -336,7 +311,7 @@ namespace ClipperLib
         private readonly C2.ClipperOffset _Offset;
         private readonly ZEdges _ZEdges = new ZEdges();
 
-        public ClipperOffset(double miterLimit = 2.0, double arcTolerance = 0.25)
+        public ClipperOffset(double miterLimit, double arcTolerance)
         {
             _Offset = new C2.ClipperOffset(miterLimit, arcTolerance, false, false);
         }
@@ -351,19 +326,11 @@ namespace ClipperLib
         {
             if (path.Count == 0)
                 return;
-            C2.JoinType jt = joinType == JoinType.jtRound ? C2.JoinType.Round
-                : joinType == JoinType.jtMiter ? C2.JoinType.Miter : C2.JoinType.Square;
-            C2.EndType et;
-            switch (endType)
-            {
-                case EndType.etClosedPolygon: et = C2.EndType.Polygon; break;
-                case EndType.etClosedLine: et = C2.EndType.Joined; break;
-                case EndType.etOpenButt: et = C2.EndType.Butt; break;
-                case EndType.etOpenSquare: et = C2.EndType.Square; break;
-                default: et = C2.EndType.Round; break;
-            }
-            _Offset.AddPath(ZEdges.ToPath64(path), jt, et);
-            _ZEdges.Add(path, false, endType == EndType.etClosedPolygon || endType == EndType.etClosedLine);
+            bool closed = endType == EndType.etClosedPolygon;
+            _Offset.AddPath(ZEdges.ToPath64(path),
+                joinType == JoinType.jtRound ? C2.JoinType.Round : C2.JoinType.Miter,
+                closed ? C2.EndType.Polygon : C2.EndType.Butt);
+            _ZEdges.Add(path, false, closed);
         }
 
         public void Execute(ref List<List<IntPoint>> solution, double delta)

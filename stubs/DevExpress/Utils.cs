@@ -2,7 +2,6 @@
 // System.Windows.Forms: ImageCollection, ImageCollectionStreamer, ToolTipController, DefaultBoolean
 // and HorzAlignment. Not DevExpress code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -13,16 +12,13 @@ namespace DevExpress.Utils
     public enum DefaultBoolean
     {
         Default,
-        True,
-        False
+        True
     }
 
     public enum HorzAlignment
     {
         Default,
-        Near,
-        Center,
-        Far
+        Center
     }
 
     public class AppearanceOptions
@@ -70,20 +66,15 @@ namespace DevExpress.Utils
     }
 
     /// <summary>
-    /// A list of images addressed by index or by key.
+    /// A list of images addressed by index.
     /// </summary>
     public class ImageCollection : Component, ISupportInitialize
     {
         private ImageCollectionImages _Images = new ImageCollectionImages();
 
-        public ImageCollection()
-        {
-        }
-
         public ImageCollection(IContainer container)
         {
-            if (container != null)
-                container.Add(this);
+            container.Add(this);
         }
 
         public ImageCollectionImages Images
@@ -96,20 +87,11 @@ namespace DevExpress.Utils
         /// </summary>
         public ImageCollectionStreamer ImageStream
         {
-            get
-            {
-                ImageCollectionStreamer streamer = new ImageCollectionStreamer();
-                streamer.Images.AddRange(_Images.List);
-                return streamer;
-            }
             set
             {
-                _Images.Clear();
+                _Images.List.Clear();
                 if (value != null)
-                {
-                    foreach (Image image in value.Images)
-                        _Images.Add(image);
-                }
+                    _Images.List.AddRange(value.Images);
             }
         }
 
@@ -122,15 +104,9 @@ namespace DevExpress.Utils
         }
     }
 
-    public class ImageCollectionImages : IEnumerable<Image>
+    public class ImageCollectionImages
     {
         internal readonly List<Image> List = new List<Image>();
-        private readonly List<string> _Keys = new List<string>();
-
-        public int Count
-        {
-            get { return List.Count; }
-        }
 
         /// <summary>
         /// Null when the index holds no image.
@@ -140,39 +116,11 @@ namespace DevExpress.Utils
             get { return (index >= 0 && index < List.Count) ? List[index] : null; }
         }
 
-        public Image this[string key]
-        {
-            get { return this[_Keys.IndexOf(key)]; }
-        }
-
-        public void Add(Image image)
-        {
-            List.Add(image);
-        }
-
-        public void Clear()
-        {
-            List.Clear();
-        }
-
         /// <summary>
-        /// Names the image at an index. A key can be given before its image is loaded.
+        /// Names the image at an index; nothing here looks images up by name.
         /// </summary>
         public void SetKeyName(int index, string name)
         {
-            while (_Keys.Count <= index)
-                _Keys.Add(null);
-            _Keys[index] = name;
-        }
-
-        public IEnumerator<Image> GetEnumerator()
-        {
-            return List.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return List.GetEnumerator();
         }
     }
 
@@ -220,14 +168,9 @@ namespace DevExpress.Utils
 
         public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
 
-        public ToolTipController()
+        public ToolTipController(IContainer container)
         {
-        }
-
-        public ToolTipController(IContainer container) : this()
-        {
-            if (container != null)
-                container.Add(this);
+            container.Add(this);
         }
 
         internal void Attach(Control control)

@@ -2,7 +2,6 @@
 // plain System.Windows.Forms: bar items raise ItemClick from a ContextMenuStrip (PopupMenu) or from a
 // ToolStrip shown by a BarDockControl. Not DevExpress code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -12,16 +11,12 @@ namespace DevExpress.XtraBars
 {
     public enum BarItemVisibility
     {
-        Always,
-        Never
+        Always
     }
 
     public enum BarDockStyle
     {
-        Top,
-        Bottom,
-        Left,
-        Right
+        Top
     }
 
     public class ItemClickEventArgs : EventArgs
@@ -47,14 +42,11 @@ namespace DevExpress.XtraBars
         private string _Caption = "";
         private string _Hint = "";
         private bool _Enabled = true;
-        private BarItemVisibility _Visibility = BarItemVisibility.Always;
 
         public event ItemClickEventHandler ItemClick;
 
         /// <summary>Raised when a shown property changes, so tool strips follow it.</summary>
         internal event EventHandler Changed;
-
-        public BarManager Manager { get; set; }
 
         public string Name { get; set; }
 
@@ -78,11 +70,7 @@ namespace DevExpress.XtraBars
             set { _Enabled = value; OnChanged(); }
         }
 
-        public BarItemVisibility Visibility
-        {
-            get { return _Visibility; }
-            set { _Visibility = value; OnChanged(); }
-        }
+        public BarItemVisibility Visibility { get; set; }
 
         protected void OnChanged()
         {
@@ -140,7 +128,6 @@ namespace DevExpress.XtraBars
 
         public BarButtonItem(BarManager manager, string caption)
         {
-            Manager = manager;
             Caption = caption;
         }
     }
@@ -156,7 +143,6 @@ namespace DevExpress.XtraBars
 
         public BarCheckItem(BarManager manager, bool check)
         {
-            Manager = manager;
             Checked = check;
         }
 
@@ -209,27 +195,21 @@ namespace DevExpress.XtraBars
     }
 
     /// <summary>
-    /// Designer list of links; adding to it adds the links to its owner.
+    /// Designer list of links; adding to it adds the links to its menu.
     /// </summary>
-    public class LinksInfo : List<LinkPersistInfo>
+    public class LinksInfo
     {
-        private readonly Func<BarItem, BarItemLink> _AddItem;
+        private readonly PopupMenu _Menu;
 
-        internal LinksInfo(Func<BarItem, BarItemLink> addItem)
+        internal LinksInfo(PopupMenu menu)
         {
-            _AddItem = addItem;
+            _Menu = menu;
         }
 
-        public new void AddRange(IEnumerable<LinkPersistInfo> infos)
+        public void AddRange(IEnumerable<LinkPersistInfo> infos)
         {
             foreach (LinkPersistInfo info in infos)
-                Add(info);
-        }
-
-        public new void Add(LinkPersistInfo info)
-        {
-            base.Add(info);
-            _AddItem(info.Item).BeginGroup = info.BeginGroup;
+                _Menu.AddItem(info.Item).BeginGroup = info.BeginGroup;
         }
     }
 
@@ -243,17 +223,15 @@ namespace DevExpress.XtraBars
         private ContextMenuStrip _Menu;
 
         public event CancelEventHandler BeforePopup;
-        public event EventHandler CloseUp;
 
         public PopupMenu()
         {
-            _LinksPersistInfo = new LinksInfo(AddItem);
+            _LinksPersistInfo = new LinksInfo(this);
         }
 
         public PopupMenu(IContainer container) : this()
         {
-            if (container != null)
-                container.Add(this);
+            container.Add(this);
         }
 
         public BarManager Manager { get; set; }
@@ -280,12 +258,11 @@ namespace DevExpress.XtraBars
         public void ClearLinks()
         {
             _Links.Clear();
-            _LinksPersistInfo.Clear();
         }
 
         /// <summary>
         /// Shows the menu at a screen point after BeforePopup (which can cancel it). A chosen entry
-        /// raises its item's ItemClick; closing the menu raises CloseUp.
+        /// raises its item's ItemClick.
         /// </summary>
         public void ShowPopup(Point screenPoint)
         {
@@ -294,15 +271,12 @@ namespace DevExpress.XtraBars
             if (args.Cancel)
                 return;
             if (_Menu == null)
-            {
                 _Menu = new ContextMenuStrip();
-                _Menu.Closed += (s, e) => CloseUp?.Invoke(this, EventArgs.Empty);
-            }
             while (_Menu.Items.Count > 0)
                 _Menu.Items[0].Dispose();
             foreach (BarItemLink link in _Links)
             {
-                if (link.Item == null || link.Item.Visibility == BarItemVisibility.Never)
+                if (link.Item == null)
                     continue;
                 if (link.BeginGroup && _Menu.Items.Count > 0)
                     _Menu.Items.Add(new ToolStripSeparator());
@@ -334,30 +308,18 @@ namespace DevExpress.XtraBars
     public class Bar
     {
         private readonly List<BarItemLink> _Links = new List<BarItemLink>();
-        private readonly LinksInfo _LinksPersistInfo;
+        private readonly BarManager _Manager;
 
         public Bar(BarManager manager, string name)
         {
-            _LinksPersistInfo = new LinksInfo(AddItem);
             BarName = name;
-            Text = name;
-            Manager = manager;
-            if (manager != null)
-                manager.Bars.Add(this);
+            _Manager = manager;
+            manager.Bars.Add(this);
         }
-
-        public BarManager Manager { get; private set; }
 
         public string BarName { get; set; }
 
-        public string Text { get; set; }
-
         public BarDockStyle DockStyle { get; set; }
-
-        public LinksInfo LinksPersistInfo
-        {
-            get { return _LinksPersistInfo; }
-        }
 
         internal List<BarItemLink> Links
         {
@@ -368,69 +330,17 @@ namespace DevExpress.XtraBars
         {
             BarItemLink link = new BarItemLink(item);
             _Links.Add(link);
-            Manager?.RefreshDockControls();
+            _Manager.RefreshDockControls();
             return link;
-        }
-
-        public void ClearLinks()
-        {
-            _Links.Clear();
-            _LinksPersistInfo.Clear();
-            Manager?.RefreshDockControls();
         }
     }
 
-    public class BarItems : IEnumerable<BarItem>
+    public class BarItems : List<BarItem>
     {
-        private readonly BarManager _Manager;
-        private readonly List<BarItem> _Items = new List<BarItem>();
-
-        internal BarItems(BarManager manager)
-        {
-            _Manager = manager;
-        }
-
-        public int Count
-        {
-            get { return _Items.Count; }
-        }
-
-        public BarItem this[int index]
-        {
-            get { return _Items[index]; }
-        }
-
         /// <summary>The item with this Name, or null.</summary>
         public BarItem this[string name]
         {
-            get { return _Items.Find(item => item.Name == name); }
-        }
-
-        public void Add(BarItem item)
-        {
-            item.Manager = _Manager;
-            _Items.Add(item);
-        }
-
-        public void AddRange(BarItem[] items)
-        {
-            foreach (BarItem item in items)
-                Add(item);
-        }
-
-        public void Remove(BarItem item)
-        {
-            _Items.Remove(item);
-        }
-
-        public IEnumerator<BarItem> GetEnumerator()
-        {
-            return _Items.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return _Items.GetEnumerator();
+            get { return Find(item => item.Name == name); }
         }
     }
 
@@ -455,20 +365,18 @@ namespace DevExpress.XtraBars
     /// </summary>
     public class BarManager : Component, ISupportInitialize
     {
-        private readonly BarItems _Items;
+        private readonly BarItems _Items = new BarItems();
         private readonly List<Bar> _Bars = new List<Bar>();
         private readonly BarDockControls _DockControls;
 
         public BarManager()
         {
-            _Items = new BarItems(this);
             _DockControls = new BarDockControls(this);
         }
 
         public BarManager(IContainer container) : this()
         {
-            if (container != null)
-                container.Add(this);
+            container.Add(this);
         }
 
         public BarItems Items
@@ -512,13 +420,13 @@ namespace DevExpress.XtraBars
 
         void ISupportInitialize.EndInit()
         {
-            RefreshDockControls();
         }
     }
 
     /// <summary>
     /// The strip along one side of the form that shows the bars docked there as a ToolStrip. It
-    /// takes the side from its Dock, and has no size when no bar is docked there.
+    /// takes the side from its Dock (bars dock only at the top), and has no size when no bar is
+    /// docked there.
     /// </summary>
     public class BarDockControl : Control
     {
@@ -542,21 +450,6 @@ namespace DevExpress.XtraBars
             RefreshBars();
         }
 
-        private BarDockStyle? Side
-        {
-            get
-            {
-                switch (Dock)
-                {
-                    case DockStyle.Top: return BarDockStyle.Top;
-                    case DockStyle.Bottom: return BarDockStyle.Bottom;
-                    case DockStyle.Left: return BarDockStyle.Left;
-                    case DockStyle.Right: return BarDockStyle.Right;
-                }
-                return null;
-            }
-        }
-
         internal void RefreshBars()
         {
             foreach (BarItem item in _Watched)
@@ -569,8 +462,8 @@ namespace DevExpress.XtraBars
                 _Strip = null;
             }
             List<Bar> bars = new List<Bar>();
-            if (_Manager != null && Side != null)
-                bars = _Manager.Bars.FindAll(b => b.DockStyle == Side.Value);
+            if (_Manager != null && Dock == DockStyle.Top)
+                bars = _Manager.Bars.FindAll(b => b.DockStyle == BarDockStyle.Top);
             if (bars.Count == 0)
             {
                 if (Dock == DockStyle.Top || Dock == DockStyle.Bottom)
@@ -582,8 +475,6 @@ namespace DevExpress.XtraBars
             _Strip = new ToolStrip();
             _Strip.Dock = DockStyle.Fill;
             _Strip.GripStyle = ToolStripGripStyle.Hidden;
-            bool vertical = Dock == DockStyle.Left || Dock == DockStyle.Right;
-            _Strip.LayoutStyle = vertical ? ToolStripLayoutStyle.VerticalStackWithOverflow : ToolStripLayoutStyle.HorizontalStackWithOverflow;
             foreach (Bar bar in bars)
             {
                 if (_Strip.Items.Count > 0)
@@ -607,11 +498,7 @@ namespace DevExpress.XtraBars
                 }
             }
             Controls.Add(_Strip);
-            Size preferred = _Strip.GetPreferredSize(Size.Empty);
-            if (vertical)
-                Width = preferred.Width;
-            else
-                Height = preferred.Height;
+            Height = _Strip.GetPreferredSize(Size.Empty).Height;
         }
 
         private static void UpdateButton(ToolStripButton button)
@@ -621,7 +508,6 @@ namespace DevExpress.XtraBars
             button.ToolTipText = item.Hint;
             button.Enabled = item.Enabled;
             button.Checked = item.IsChecked;
-            button.Visible = item.Visibility != BarItemVisibility.Never;
         }
 
         private void Item_Changed(object sender, EventArgs e)

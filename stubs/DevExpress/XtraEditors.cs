@@ -71,7 +71,6 @@ namespace DevExpress.XtraEditors
         {
             _Properties = properties;
             _Properties.OwnerEdit = this;
-            ThreeState = _Properties.AllowGrayed;
         }
 
         public RepositoryItemCheckEdit Properties
@@ -169,7 +168,6 @@ namespace DevExpress.XtraEditors.Controls
     public enum StyleIndeterminate
     {
         Grayed,
-        Checked,
         Unchecked
     }
 
@@ -215,7 +213,6 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemCheckEdit : RepositoryItem
     {
         private string _Caption = "";
-        private bool _AllowGrayed;
 
         internal CheckEdit OwnerEdit;
 
@@ -223,18 +220,9 @@ namespace DevExpress.XtraEditors.Repository
         public event EventHandler CheckStateChanged;
 
         /// <summary>
-        /// With AllowGrayed a click goes checked, grayed (null), unchecked.
+        /// With AllowGrayed a click in a tree cell goes checked, grayed (null), unchecked.
         /// </summary>
-        public bool AllowGrayed
-        {
-            get { return _AllowGrayed; }
-            set
-            {
-                _AllowGrayed = value;
-                if (OwnerEdit != null)
-                    OwnerEdit.ThreeState = value;
-            }
-        }
+        public bool AllowGrayed { get; set; }
 
         public StyleIndeterminate NullStyle { get; set; } = StyleIndeterminate.Grayed;
 

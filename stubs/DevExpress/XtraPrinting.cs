@@ -17,7 +17,6 @@ namespace DevExpress.XtraPrinting
 {
     public enum BrickModifier
     {
-        None,
         MarginalHeader,
         Detail,
         MarginalFooter
@@ -25,10 +24,8 @@ namespace DevExpress.XtraPrinting
 
     public enum BrickAlignment
     {
-        None,
         Near,
-        Center,
-        Far
+        Center
     }
 
     public enum PrintingSystemCommand
@@ -44,7 +41,6 @@ namespace DevExpress.XtraPrinting
         {
             switch (unit)
             {
-                case GraphicsUnit.Inch: return 1f;
                 case GraphicsUnit.Document: return 300f;
                 case GraphicsUnit.Millimeter: return 25.4f;
                 case GraphicsUnit.Point: return 72f;
@@ -213,8 +209,6 @@ namespace DevExpress.XtraPrinting
     public class PrinterSettingsUsing
     {
         public bool UsePaperKind { get; set; }
-        public bool UseMargins { get; set; }
-        public bool UseLandscape { get; set; }
     }
 
     /// <summary>The paper size of the page settings.</summary>
@@ -328,21 +322,11 @@ namespace DevExpress.XtraPrinting
         /// </summary>
         public void AssignDefaultPrinterSettings(PrinterSettingsUsing settingsUsing)
         {
-            PageSettings defaults;
             try
             {
-                defaults = new PrinterSettings().DefaultPageSettings;
+                PageSettings defaults = new PrinterSettings().DefaultPageSettings;
                 if (settingsUsing.UsePaperKind)
                     SetPaper(defaults.PaperSize.Kind, defaults.PaperSize);
-                if (settingsUsing.UseLandscape)
-                    Landscape = defaults.Landscape;
-                if (settingsUsing.UseMargins)
-                {
-                    LeftMargin = defaults.Margins.Left;
-                    TopMargin = defaults.Margins.Top;
-                    RightMargin = defaults.Margins.Right;
-                    BottomMargin = defaults.Margins.Bottom;
-                }
             }
             catch (InvalidPrinterException)
             {
@@ -420,8 +404,6 @@ namespace DevExpress.XtraPrinting
 
     public class PageHeaderFooter
     {
-        public PageHeaderArea Header { get; } = new PageHeaderArea();
-
         public PageHeaderArea Footer { get; } = new PageHeaderArea();
     }
 
@@ -447,12 +429,6 @@ namespace DevExpress.XtraPrinting
         {
             PageSettings = new XtraPageSettings(this);
             Graph = new BrickGraphics(this);
-        }
-
-        public PrintingSystem(IContainer container) : this()
-        {
-            if (container != null)
-                container.Add(this);
         }
 
         public XtraPageSettings PageSettings { get; private set; }
@@ -553,11 +529,6 @@ namespace DevExpress.XtraPrinting
             }
         }
 
-        private bool IsDetail(PlacedBrick placed)
-        {
-            return placed.Modifier == BrickModifier.Detail || placed.Modifier == BrickModifier.None;
-        }
-
         /// <summary>Height left for the detail band on each page.</summary>
         private float DetailHeight
         {
@@ -575,7 +546,7 @@ namespace DevExpress.XtraPrinting
                 float bottom = 0;
                 foreach (PlacedBrick placed in _Bricks)
                 {
-                    if (IsDetail(placed))
+                    if (placed.Modifier == BrickModifier.Detail)
                         bottom = Math.Max(bottom, placed.Brick.Rect.Bottom);
                 }
                 // A rounding sliver past a page end does not make a page.
@@ -602,18 +573,17 @@ namespace DevExpress.XtraPrinting
                 if (placed.Modifier == BrickModifier.MarginalHeader)
                     DrawBrick(gr, placed.Brick, placed.Brick.Rect);
             }
-            GraphicsStateSave(g, () =>
+            System.Drawing.Drawing2D.GraphicsState state = g.Save();
+            g.SetClip(new RectangleF(0, header, client.Width, detail));
+            float shift = header - pageIndex * detail;
+            foreach (PlacedBrick placed in _Bricks)
             {
-                g.SetClip(new RectangleF(0, header, client.Width, detail));
-                float shift = header - pageIndex * detail;
-                foreach (PlacedBrick placed in _Bricks)
-                {
-                    RectangleF rect = placed.Brick.Rect;
-                    rect.Offset(0, shift);
-                    if (IsDetail(placed) && rect.Bottom > header && rect.Top < header + detail)
-                        DrawBrick(gr, placed.Brick, rect);
-                }
-            });
+                RectangleF rect = placed.Brick.Rect;
+                rect.Offset(0, shift);
+                if (placed.Modifier == BrickModifier.Detail && rect.Bottom > header && rect.Top < header + detail)
+                    DrawBrick(gr, placed.Brick, rect);
+            }
+            g.Restore(state);
             float footerTop = header + detail;
             foreach (PlacedBrick placed in _Bricks)
             {
@@ -628,13 +598,6 @@ namespace DevExpress.XtraPrinting
                 DrawFooter(g, new RectangleF(0, footerTop + marginalFooter, client.Width, FooterHeight));
         }
 
-        private static void GraphicsStateSave(Graphics g, Action draw)
-        {
-            System.Drawing.Drawing2D.GraphicsState state = g.Save();
-            draw();
-            g.Restore(state);
-        }
-
         private static void DrawBrick(IGraphics gr, VisualBrick brick, RectangleF rect)
         {
             if (rect.Width < 1 || rect.Height < 1)
@@ -645,8 +608,7 @@ namespace DevExpress.XtraPrinting
         private void DrawFooter(Graphics g, RectangleF band)
         {
             PageHeaderArea footer = PageHeaderFooter.Footer;
-            StringAlignment vertical = footer.LineAlignment == BrickAlignment.Center ? StringAlignment.Center :
-                                       footer.LineAlignment == BrickAlignment.Far ? StringAlignment.Far : StringAlignment.Near;
+            StringAlignment vertical = footer.LineAlignment == BrickAlignment.Center ? StringAlignment.Center : StringAlignment.Near;
             StringAlignment[] horizontal = { StringAlignment.Near, StringAlignment.Center, StringAlignment.Far };
             for (int i = 0; i < footer.Content.Count && i < 3; i++)
             {
@@ -865,16 +827,12 @@ namespace DevExpress.XtraPrinting
     {
         private readonly PageHeaderFooter _PageHeaderFooter = new PageHeaderFooter();
 
-        public PrintableComponentLink()
-        {
-        }
-
         public PrintableComponentLink(PrintingSystem ps)
         {
             PrintingSystem = ps;
         }
 
-        public PrintingSystem PrintingSystem { get; set; }
+        public PrintingSystem PrintingSystem { get; }
 
         public IBasePrintable Component { get; set; }
 
@@ -917,14 +875,11 @@ namespace DevExpress.XtraPrinting
             settings.BottomMargin = Margins.Bottom;
             ps.PageHeaderFooter = _PageHeaderFooter;
             ps.Begin();
-            if (Component != null)
-            {
-                Component.Initialize(ps, this);
-                CreateArea("MarginalHeader", BrickModifier.MarginalHeader);
-                CreateArea("Detail", BrickModifier.Detail);
-                CreateArea("MarginalFooter", BrickModifier.MarginalFooter);
-                Component.Finalize(ps, this);
-            }
+            Component.Initialize(ps, this);
+            CreateArea("MarginalHeader", BrickModifier.MarginalHeader);
+            CreateArea("Detail", BrickModifier.Detail);
+            CreateArea("MarginalFooter", BrickModifier.MarginalFooter);
+            Component.Finalize(ps, this);
             ps.End();
         }
 
@@ -977,9 +932,9 @@ namespace DevExpress.XtraPrinting.BrickExporters
 
         protected virtual void DrawClientContent(IGraphics gr, RectangleF clientRect)
         {
-            ImageBrick brick = Brick as ImageBrick;
-            if (brick != null && brick.Image != null)
-                gr.DrawImage(brick.Image, clientRect);
+            Image image = ((ImageBrick)Brick).Image;
+            if (image != null)
+                gr.DrawImage(image, clientRect);
         }
     }
 }

@@ -1,1 +1,0 @@
-// Stand-ins for outside code: see README.md.
