@@ -21,12 +21,6 @@ namespace Galmevo.EVLibrary
         /// <summary>Called by ReadyToUse once the matrix and its inverse agree.</summary>
         protected Action<T3DTransform> _OnChange;
 
-        public event Action<T3DTransform> OnChange
-        {
-            add { _OnChange += value; }
-            remove { _OnChange -= value; }
-        }
-
         public bool Valid { get { return _Valid; } }
         public T3DTransMatrix Matrix { get { return _Matrix; } }
         public T3DTransMatrix Inverse { get { return _Inverse; } }

@@ -12,8 +12,7 @@ namespace Galmevo.Utils
             if (source == null)
                 return null;
             List<T> result = new List<T>(source.Count);
-            foreach (T item in source)
-                result.Add(item == null ? item : (T)item.Clone());
+            DeepCopyList(result, source);
             return result;
         }
 

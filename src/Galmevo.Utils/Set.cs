@@ -10,11 +10,6 @@ namespace Galmevo.Utils
     {
         private readonly HashSet<T> _Items;
 
-        public Set()
-        {
-            _Items = new HashSet<T>();
-        }
-
         public Set(params T[] items)
         {
             _Items = new HashSet<T>(items);

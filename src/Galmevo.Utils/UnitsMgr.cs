@@ -109,11 +109,7 @@ namespace Galmevo.Utils
         /// <summary>A bearing in radians brought into the range [0, 2π).</summary>
         public static double BearingAngleRange(double angle)
         {
-            double twoPi = 2.0 * Math.PI;
-            angle %= twoPi;
-            if (angle < 0)
-                angle += twoPi;
-            return angle;
+            return Galmevo.EVLibrary.EVVectorLib.LimitAngleRange2PI(angle);
         }
     }
 }

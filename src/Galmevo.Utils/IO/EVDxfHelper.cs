@@ -125,7 +125,7 @@ namespace Galmevo.Utils.IO
         public static void WriteDxfText(StringBuilder sb, string layer, int color, T3DVector pt, string text, double height, double bearing, T3DVector normal)
         {
             WriteHeader(sb, "TEXT", layer, color);
-            WriteInsertion(sb, 0, pt, normal);
+            WriteInsertion(sb, pt, normal);
             WriteGroup(sb, 40, UnitsMgr.Convert(height, UnitType.Length));
             WriteGroup(sb, 1, text);
             WriteGroup(sb, 50, Rotation(bearing));
@@ -186,11 +186,11 @@ namespace Galmevo.Utils.IO
         }
 
         /// <summary>The point in the object coordinate system of normal (DXF's arbitrary axis algorithm).</summary>
-        private static void WriteInsertion(StringBuilder sb, int offset, T3DVector pt, T3DVector normal)
+        private static void WriteInsertion(StringBuilder sb, T3DVector pt, T3DVector normal)
         {
             if (IsWorldZ(normal))
             {
-                WriteCoords(sb, offset, pt.X, pt.Y, pt.Z);
+                WriteCoords(sb, 0, pt.X, pt.Y, pt.Z);
                 return;
             }
             T3DVector n = normal.Normalized();
@@ -200,7 +200,7 @@ namespace Galmevo.Utils.IO
             ax.Normalize();
             T3DVector ay = T3DVector.CrossProduct(n, ax);
             ay.Normalize();
-            WriteCoords(sb, offset, pt.DotProduct(ax), pt.DotProduct(ay), pt.DotProduct(n));
+            WriteCoords(sb, 0, pt.DotProduct(ax), pt.DotProduct(ay), pt.DotProduct(n));
         }
     }
 }

@@ -7,7 +7,6 @@ namespace Galmevo.Utils.IO
     {
         DEBUG,
         INFO,
-        WARNING,
         ERROR
     }
 
@@ -19,7 +18,7 @@ namespace Galmevo.Utils.IO
         private static readonly object _Lock = new object();
 
         /// <summary>The log file; by default EVLibrary.log in the user's temporary folder.</summary>
-        public static string FileName { get; set; } = Path.Combine(Path.GetTempPath(), "EVLibrary.log");
+        public static string FileName { get; } = Path.Combine(Path.GetTempPath(), "EVLibrary.log");
 
         public static void Add(LogLevel level, string message)
         {

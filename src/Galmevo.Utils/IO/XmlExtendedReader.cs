@@ -43,12 +43,6 @@ namespace Galmevo.Utils.IO
             XmlRootName = XmlExtendedWriter.DEFAULT_ROOT_NAME;
         }
 
-        public XmlExtendedReader(XmlReader inner)
-        {
-            _Inner = inner;
-            XmlRootName = XmlExtendedWriter.DEFAULT_ROOT_NAME;
-        }
-
         #region Properties
 
         /// <summary>The document element BeginDoc expects; a document with another is refused.</summary>
@@ -108,16 +102,6 @@ namespace Galmevo.Utils.IO
                     }
                 }
                 type = Type.GetType(name);
-                if (type == null)
-                {
-                    try
-                    {
-                        type = Assembly.Load(asmName).GetType(typeName);
-                    }
-                    catch (IOException)
-                    {
-                    }
-                }
                 if (type != null)
                     return type;
             }
@@ -241,8 +225,8 @@ namespace Galmevo.Utils.IO
 
         /// <summary>
         /// Reads a list written by WriteList, adding its items to the given list (emptied first
-        /// when clearFirst). A list missing from the document adds nothing. itemType is the type
-        /// of items stored without one (as text); null reads them as strings.
+        /// when clearFirst). A list missing from the document adds nothing. Items carry their own
+        /// types, so itemType is not needed (the one caller that passes it passes null).
         /// </summary>
         public void ReadList(string name, IList list, Type itemType = null, bool clearFirst = false)
         {
@@ -258,14 +242,7 @@ namespace Galmevo.Utils.IO
             int depth = _Inner.Depth;
             _Inner.ReadStartElement();
             while (_Inner.MoveToContent() == XmlNodeType.Element)
-            {
-                object item;
-                if (itemType != null && _Inner.GetAttribute(XmlExtendedWriter.ATTR_TYPE) == null && _Inner.GetAttribute(XmlExtendedWriter.ATTR_NULL) == null && _Inner.GetAttribute(XmlExtendedWriter.ATTR_REF) == null)
-                    item = FromText(_Inner.ReadElementContentAsString(), itemType);
-                else
-                    item = ReadValueElement();
-                list.Add(item);
-            }
+                list.Add(ReadValueElement());
             ReadEnd(depth);
         }
 

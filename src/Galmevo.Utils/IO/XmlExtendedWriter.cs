@@ -53,12 +53,6 @@ namespace Galmevo.Utils.IO
             XmlRootName = DEFAULT_ROOT_NAME;
         }
 
-        public XmlExtendedWriter(XmlWriter inner)
-        {
-            _Inner = inner;
-            XmlRootName = DEFAULT_ROOT_NAME;
-        }
-
         #region Properties
 
         /// <summary>The name of the document element written by BeginDoc.</summary>

@@ -16,8 +16,11 @@ namespace Galmevo.Utils.UndoManager
     /// </summary>
     public class UndoManager : IUndoManager
     {
-        /// <summary>The default limit of the summed UndoSize of the kept transactions.</summary>
-        public const int DEFAULT_MAX_UNDO_SIZE = 100000;
+        /// <summary>
+        /// When the kept transactions add up (UndoSize) to more than this, the oldest are dropped
+        /// (the last one is always kept).
+        /// </summary>
+        private const int MaxUndoSize = 100000;
 
         private class Transaction
         {
@@ -55,16 +58,7 @@ namespace Galmevo.Utils.UndoManager
         public UndoManager(IUndoOwnerState owner)
         {
             _Owner = owner;
-            MaxUndoSize = DEFAULT_MAX_UNDO_SIZE;
         }
-
-        /// <summary>
-        /// When the kept transactions add up to more than this, the oldest are dropped (the last
-        /// one is always kept).
-        /// </summary>
-        public int MaxUndoSize { get; set; }
-
-        public bool InTransaction => _Current != null;
 
         public bool CanUndo => _UndoStack.Count > 0;
 
@@ -76,7 +70,7 @@ namespace Galmevo.Utils.UndoManager
             {
                 _Current = new Transaction();
                 _Current.Description = description;
-                _Current.StateBefore = _Owner?.GetSystemState();
+                _Current.StateBefore = _Owner.GetSystemState();
             }
             _Levels.Push(_Current.Operations.Count);
         }
@@ -94,8 +88,8 @@ namespace Galmevo.Utils.UndoManager
             if (done.Operations.Count == 0)
                 return;
 
-            _Owner?.UpdateUndoState(true);
-            done.StateAfter = _Owner?.GetSystemState();
+            _Owner.UpdateUndoState(true);
+            done.StateAfter = _Owner.GetSystemState();
             _RedoStack.Clear();
             _UndoStack.AddLast(done);
             _UndoSize += done.Size;
@@ -129,9 +123,8 @@ namespace Galmevo.Utils.UndoManager
 
             Transaction aborted = _Current;
             _Current = null;
-            if (aborted.StateBefore != null)
-                _Owner.SetSystemState(aborted.StateBefore);
-            _Owner?.UpdateUndoState(false);
+            _Owner.SetSystemState(aborted.StateBefore);
+            _Owner.UpdateUndoState(false);
         }
 
         public void MarkForAddUndo(IUndoDataObject obj)
@@ -174,8 +167,7 @@ namespace Galmevo.Utils.UndoManager
 
             for (int i = t.Operations.Count - 1; i >= 0; i--)
                 t.Operations[i].Undo();
-            if (t.StateBefore != null)
-                _Owner.SetSystemState(t.StateBefore);
+            _Owner.SetSystemState(t.StateBefore);
 
             _RedoStack.Push(t);
             StateChanged();
@@ -190,8 +182,7 @@ namespace Galmevo.Utils.UndoManager
 
             foreach (UndoOperation op in t.Operations)
                 op.Redo();
-            if (t.StateAfter != null)
-                _Owner.SetSystemState(t.StateAfter);
+            _Owner.SetSystemState(t.StateAfter);
 
             _UndoStack.AddLast(t);
             _UndoSize += t.Size;

@@ -39,7 +39,6 @@ namespace Galmevo.Utils.UndoManager
             switch (_Type)
             {
                 case UndoOperationType.Add:
-                case UndoOperationType.New:
                     Remove(null);
                     break;
                 case UndoOperationType.Delete:
@@ -61,7 +60,6 @@ namespace Galmevo.Utils.UndoManager
             switch (_Type)
             {
                 case UndoOperationType.Add:
-                case UndoOperationType.New:
                     Restore(null);
                     _Object.Invalidate(UndoOperationType.Delete);
                     break;

@@ -6,9 +6,6 @@ namespace Galmevo.Utils.UndoManager
     /// </summary>
     public class UndoOwnerState
     {
-        public UndoOwnerState()
-        {
-        }
     }
 
     /// <summary>
