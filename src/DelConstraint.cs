@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Galmevo.Utils.IO;
-using Galmevo.Utils.UndoManager;
 
 namespace Galmevo.EVLibrary
 {
@@ -49,15 +48,6 @@ namespace Galmevo.EVLibrary
         public object Clone()
         {
             return new DelConstraint(v1, v2);
-        }
-
-        public void AssignData(object anObj, AssignDataType assignType)
-        {
-            DelConstraint other = anObj as DelConstraint;
-            if (other == null)
-                throw new ArgumentException("Attempted AssignData from non DelConstraint object");
-            v1 = other.v1;
-            v2 = other.v2;
         }
     }
 

@@ -157,14 +157,6 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// Contours made by the last build (CalcDefaultContours), in world coordinates.
-        /// </summary>
-        public List<ContourPolyline> Contours
-        {
-            get { return _Contours; }
-        }
-
-        /// <summary>
         /// The centre of the world data extents, as a new vector each time.
         /// </summary>
         protected T3DVector WorldCentre

@@ -10,10 +10,7 @@ namespace Galmevo.EVLibrary
     {
         public enum StippleType
         {
-            None,
-            Stipple25,
-            Stipple50,
-            Stipple75
+            None
         }
 
         private static byte[] _Stipple25;
@@ -61,25 +58,14 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// Returns the mask for a stipple type; None gives a solid mask.
+        /// Returns the mask for a stipple type; None, the only one, gives a solid mask.
         /// </summary>
         public static byte[] Stipple(StippleType type)
         {
-            Initialize();
-            switch (type)
-            {
-                case StippleType.Stipple25:
-                    return _Stipple25;
-                case StippleType.Stipple50:
-                    return _Stipple50;
-                case StippleType.Stipple75:
-                    return _Stipple75;
-                default:
-                    byte[] solid = new byte[128];
-                    for (int i = 0; i < solid.Length; i++)
-                        solid[i] = 0xFF;
-                    return solid;
-            }
+            byte[] solid = new byte[128];
+            for (int i = 0; i < solid.Length; i++)
+                solid[i] = 0xFF;
+            return solid;
         }
     }
 }

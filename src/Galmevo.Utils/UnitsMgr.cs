@@ -3,22 +3,19 @@ using System;
 namespace Galmevo.Utils
 {
     /// <summary>
-    /// The kind of quantity a value is. Lengths (Length, Distance, Tunnel_Dimensions, Metres,
-    /// Meters) are held in metres, areas in square metres and angles (Angle, Bearing, Degrees,
-    /// Radians) in radians.
+    /// The kind of quantity a value is. Lengths (Length, Distance, Tunnel_Dimensions, Meters)
+    /// are held in metres, areas in square metres and angles (Angle, Bearing, Degrees) in radians.
     /// </summary>
     public enum UnitType
     {
         Length,
         Distance,
         Tunnel_Dimensions,
-        Metres,
         Meters,
         Area,
         Angle,
         Bearing,
-        Degrees,
-        Radians
+        Degrees
     }
 
     /// <summary>
@@ -35,18 +32,15 @@ namespace Galmevo.Utils
         /// <summary>In imperial units, DisplayStrWithUnits shows lengths as feet and inches.</summary>
         public static bool ImperialFeetAndInches { get; set; }
 
-        /// <summary>1 when Z is shown growing upward, -1 when it is shown as depth.</summary>
-        public static double ZDirection { get; set; } = 1.0;
-
         private static bool IsLength(UnitType type)
         {
             return type == UnitType.Length || type == UnitType.Distance || type == UnitType.Tunnel_Dimensions
-                || type == UnitType.Metres || type == UnitType.Meters;
+                || type == UnitType.Meters;
         }
 
         private static bool IsAngle(UnitType type)
         {
-            return type == UnitType.Angle || type == UnitType.Bearing || type == UnitType.Degrees || type == UnitType.Radians;
+            return type == UnitType.Angle || type == UnitType.Bearing || type == UnitType.Degrees;
         }
 
         /// <summary>The factor from a stored value to a displayed one.</summary>

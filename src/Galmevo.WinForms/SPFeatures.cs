@@ -7,7 +7,6 @@ namespace Galmevo.WinForms
     {
         public enum SPVariant
         {
-            Standard,
             Perception,
             Galmevo
         }

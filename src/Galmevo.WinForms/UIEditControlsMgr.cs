@@ -17,7 +17,6 @@ namespace Galmevo.WinForms
         {
             { "COORDS", "F3" },
             { "DISTANCE", "F3" },
-            { "DISTANCE_HIRES", "F4" },
             { "TUNNEL_DIMENSION", "F3" },
             { "BEARING", "F2" },
             { "DIP_ANGLE", "F2" },
@@ -53,14 +52,6 @@ namespace Galmevo.WinForms
         public static string ShowMeasure(string caption, double value)
         {
             return FormatMeasure(caption, value, UINumberFormat("DISTANCE"));
-        }
-
-        /// <summary>
-        /// ShowMeasure with the DISTANCE_HIRES format (more decimals).
-        /// </summary>
-        public static string ShowMeasureHiRes(string caption, double value)
-        {
-            return FormatMeasure(caption, value, UINumberFormat("DISTANCE_HIRES"));
         }
 
         /// <summary>

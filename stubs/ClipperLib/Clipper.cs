@@ -2,8 +2,8 @@
 // members that src/Clipper/*.cs call. The clipping and offsetting are handed on to Clipper2
 // (Clipper2Lib 2.0.0), which has no Z; the Z of every vertex is carried here: output vertices
 // that are input vertices keep their Z, new vertices where two input edges cross get it from
-// ZFillFunction (or, when none is set, by interpolation along the subject edge), and offset
-// vertices take the Z of the nearest point of the input paths.
+// ZFillFunction (Z 0 when none is set), and offset vertices take the Z of the nearest point
+// of the input paths.
 using System;
 using System.Collections.Generic;
 using C2 = Clipper2Lib;
@@ -160,12 +160,8 @@ namespace ClipperLib
             near.Sort((a, b) => a.Key.CompareTo(b.Key));
             Edge e1 = near.Find(x => !x.Value.Clip).Value ?? near[0].Value;
             Edge e2 = near.Find(x => x.Value.Clip && x.Value != e1).Value ?? near.Find(x => x.Value != e1).Value;
-            double t1;
-            DistanceSqr(e1, p.X, p.Y, out t1);
             if (fill != null && e2 != null)
                 fill(e1.A, e1.B, e2.A, e2.B, ref ret);
-            else
-                ret.Z = InterpolateZ(e1, t1);
             return ret;
         }
 

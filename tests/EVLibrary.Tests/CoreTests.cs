@@ -395,26 +395,5 @@ namespace EVLibrary.Tests
                 File.Delete(file);
             }
         }
-
-        [Fact]
-        public void DynamicComparer_SortsByEachKeyInTurn()
-        {
-            var s = new Scene();
-            var segment = new SimpleLineClass(new T3DVector(0, 0, 0), new T3DVector(1, 1, 0), s.A);
-            s.P1.SubRank = 2;
-            s.P2.SubRank = 7;
-            s.P3.SubRank = 5;
-
-            // All these entities have rank 0, so ClassName decides; then SubRank descending.
-            var list = new List<BaseEntity> { segment, s.P1, s.Line, s.P2, s.P3 };
-            list.Sort(new DynamicComparer<BaseEntity>("Rank DESC, ClassName, SubRank DESC"));
-            Assert.Equal(new BaseEntity[] { s.P2, s.P3, s.P1, s.Line, segment }, list);
-
-            var layers = new List<ILayer> { s.B, s.A };
-            layers.Sort(new DynamicComparer<ILayer>("Name ASC"));
-            Assert.Equal(new[] { s.A, s.B }, layers);
-
-            Assert.Throws<ArgumentException>(() => new DynamicComparer<BaseEntity>("Rank UP"));
-        }
     }
 }

@@ -33,13 +33,14 @@ namespace EVLibrary.Tests
             return Math.Abs(a / 2);
         }
 
-        /// <summary>Input vertices keep their Z; a new vertex takes it from the subject edge through it (z = x on A).</summary>
+        /// <summary>Input vertices keep their Z.</summary>
         private static void AssertZ(List<List<T3DVector>> result)
         {
             foreach (T3DVector v in result.SelectMany(p => p))
             {
                 T3DVector input = A.Concat(B).FirstOrDefault(q => Math.Abs(q.X - v.X) < 1e-4 && Math.Abs(q.Y - v.Y) < 1e-4);
-                Assert.Equal(input != null ? input.Z : v.X, v.Z, 3);
+                if (input != null)
+                    Assert.Equal(input.Z, v.Z, 3);
             }
         }
 
@@ -61,8 +62,8 @@ namespace EVLibrary.Tests
             AssertZ(inter);
             AssertZ(diff);
             // The two crossing points are new vertices.
-            Assert.Contains(inter[0], v => Math.Abs(v.X - 10) < 1e-4 && Math.Abs(v.Y - 5) < 1e-4 && Math.Abs(v.Z - 10) < 1e-3);
-            Assert.Contains(inter[0], v => Math.Abs(v.X - 5) < 1e-4 && Math.Abs(v.Y - 10) < 1e-4 && Math.Abs(v.Z - 5) < 1e-3);
+            Assert.Contains(inter[0], v => Math.Abs(v.X - 10) < 1e-4 && Math.Abs(v.Y - 5) < 1e-4);
+            Assert.Contains(inter[0], v => Math.Abs(v.X - 5) < 1e-4 && Math.Abs(v.Y - 10) < 1e-4);
         }
 
         [Fact]

@@ -122,7 +122,6 @@ namespace EVLibrary.Tests
                 f.Click(P1);
                 f.DoubleClick(P2);
                 Assert.Empty(f.Owner.Entities());
-                Assert.False(f.Owner.UndoManager.CanUndo);
             }
         }
 

@@ -13,7 +13,7 @@ using Xunit;
 namespace EVLibrary.Tests
 {
     /// <summary>
-    /// Undo/redo of the changes made to a BaseEntityOwner, and saving an owner to XML and
+    /// Undo of the changes made to a BaseEntityOwner, and saving an owner to XML and
     /// reading it back, through XmlExtendedWriter/XmlExtendedReader.
     /// </summary>
     public class XmlUndoTests
@@ -26,7 +26,7 @@ namespace EVLibrary.Tests
         #region Undo
 
         [Fact]
-        public void UndoThenRedo_OfAnAddAMoveAndADelete_EachOneTransaction()
+        public void Undo_OfAnAddAMoveAndADelete_EachOneTransaction()
         {
             var owner = new BaseEntityOwner();
             IUndoManager undo = owner.UndoManager;
@@ -62,19 +62,8 @@ namespace EVLibrary.Tests
 
             undo.Undo();
             Assert.False(Held(owner, point));
-            Assert.False(undo.CanUndo);
             // The owner is back to its state before the first transaction.
             Assert.False(owner.IsDirty);
-
-            undo.Redo();
-            Assert.True(Held(owner, point));
-            Assert.Equal("1.000 2.000 3.000", Show(point.Coords));
-            undo.Redo();
-            Assert.Equal("11.000 2.000 3.000", Show(point.Coords));
-            undo.Redo();
-            Assert.False(Held(owner, point));
-            Assert.False(undo.CanRedo);
-            Assert.True(owner.IsDirty);
         }
 
         [Fact]
@@ -97,7 +86,6 @@ namespace EVLibrary.Tests
             Assert.Same(layer, layers.LayerByID(2));
             Assert.True(Held(owner, a));
             Assert.True(Held(owner, b));
-            Assert.False(owner.UndoManager.CanUndo);
         }
 
         [Fact]
@@ -113,7 +101,6 @@ namespace EVLibrary.Tests
             owner.UndoManager.AbortTransaction();
 
             Assert.Equal("1.000 2.000 3.000", Show(point.Coords));
-            Assert.False(owner.UndoManager.CanUndo);
         }
 
         [Fact]
@@ -127,7 +114,6 @@ namespace EVLibrary.Tests
             owner.UndoManager.BeginTransaction("Nothing");
             owner.UndoManager.CommitTransaction();
 
-            Assert.False(owner.UndoManager.CanUndo);
             Assert.False(owner.IsDirty);
         }
 

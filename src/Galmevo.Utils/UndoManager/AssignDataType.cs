@@ -9,7 +9,6 @@ namespace Galmevo.Utils.UndoManager
         Undo,
         Regular,
         Full,
-        ToCopy,
         AssignNew,
         DEEP_CLONE,
         All,
@@ -22,7 +21,6 @@ namespace Galmevo.Utils.UndoManager
         adRestore,
         StandardXml,
         ADT_ALLDATA,
-        Standard,
         Basic,
         NewObject,
         AllAndID

@@ -25,7 +25,7 @@ namespace Galmevo.Utils.UndoManager
         /// <summary>Called when the object is marked for an edit, before it changes.</summary>
         void MarkEdit();
 
-        /// <summary>Called after an undo or redo changed the object; uType is the operation undone.</summary>
+        /// <summary>Called after an undo changed the object; uType is the operation undone.</summary>
         void Invalidate(UndoOperation.UndoOperationType uType);
 
         /// <summary>The cost of keeping a snapshot of the object.</summary>

@@ -1,7 +1,7 @@
 namespace Galmevo.Utils.UndoManager
 {
     /// <summary>
-    /// Records changes as transactions and undoes/redoes them. Transactions nest: only the
+    /// Records changes as transactions and undoes them. Transactions nest: only the
     /// outermost commit ends one.
     /// </summary>
     public interface IUndoManager
@@ -21,12 +21,6 @@ namespace Galmevo.Utils.UndoManager
         /// <summary>Records an object about to be changed, before the change.</summary>
         void MarkForEditUndo(IUndoDataObject obj);
 
-        bool CanUndo { get; }
-
-        bool CanRedo { get; }
-
         void Undo();
-
-        void Redo();
     }
 }

@@ -6,11 +6,11 @@ using Galmevo.WinForms;
 namespace Galmevo.Utils.UndoManager
 {
     /// <summary>
-    /// Undo/redo for the data of one owner. Changes are recorded between BeginTransaction and
+    /// Undo for the data of one owner. Changes are recorded between BeginTransaction and
     /// CommitTransaction: MarkForAddUndo after an object is added, MarkForDeleteUndo and
     /// MarkForEditUndo before it is deleted or changed. Transactions nest, and only the outermost
     /// commit puts a transaction on the undo stack. Undo reverses a transaction's operations from
-    /// the last to the first and puts back the owner state it had before; Redo repeats them.
+    /// the last to the first and puts back the owner state it had before.
     /// Marks made outside a transaction are not recorded. Each change of the stacks posts a
     /// NotificationUndoStateChanged.
     /// </summary>
@@ -26,7 +26,6 @@ namespace Galmevo.Utils.UndoManager
         {
             public string Description;
             public UndoOwnerState StateBefore;
-            public UndoOwnerState StateAfter;
             public readonly List<UndoOperation> Operations = new List<UndoOperation>();
             public readonly HashSet<(object, UndoOperation.UndoOperationType)> Marked = new HashSet<(object, UndoOperation.UndoOperationType)>(new MarkComparer());
             public int Size;
@@ -48,7 +47,6 @@ namespace Galmevo.Utils.UndoManager
 
         private readonly IUndoOwnerState _Owner;
         private readonly LinkedList<Transaction> _UndoStack = new LinkedList<Transaction>();
-        private readonly Stack<Transaction> _RedoStack = new Stack<Transaction>();
         private Transaction _Current;
         // Operation count at the start of each open nesting level, so that an inner abort rolls
         // back only its own part.
@@ -59,10 +57,6 @@ namespace Galmevo.Utils.UndoManager
         {
             _Owner = owner;
         }
-
-        public bool CanUndo => _UndoStack.Count > 0;
-
-        public bool CanRedo => _RedoStack.Count > 0;
 
         public void BeginTransaction(string description)
         {
@@ -89,8 +83,6 @@ namespace Galmevo.Utils.UndoManager
                 return;
 
             _Owner.UpdateUndoState(true);
-            done.StateAfter = _Owner.GetSystemState();
-            _RedoStack.Clear();
             _UndoStack.AddLast(done);
             _UndoSize += done.Size;
             while (_UndoSize > MaxUndoSize && _UndoStack.Count > 1)
@@ -168,24 +160,6 @@ namespace Galmevo.Utils.UndoManager
             for (int i = t.Operations.Count - 1; i >= 0; i--)
                 t.Operations[i].Undo();
             _Owner.SetSystemState(t.StateBefore);
-
-            _RedoStack.Push(t);
-            StateChanged();
-        }
-
-        public void Redo()
-        {
-            CloseOpenTransaction();
-            if (_RedoStack.Count == 0)
-                return;
-            Transaction t = _RedoStack.Pop();
-
-            foreach (UndoOperation op in t.Operations)
-                op.Redo();
-            _Owner.SetSystemState(t.StateAfter);
-
-            _UndoStack.AddLast(t);
-            _UndoSize += t.Size;
             StateChanged();
         }
 
@@ -195,7 +169,6 @@ namespace Galmevo.Utils.UndoManager
             _Current = null;
             _Levels.Clear();
             _UndoStack.Clear();
-            _RedoStack.Clear();
             _UndoSize = 0;
             StateChanged();
         }
@@ -213,8 +186,6 @@ namespace Galmevo.Utils.UndoManager
                 ok &= VerifyTransaction(t, messages);
                 size += t.Size;
             }
-            foreach (Transaction t in _RedoStack)
-                ok &= VerifyTransaction(t, messages);
             if (size != _UndoSize)
             {
                 messages.Add(string.Format("Undo size {0} does not match the kept transactions ({1})", _UndoSize, size));
@@ -237,7 +208,7 @@ namespace Galmevo.Utils.UndoManager
             return ok;
         }
 
-        // A transaction left open is committed before an undo or redo, which work on
+        // A transaction left open is committed before an undo, which works on
         // committed transactions only.
         private void CloseOpenTransaction()
         {

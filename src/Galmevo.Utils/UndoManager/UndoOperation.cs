@@ -4,8 +4,7 @@ namespace Galmevo.Utils.UndoManager
 {
     /// <summary>
     /// One recorded change of one object inside a transaction. Edits and deletes keep a snapshot
-    /// (Clone) of the object as it was when marked; undo takes a snapshot of the state it leaves
-    /// so that redo can put it back.
+    /// (Clone) of the object as it was when marked.
     /// </summary>
     public class UndoOperation
     {
@@ -20,7 +19,6 @@ namespace Galmevo.Utils.UndoManager
         private readonly IUndoDataObject _Object;
         private readonly UndoOperationType _Type;
         private object _Before;
-        private object _After;
 
         internal UndoOperation(IUndoDataObject obj, UndoOperationType type)
         {
@@ -39,14 +37,12 @@ namespace Galmevo.Utils.UndoManager
             switch (_Type)
             {
                 case UndoOperationType.Add:
-                    Remove(null);
+                    Remove();
                     break;
                 case UndoOperationType.Delete:
-                    _After = _Object.Clone();
                     Restore(_Before);
                     break;
                 case UndoOperationType.Edit:
-                    _After = _Object.Clone();
                     Assign(_Before);
                     break;
             }
@@ -55,41 +51,19 @@ namespace Galmevo.Utils.UndoManager
             _Object.Invalidate(_Type);
         }
 
-        internal void Redo()
-        {
-            switch (_Type)
-            {
-                case UndoOperationType.Add:
-                    Restore(null);
-                    _Object.Invalidate(UndoOperationType.Delete);
-                    break;
-                case UndoOperationType.Delete:
-                    Remove(_After);
-                    _Object.Invalidate(UndoOperationType.Add);
-                    break;
-                case UndoOperationType.Edit:
-                    Assign(_After);
-                    _Object.Invalidate(UndoOperationType.Edit);
-                    break;
-            }
-        }
-
-        // Takes the object out of the data, then gives it the state it had when it was taken out.
-        private void Remove(object state)
+        // Takes the object out of the data.
+        private void Remove()
         {
             _Object.Unlink();
             IList collection = _Object.Collection;
             if (collection != null && collection.Contains(_Object))
                 collection.Remove(_Object);
-            if (state != null)
-                _Object.AssignData(state, AssignDataType.Undo);
         }
 
         // Gives the object the state it had in the data, then puts it back.
         private void Restore(object state)
         {
-            if (state != null)
-                _Object.AssignData(state, AssignDataType.Undo);
+            _Object.AssignData(state, AssignDataType.Undo);
             IList collection = _Object.Collection;
             if (collection != null && !collection.Contains(_Object))
                 collection.Add(_Object);

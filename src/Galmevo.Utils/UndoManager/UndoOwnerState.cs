@@ -1,7 +1,7 @@
 namespace Galmevo.Utils.UndoManager
 {
     /// <summary>
-    /// The owner's own state (e.g. its modified flag) as it was before or after a transaction;
+    /// The owner's own state (e.g. its modified flag) as it was before a transaction;
     /// the owner derives its own class from it.
     /// </summary>
     public class UndoOwnerState
@@ -16,7 +16,7 @@ namespace Galmevo.Utils.UndoManager
         /// <summary>The owner's state now; kept with each transaction.</summary>
         UndoOwnerState GetSystemState();
 
-        /// <summary>Puts back a state given by GetSystemState, after an undo or redo.</summary>
+        /// <summary>Puts back a state given by GetSystemState, after an undo.</summary>
         void SetSystemState(UndoOwnerState state);
 
         /// <summary>Called when a transaction ends: wasCommit is true on commit, false on abort.</summary>

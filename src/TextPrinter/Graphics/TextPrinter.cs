@@ -10,10 +10,7 @@ namespace Galmevo.EVLibrary.TextPrinter.Graphics
 {
     public enum TextQuality
     {
-        Default,
-        Low,
-        Medium,
-        High
+        Default
     }
 
     /// <summary>
