@@ -89,7 +89,7 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
-        public void AbortTransaction_RollsBackTheMarkedChanges_AndKeepsNoUndoStep()
+        public void AbortTransaction_RollsBackTheMarkedChanges()
         {
             var owner = new BaseEntityOwner();
             var point = new PointClass(new T3DVector(1, 2, 3), owner.LayerManager.LayerByID(1));
@@ -104,7 +104,7 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
-        public void MarksOutsideATransaction_AreNotRecorded_AndATransactionWithoutMarksIsNoStep()
+        public void MarksOutsideATransaction_AndAnEmptyTransaction_LeaveTheOwnerClean()
         {
             var owner = new BaseEntityOwner();
             var point = new PointClass(new T3DVector(1, 2, 3), owner.LayerManager.LayerByID(1));
