@@ -168,7 +168,7 @@ namespace Galmevo.EVLibrary.Classes
             // a large index adds many entries.
             while (i >= _Colors.Count)
             {
-                _Colors.Add(MyPalette[i % MyPalette.Length]);
+                _Colors.Add(MyPalette[_Colors.Count % MyPalette.Length]);
             }
 
             return _Colors[i];
@@ -186,7 +186,7 @@ namespace Galmevo.EVLibrary.Classes
             // contiguous.
             while (i >= _Colors.Count)
             {
-                _Colors.Add(MyPalette[i % MyPalette.Length]);
+                _Colors.Add(MyPalette[_Colors.Count % MyPalette.Length]);
             }
 
             _Colors[i] = color;

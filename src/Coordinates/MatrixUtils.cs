@@ -156,7 +156,7 @@ namespace Galmevo.EVLibrary.Coordinates
                     * N1
                     * (
                         deltaLam
-                        + (1 - T1 - psi) * (deltaLam * deltaLam * deltaLam) / 6.0
+                        + (1 - T1 + psi) * (deltaLam * deltaLam * deltaLam) / 6.0
                         + (5 - 18 * T1 + T1 * T1)
                             * (deltaLam * deltaLam * deltaLam * deltaLam * deltaLam)
                             / 120.0

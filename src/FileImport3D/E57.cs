@@ -209,9 +209,8 @@ namespace Galmevo.EVLibrary.FileImport3D
 
         /// <summary>
         /// The header stores the length minus one, so a stored value of 0 means a 1-byte packet.
-        /// Adding one is done in ushort arithmetic, so a stored 65535 wraps to 0.
         /// </summary>
-        public UInt16 PacketLength => (UInt16)(packetLengthMinus1 + 1);
+        public UInt32 PacketLength => packetLengthMinus1 + 1u;
 
         public BasePacketHeader(byte s, byte r, UInt16 p)
         {

@@ -551,8 +551,8 @@ namespace Galmevo.EVLibrary.FileImport3D
                 }
                 if (p._Type == PrototypeType.Float)
                 {
-                    p._FloatMinimum = (float)XmlHelpers.GetAttribute((XmlElement)field, "minimum", false, p._FloatMinimum);
-                    p._FloatMaximum = (float)XmlHelpers.GetAttribute((XmlElement)field, "maximum", false, p._FloatMaximum);
+                    p._FloatMinimum = XmlHelpers.GetAttribute((XmlElement)field, "minimum", false, p._FloatMinimum);
+                    p._FloatMaximum = XmlHelpers.GetAttribute((XmlElement)field, "maximum", false, p._FloatMaximum);
                 }
                 if (p._Type == PrototypeType.ScaledInteger)
                 {
@@ -591,11 +591,11 @@ namespace Galmevo.EVLibrary.FileImport3D
                     }
                     else if (p._Type == PrototypeType.Integer)
                     {
-                        SetField(point, p._FieldName, buffers[i].GetInt(p._NumBits));
+                        SetField(point, p._FieldName, buffers[i].GetInt(p._NumBits) + p._IntMinimum);
                     }
                     else if (p._Type == PrototypeType.ScaledInteger)
                     {
-                        SetField(point, p._FieldName, buffers[i].GetInt(p._NumBits), p._Scale, p._Offset);
+                        SetField(point, p._FieldName, buffers[i].GetInt(p._NumBits) + p._IntMinimum, p._Scale, p._Offset);
                     }
                     if (buffers[i]._Finished)
                     {

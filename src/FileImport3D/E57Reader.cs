@@ -38,13 +38,13 @@ namespace Galmevo.EVLibrary.FileImport3D
 
 		/// <summary>
 		/// Any error while parsing is caught and reported through IsValid and ErrorMesage, not
-		/// rethrown; the file is opened read/write, so a read-only file fails at open.
+		/// rethrown.
 		/// </summary>
 		public void ReadFile(string filename)
 		{
 			Console.WriteLine("Opening " + filename);
 
-			using FileStream fs = new(filename, FileMode.Open);
+			using FileStream fs = new(filename, FileMode.Open, FileAccess.Read);
 
 			using E57BinaryReader br = new(fs);
 			_IsValid = true;
@@ -118,9 +118,8 @@ namespace Galmevo.EVLibrary.FileImport3D
 			creationDateTime = XmlHelpers.GetDateTime(root, "creationDateTime");
 			coordinateMetadata = XmlHelpers.GetString(root, "coordinateMetadata");
 			var e = XmlHelpers.Get(root, "data3D");
-			// Searches descendants at every depth, so vectorChild elements nested deeper are also
-			// taken as scans.
-			var list = e.GetElementsByTagName("vectorChild");
+			// Only the direct vectorChild children are scans, not those nested in a scan.
+			var list = e.SelectNodes("*[local-name()='vectorChild']");
 			foreach (XmlNode n in list)
 			{
 				data3D.Add(E57Data3D.CreateFromXml((XmlElement)n));

@@ -29,8 +29,8 @@ namespace Galmevo.EVLibrary.FileImport3D
         public static ScaledInteger CreateFromXml(XmlElement el)
         {
             string type = XmlHelpers.GetAttribute(el, "type");
-            // Throws unless the element's type attribute is exactly Structure.
-            if (type != "Structure") throw new FormatException();
+            // Throws unless the element's type attribute is exactly ScaledInteger.
+            if (type != "ScaledInteger") throw new FormatException();
             ScaledInteger ret = new ScaledInteger();
             ret.minimum = XmlHelpers.GetAttribute(el, "minimum", false, ret.minimum);
             ret.maximum = XmlHelpers.GetAttribute(el, "maximum", false, ret.maximum);

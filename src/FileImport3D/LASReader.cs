@@ -91,7 +91,7 @@ namespace Galmevo.EVLibrary.FileImport3D
 
             using (FileStream fs = new FileStream(filename, FileMode.Open))
             {
-                using (BinaryReader br = new BinaryReader(fs, new UTF8Encoding()))
+                using (BinaryReader br = new BinaryReader(fs, Encoding.GetEncoding("iso-8859-1")))
                 {
                     _Header = new LASHeader(br);
                     if (!_Header.IsValid)
@@ -119,7 +119,7 @@ namespace Galmevo.EVLibrary.FileImport3D
         {
             using (FileStream fs = new FileStream(filename, FileMode.Open))
             {
-                using (BinaryReader br = new BinaryReader(fs, new UTF8Encoding()))
+                using (BinaryReader br = new BinaryReader(fs, Encoding.GetEncoding("iso-8859-1")))
                 {
                     if (_Header == null)
                     {
@@ -312,7 +312,7 @@ namespace Galmevo.EVLibrary.FileImport3D
                 return;
             }
             _FileStream = new FileStream(filename, FileMode.Open);
-            _BinaryReader = new BinaryReader(_FileStream, new UTF8Encoding());
+            _BinaryReader = new BinaryReader(_FileStream, Encoding.GetEncoding("iso-8859-1"));
 
             if (_Header == null)
             {

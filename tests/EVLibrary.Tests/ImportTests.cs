@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using BitMiracle.LibTiff.Classic;
 using Galmevo.EVLibrary;
@@ -31,7 +33,7 @@ namespace EVLibrary.Tests
                 w.Write(Encoding.ASCII.GetBytes("LASF"));
                 w.Write((ushort)0); w.Write((ushort)0); w.Write(new byte[16]);
                 w.Write((byte)1); w.Write((byte)2);
-                w.Write(new byte[64]);
+                w.Write(new byte[32]); w.Write(Encoding.UTF8.GetBytes("caf\u00e9 software".PadRight(31, '\0'))); // 32 bytes, not 32 chars
                 w.Write((ushort)1); w.Write((ushort)2020);
                 w.Write((ushort)227); w.Write((uint)227); w.Write((uint)0);
                 w.Write((byte)0); w.Write((ushort)20); w.Write((uint)LasRaw.Length);
@@ -108,7 +110,29 @@ namespace EVLibrary.Tests
             Assert.Equal(5, world.Max(p => p.X), 6);
             Assert.Equal(5, world.Min(p => p.Y), 6);
             Assert.Equal(6, world.Max(p => p.Y), 6);
+
+            // The reader's XML step: ScaledInteger limits, a scan's own originalGuids vector, an unbounded double field,
+            // and a ScaledInteger field stored less its minimum -10.
+            var root = (E57Root)FormatterServices.GetUninitializedObject(typeof(E57Root));
+            root.data3D = new List<E57Data3D>();
+            typeof(E57Root).GetMethod("ProcessXml", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(root, new object[] { E57Xml });
+            scan = root.data3D.Single();
+            Assert.Equal(0.4, scan.intensityLimits.intensityMaximum, 9);
+            var points = (E57Points)typeof(E57Data3D).GetField("points", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scan);
+            points.ProcessBinary(null, new List<E57Buffer> { new E57Buffer(BitConverter.GetBytes(2.5)), new E57Buffer(new byte[] { 5 }) });
+            Assert.Equal(new[] { 2.5, -2.5 }, new[] { points.points[0].cartesianX, points.points[0].cartesianY });
         }
+
+        private const string E57Xml = "<e57Root type=\"Structure\" xmlns=\"http://www.astm.org/COMMIT/E57/2010-e57-v1.0\">"
+            + "<formatName type=\"String\">ASTM E57 3D Imaging Data File</formatName><guid type=\"String\">root</guid>"
+            + "<versionMajor type=\"Integer\">1</versionMajor><versionMinor type=\"Integer\">0</versionMinor>"
+            + "<data3D type=\"Vector\"><vectorChild type=\"Structure\"><guid type=\"String\">scan</guid>"
+            + "<originalGuids type=\"Vector\"><vectorChild type=\"String\">old</vectorChild></originalGuids>"
+            + "<intensityLimits type=\"Structure\"><intensityMinimum type=\"ScaledInteger\" scale=\"0.1\">0</intensityMinimum>"
+            + "<intensityMaximum type=\"ScaledInteger\" scale=\"0.1\">4</intensityMaximum></intensityLimits>"
+            + "<points type=\"CompressedVector\" fileOffset=\"0\" recordCount=\"1\"><prototype type=\"Structure\"><cartesianX type=\"Float\"/>"
+            + "<cartesianY type=\"ScaledInteger\" minimum=\"-10\" maximum=\"10\" scale=\"0.5\"/></prototype><codecs type=\"Vector\"/></points>"
+            + "</vectorChild></data3D></e57Root>";
 
         /// <summary>A file of ../shared/testdata beside the project (tests run from deep inside bin/).</summary>
         private static string SharedTestData(params string[] names)
@@ -184,15 +208,15 @@ namespace EVLibrary.Tests
         [Fact]
         public void UtmAndWktAgreeAndGoBack()
         {
-            const double lat = 52.52, lon = 13.405;
+            const double lat = 5.5, lon = 17.9; // 2.9 degrees off the central meridian
             var utm = new EVUTMCalc(33, true);
             utm.GeoToUTM(lat, lon, out double easting, out double northing);
 
             var wkt = new WKTTransform(Utm33N, 100);
             var local = new T3DVector();
             wkt.Transform(new EVGeoCoordinate(lon, lat, 150), local);
-            Assert.Equal(local.X, easting, 0);
-            Assert.Equal(local.Y, northing, 0);
+            Assert.Equal(local.X, easting, 0.03);
+            Assert.Equal(local.Y, northing, 0.03);
             Assert.Equal(50, local.Z, 6);
 
             utm.UtmToGeo(easting, northing, out double lat2, out double lon2);
