@@ -33,7 +33,7 @@ namespace Galmevo.EVLibrary
                 return;
             }
             // polygonOffset==0 means the boundaryPoly represents the data extents. No other data boundary is used.
-            Initialize(points, boundsList[0].CoordsList.Cast<Tagged3DVector>().ToList());
+            Initialize(points, boundsList[0].CoordsList.Select(p => new Tagged3DVector(p, DelPointID.Boundary)).ToList());
         }
         /*
          * The boundaryPoly drives the blast. A hole outside boundaryPoly doesn't belong to this blast.

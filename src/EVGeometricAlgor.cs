@@ -967,11 +967,11 @@ namespace Galmevo.EVLibrary
             {
                 dxb = dxb / LenB;
                 dyb = dyb / LenB;
-                // With a zero-length first edge, p1 is offset along the left normal of the second
-                // edge; the sign is the opposite of the general case below.
+                // With a zero-length first edge, p1 is offset along the right normal of the second
+                // edge, as in the general case below.
                 pc = new T3DVector(
-                                p1.X - dyb * Offset,
-                                p1.Y + dxb * Offset, 0);
+                                p1.X + dyb * Offset,
+                                p1.Y - dxb * Offset, 0);
                 return true;
             }
             else if (LenB < 0.01)
@@ -979,8 +979,8 @@ namespace Galmevo.EVLibrary
                 dxa = dxa / LenA;
                 dya = dya / LenA;
                 pc = new T3DVector(
-                                p0.X - dya * Offset,
-                                p0.Y + dxa * Offset, 0);
+                                p1.X + dya * Offset,
+                                p1.Y - dxa * Offset, 0);
                 return true;
             }
             else
@@ -1034,9 +1034,9 @@ namespace Galmevo.EVLibrary
         /// </summary>
         public static void FindPolygonByOffset(List<T3DVector> aCol, List<T3DVector> bCol, double Offset)
         {
-            // The polygon is made clockwise, which puts a positive Offset on the outside. The
+            // The polygon is made anticlockwise, which puts a positive Offset on the outside. The
             // caller's list is reversed in place.
-            if (Get2DArea(aCol) > 0)
+            if (Get2DArea(aCol) < 0)
             {
                 aCol.Reverse();
             }
@@ -2200,6 +2200,7 @@ namespace Galmevo.EVLibrary
         {
             T3DVector p2 = new T3DVector(origin);
             p2.AddOffset(a, b, 0);
+            double best = double.MaxValue;
 
             for (int i = 0; i < points.Count; i++)
             {
@@ -2208,13 +2209,11 @@ namespace Galmevo.EVLibrary
                 double lambda;
                 if (DirectedLineIntercept(origin, p2, p0, p1, out lambda))
                 {
-                    // DirectedLineIntercept returns as soon as the first edge in list order is
-                    // found, which is not always the nearest crossing along the ray.
-                    return (lambda * Distance2D(origin, p2));
+                    best = Math.Min(best, lambda * Distance2D(origin, p2));
                 }
             }
 
-            return double.MaxValue;
+            return best;
         }
 
         public static T3DVector Centroid(List<T3DVector> aPoly)

@@ -241,6 +241,7 @@ namespace Galmevo.EVLibrary
 					{
 					PT = ST;
 					aside = baside;
+					CalcZContour_AddPoint ( Zc, aLine, 0, PT, aside );
 
 					while ( IsInternal ( PT ) )
 						{

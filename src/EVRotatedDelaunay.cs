@@ -555,7 +555,7 @@ namespace Galmevo.EVLibrary
             int vertRef;
             DelTriangle tVec;
             T3DVector p2 = new T3DVector(p1);
-            found = CalcElevation(p2, ref Tri1);
+            found = CalcElevationLocal(p2, ref Tri1);
             if (!found)
             {
                 // then try forward bearing
@@ -613,10 +613,8 @@ namespace Galmevo.EVLibrary
                 }
             } while (found);
 
-            // The backward walk starts from the last sample, which failed, rather than from the
-            // first point found. Its first step therefore lands back on the last accepted point,
-            // which is added a second time.
-            vec2 = new PolarVector(p2, bearing + Math.PI, VECHORIZ, step);
+            // The backward walk starts from the first point found.
+            vec2 = new PolarVector(vec2.StartPt, bearing + Math.PI, VECHORIZ, step);
             do
             {
                 p2 = vec2.EndPoint();
@@ -864,12 +862,11 @@ namespace Galmevo.EVLibrary
                 }
             }
 
-            // The boundary's area and winding are measured here as given, but its points are then
-            // passed through InvTransform, which treats them as being in the rotated frame.
-            double orient = EVGeometricAlgor.Get2DArea(boundary) > 0.0 ? -1 : 1;
+            // The boundary is in world coordinates, as the triangle points are.
+            double orient = EVGeometricAlgor.Get2DArea(boundary) > 0.0 ? 1 : -1;
             for (int i = 0; i < boundary.Count; ++i)
             {
-                T3DVector a = InvTransform(boundary[i]), b = InvTransform(boundary[(i + 1) % boundary.Count]);
+                T3DVector a = boundary[i], b = boundary[(i + 1) % boundary.Count];
                 T3DVector an = new T3DVector(a); an.Z = ARef;
                 T3DVector bn = new T3DVector(b); bn.Z = ARef;
                 retVal += EVGeometricAlgor.TetrahedronVolume(a.Sub(centre), an.Sub(centre), bn.Sub(centre)) * orient;
@@ -884,7 +881,7 @@ namespace Galmevo.EVLibrary
             if (constraints == null)
                 return;
             // Contour polylines are skipped because they are not breaklines. A polygon is closed
-            // by appending its first point, which adds to the constraint's own point list.
+            // by appending its first point to a copy of the constraint's point list.
             List<PolylineClass> filteredConstraints = constraints.Where(x => x.PolylineType != PolylineClassType.Contour).ToList();
             foreach (PolylineClass pl in filteredConstraints)
             {
@@ -896,7 +893,7 @@ namespace Galmevo.EVLibrary
                     else
                     {
                         pls = new List<List<T3DVector>>();
-                        pls.Add(pl.CoordsList);
+                        pls.Add(new List<T3DVector>(pl.CoordsList));
                         if (pl.PolylineType == PolylineClassType.Polygon)
                             pls[0].Add(pls[0][0]);
                     }

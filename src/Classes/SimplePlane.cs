@@ -201,7 +201,7 @@ namespace Galmevo.EVLibrary.Classes
 				pointOnLine = null;
 				T3DVector w = plane2.PointOnPlane - plane1.PointOnPlane;
 				// This is an exact equality test, so nearly coincident planes give 1.
-				return T3DVector.DotProduct(plane1.Normal, w) == 0 ? (1) : (2);
+				return T3DVector.DotProduct(plane1.Normal, w) == 0 ? (2) : (1);
 			}
 			
 			// Sets the largest direction component to zero so that the division below uses the

@@ -83,7 +83,7 @@ namespace Galmevo.EVLibrary.Classes
 			// that order.
 			base.ReadXml(xr);
 
-			// This passes the derived object, so the binary data it handles is the field ID block.
+			// This passes the derived object, so its binary data holds the coordinates, then the field IDs.
 			XmlStreamBinaryData.ReadFromXml(this, xr.ReadString("Fields"));
 		}
 
@@ -99,11 +99,12 @@ namespace Galmevo.EVLibrary.Classes
 
 		#region Implement IBinaryStreamable
 		/// <summary>
-		/// Overriding replaces the coordinate layout. The binary form here holds only the count
-		/// followed by the IDs as Int32 values.
+		/// The binary form is the base coordinate layout, then the count followed by the IDs as
+		/// Int32 values.
 		/// </summary>
 		public override void ReadBinary(BinaryReader br)
 		{
+			base.ReadBinary(br);
 			int len = br.ReadInt32();
 
 			this._FieldIds = new DelPointID[len];
@@ -115,6 +116,7 @@ namespace Galmevo.EVLibrary.Classes
 
 		public override void WriteBinary(BinaryWriter bw)
 		{
+			base.WriteBinary(bw);
 			int len = _FieldIds.Length;
 			bw.Write(len);
 			for (int i = 0; i < _FieldIds.Length; i++)

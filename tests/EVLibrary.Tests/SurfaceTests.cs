@@ -40,6 +40,20 @@ namespace EVLibrary.Tests
             Assert.Single(contours);
             Assert.True(contours[0].Line.Count > 2);
             Assert.All(contours[0].Line, q => Assert.Equal(3.0, 0.5 * q.X + 0.25 * q.Y, 4));
+
+            // In a best-fit frame: the volume closed down to level 5 along the hull, either way round,
+            // and a section through a surface point, every 0.1 m in order from hull to hull.
+            EVRotatedDelaunay rotated = EVRotatedDelaunay.FromBestFitTransform(PlanePoints(), null, 0.01);
+            List<T3DVector> hull = rotated.GetBoundaryPoints();
+            Assert.Equal(875.0, rotated.CalcVolumeInBoundary(5.0, hull), 6);
+            hull.Reverse();
+            Assert.Equal(875.0, rotated.CalcVolumeInBoundary(5.0, hull), 6);
+            var p1 = new T3DVector(5, 5, PlaneZ(5, 5));
+            rotated.CreateSection(p1, 0.3, out List<T3DVector> section);
+            Assert.Contains(section, q => T3DVector.Distance3D(q, p1) < 1e-9);
+            Assert.All(section, q => Assert.Equal(PlaneZ(q.X, q.Y), q.Z, 9));
+            Assert.All(Enumerable.Range(1, section.Count - 1), i => Assert.Equal(0.1, T3DVector.Distance3D(section[i - 1], section[i]), 9));
+            Assert.All(new[] { section[0], section[section.Count - 1] }, q => Assert.InRange(Math.Min(Math.Min(q.X, q.Y), Math.Min(10 - q.X, 10 - q.Y)), 0.0, 0.1));
         }
 
         [Fact]
@@ -85,10 +99,12 @@ namespace EVLibrary.Tests
             Assert.Equal(PlaneZ(3.3, 4.7), del.InterpolateElevation(new T3DVector(3.3, 4.7, 0), -1), 9);
             Assert.Equal(-1.0, del.InterpolateElevation(new T3DVector(20, 20, 0), -1));
 
+            // Level 12.6 meets no grid point: it crosses 11 rows, 5 columns and 5 cell diagonals.
             var lines = new List<EVPolyline>();
-            del.CalcZContour(13.0, 1e-6, lines);
+            del.CalcZContour(12.6, 1e-6, lines);
             Assert.Single(lines);
-            Assert.All(lines[0].CoordsList, q => Assert.Equal(3.0, 0.5 * q.X + 0.25 * q.Y, 4));
+            Assert.Equal(21, lines[0].CoordsList.Count);
+            Assert.All(lines[0].CoordsList, q => Assert.Equal(2.6, 0.5 * q.X + 0.25 * q.Y, 4));
         }
 
         [Fact]
@@ -147,6 +163,15 @@ namespace EVLibrary.Tests
             // Each area is found by probing to 0.1 m, and the corners nearer the boundary's own
             // vertices belong to no hole, so the sum is only close to the 36 m2.
             Assert.InRange(areas.Sum(), 0.85 * 36.0, 36.0 * 1.05);
+
+            // The hull of the holes pushed out 1 m is much the same 6 x 6 m, less its cut corners;
+            // the centre hole keeps its area.
+            var offsetVoronoi = new DistanceVoronoi(holes, 1.0, 0.0, 5.0);
+            offsetVoronoi.CalcAllAreas();
+            double[] offsetAreas = Enumerable.Range(0, 9).Select(i => offsetVoronoi.GetArea(i)).ToArray();
+            Assert.All(offsetAreas, a => Assert.InRange(a, 2.0, 5.0));
+            Assert.Equal(areas[4], offsetAreas[4], 9);
+            Assert.InRange(offsetAreas.Sum(), 0.75 * 36.0, 36.0);
         }
 
         [Fact]
