@@ -454,9 +454,7 @@ namespace Galmevo.EVLibrary
 			_UseOwnStates = theEntity.UseOwnStates;
 			_Group = theEntity._Group;
 			_GroupIndex = theEntity._GroupIndex;
-			// Copies through the DrawingColor getter, so an unset colour on the source becomes the
-			// source layer's colour here, fixed as opaque, rather than staying transparent.
-			_DrawingColor = theEntity.DrawingColor;
+			_DrawingColor = theEntity._DrawingColor;
 		}
 
 		public void AssignData(object anObj)

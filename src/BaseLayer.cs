@@ -118,8 +118,7 @@ namespace Galmevo.EVLibrary
 			_DataState = new SPInvalidationSet();
 			_Name = strResources.stUnknown;
 			_Visible = true;
-			// New layers start locked.
-			_Locked = true;
+			_Locked = false;
 			_Frozen = false;
 			_ShowText = false;
 			_ID = 0;

@@ -436,11 +436,9 @@ namespace Galmevo.EVLibrary {
         _Coords.Add(deltaY * DXF_HEAD_SIZE, -deltaX * DXF_HEAD_SIZE, 0), 0);
 
       T3DVector coords = T3DVector.FindIntermediate(_Coords, _EndCoords, 0.5);
-      // Here the Bearing is passed unchanged and the text is centred vertically, unlike the simple
-      // form.
       EVDxfHelper.WriteDxfTextAligned(sb, Layer.Name, bestColor, coords, s, DXF_TEXT_HEIGHT,
-                Bearing,
-                EVDxfHelper.DxfHorizTextAlignment.Center, EVDxfHelper.DxfVertTextAlignment.Middle);
+                Bearing - Math.PI / 2.0,
+                EVDxfHelper.DxfHorizTextAlignment.Center, EVDxfHelper.DxfVertTextAlignment.Bottom);
     }
 
     #endregion

@@ -162,11 +162,9 @@ namespace Galmevo.EVLibrary
             GL.Vertex2( printArea.Right + 6, Height - printArea.Bottom - 12);
             GL.End();
 
-            // The width used for centring is always measured from the default caption, so a custom
-            // caption is centred using that width.
-            var bnds = MeasureString( Properties.strResources.stPrintArea);
             if( caption == null)
                 caption = Properties.strResources.stPrintArea;
+            var bnds = MeasureString( caption);
 
             DrawString( caption, new Point( (printArea.Right + printArea.Left - (int)bnds.Width)/2, Height - printArea.Bottom), Color.Black);
             foreach( var box in boxes)

@@ -412,10 +412,8 @@ namespace Galmevo.EVLibrary
 		}
 
 		public void SetControlState( ref bool perspective, ref double viewAngle, ref double nearClip, ref double farClip,
-			ref double nearClipOrtho, ref double farClipOrtho,OpenTK.Vector3 eyeOffset, T3DVector worldCentre, T3DVector worldOrigin ) 
+			ref double nearClipOrtho, ref double farClipOrtho,ref OpenTK.Vector3 eyeOffset, T3DVector worldCentre, T3DVector worldOrigin ) 
 		{
-			// Only the ref parameters reach the caller; eyeOffset, worldCentre and worldOrigin are
-			// by-value, so assigning them has no effect outside.
 			perspective = _Perspective;
 			viewAngle = _ViewAngle;
 			nearClip = _NearClip;
@@ -423,8 +421,8 @@ namespace Galmevo.EVLibrary
 			nearClipOrtho = _NearClipOrtho;
 			farClipOrtho = _FarClipOrtho;
 			eyeOffset = _EyeOffset;
-			worldCentre = _WorldCentre;	
-			worldOrigin = _WorldOrigin;
+			worldCentre.AssignData(_WorldCentre);
+			worldOrigin.AssignData(_WorldOrigin);
 		}
 
 		#region View State Members

@@ -108,8 +108,8 @@ namespace Galmevo.EVLibrary
             GL.Vertex2(p.X, p.Y + r.Height);
             GL.End();
             glControl.End2DGraphics();
-            // The dash style is restored here, but polygon mode is left as Line.
             glControl.SetLineStyle(BaseLayer.LayerLineStyle.Solid);
+            GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
             GL.Disable(EnableCap.PolygonOffsetFill);
         }
 

@@ -215,8 +215,7 @@ namespace Galmevo.EVLibrary {
       base.TransformMove(aMoveTrans, scale, angle, rotate, provUndo);
 
       aMoveTrans.ApplyTransform(_Coords1);
-      // Only the origin takes the move transform; the axes are then recomputed from Coords1 and
-      // Coords2.
+      aMoveTrans.ApplyTransform(_Coords2);
       rotate.ApplyTransform(yAxis);
       rotate.ApplyTransform(_Normal);
       UpdateImageExtents();

@@ -1021,13 +1021,8 @@ namespace Galmevo.EVLibrary
                                                     movedObjects.Add(entity);
                                                 }
                                             }
-                                            // A transaction is begun here while the matching
-                                            // commit happens only in MouseUp after rotating; this
-                                            // begin is separate from the one MouseUp itself opens.
                                             if (numToMove > 0)
                                             {
-                                                _Manager.EntityOwner.UndoManager.BeginTransaction(Properties.strResources.stMove);
-
                                                 T3DVector centre = new T3DVector();
 
                                                 double numTallied = 0.0;

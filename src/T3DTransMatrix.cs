@@ -182,11 +182,7 @@ namespace Galmevo.EVLibrary
             aPt.z = _Coef[0, 2] * hld1 + _Coef[1, 2] * hld2 + _Coef[2, 2] * aPt.z + _Coef[3, 2];
         }
 
-        /// <summary>
-        /// Point is a struct passed by value, so these assignments change only the local copy and
-        /// never reach the caller.
-        /// </summary>
-        public void ApplyTo(System.Drawing.Point aPt) {
+        public void ApplyTo(ref System.Drawing.Point aPt) {
             double hld1 = aPt.X;
             double hld2 = aPt.Y;
             aPt.X = Convert.ToInt32(Math.Round(_Coef[0, 0] * hld1 + _Coef[1, 0] * hld2 + _Coef[3, 0]));

@@ -83,7 +83,7 @@ namespace Galmevo.EVLibrary
         /// </summary>
         /// <param name="aBear">returned compass bearing of the eye</param>
         /// <param name="aVert">returned vertical angle of the eye</param>
-        public void GetEyeAngles(double aBear, double aVert)
+        public void GetEyeAngles(out double aBear, out double aVert)
         {
             // Mapping (0,0,1) and the origin and then subtracting them gives the transformed
             // direction of world up, with translation removed.
@@ -92,8 +92,6 @@ namespace Galmevo.EVLibrary
             ApplyTransform(Temp);
             ApplyTransform(UpPoint);
             Temp.SubVector(UpPoint);
-            // Both angles are assigned only to parameters passed by value, so the caller receives
-            // neither.
             aVert = Galmevo.EVLibrary.EVVectorLib.LimitAngleRangePI(Temp.VertAngle());
             aBear = Galmevo.EVLibrary.EVVectorLib.LimitAngleRange2PI(_XAxis.HorzAngle() - (Math.PI / 2.0));
         }
@@ -104,7 +102,7 @@ namespace Galmevo.EVLibrary
         /// </summary>
         /// <param name="aBear">returned compass bearing of the eye</param>
         /// <param name="aVert">returned vertical angle of the eye</param>
-        public void GetTunnelEyeAngles(double aBear, double aVert)
+        public void GetTunnelEyeAngles(out double aBear, out double aVert)
         {
             // This is the same up-direction test as GetEyeAngles, but for the tunnel orientation,
             // where the axes turn about Y.
@@ -148,11 +146,9 @@ namespace Galmevo.EVLibrary
         /// <summary>Returns the position and orientation of the viewer.</summary>
         public void GetViewerPos(T3DVector ViewPoint, T3DVector UpVect)
         {
-            // UpVect is filled in place, but ViewPoint is reassigned locally, so the caller's
-            // ViewPoint object is not changed.
             UpVect.AssignData(_YAxis);
             UpVect.Normalize();
-            ViewPoint = _YAxis.CrossProduct(_XAxis);
+            ViewPoint.AssignData(_YAxis.CrossProduct(_XAxis));
             ViewPoint.Normalize();
             ViewPoint.AddVector(_CentreOfView);
         }

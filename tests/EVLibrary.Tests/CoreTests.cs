@@ -228,7 +228,7 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
-        public void WriteDXF_Polyline_WritesAPolylineWithVerticesAndSeqend()
+        public void WriteDXF_PolylineAndDimension_WriteVerticesAndALabelAlongTheLine()
         {
             var s = new Scene();
             var pts = new[] { new T3DVector(0, 0, 1), new T3DVector(4, 0, 1), new T3DVector(4, 3, 2) };
@@ -247,6 +247,14 @@ namespace EVLibrary.Tests
             int third = Enumerable.Range(0, g.Count).Where(i => g[i].Key == 0 && g[i].Value == "VERTEX").ElementAt(2);
             var vertex = g.Skip(third).ToList();
             Assert.Equal(new[] { "4", "3", "2" }, new[] { 10, 20, 30 }.Select(c => DxfValue(vertex, c)));
+
+            // A dimension along +X too short for its label (the advanced form): the label lies
+            // along the line (rotation 0) and sits on it (vertical alignment 1, bottom).
+            var sbDim = new StringBuilder();
+            new EVDimensionClass(new T3DVector(0, 0, 0), new T3DVector(0.1, 0, 0), s.A) { AdvancedMode = true }.WriteDXF(sbDim, 3);
+            var text = DxfGroups(sbDim).SkipWhile(x => x.Key != 0 || x.Value != "TEXT").ToList();
+            Assert.Equal(0, double.Parse(DxfValue(text, 50), System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal("1", DxfValue(text, 73));
         }
 
         [Fact]

@@ -145,16 +145,21 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
-        public void SelectToolSelectsTogglesLassoesMovesAndDeletes()
+        public void SelectToolSelectsTogglesLassoesMovesRotatesAndDeletes()
         {
             using (ViewFixture f = new ViewFixture())
             {
                 Point pa = P1, pb = new Point(230, 160), l1 = new Point(110, 140), l2 = new Point(190, 140), lm = new Point(150, 140), to = new Point(150, 110);
                 ILayer layer = f.Owner.LayerManager.DefaultLayer;
-                layer.Locked = false; // layers start locked, and entities on a locked layer don't move
-                PointClass a = new PointClass(f.World(pa), layer), b = new PointClass(f.World(pb), layer);
+                // b is drawn with the point tool, on the default layer as it comes (not unlocked by hand).
+                BarButtonItem pointItem = f.Item("mnuPointTool");
+                f.Add(new PointTool(pointItem));
+                ViewFixture.Press(pointItem);
+                f.Click(pb);
+                ViewFixture.Press(f.Select.Button);
+                PointClass a = new PointClass(f.World(pa), layer), b = (PointClass)Assert.Single(f.Owner.Entities());
                 PolylineClass line = new PolylineClass(PolylineClassType.Polyline, layer, new[] { f.World(l1), f.World(l2) });
-                foreach (BaseEntity e in new BaseEntity[] { a, b, line })
+                foreach (BaseEntity e in new BaseEntity[] { a, line })
                     f.Owner.AddEntity(e);
                 f.Owner.SelectNone();
                 f.Owner.RefreshViews();
@@ -162,11 +167,11 @@ namespace EVLibrary.Tests
 
                 f.Click(pa);
                 Assert.Equal(new BaseEntity[] { a }, selected());
-                ViewFixture.SetCtrl(true);
+                ViewFixture.SetKey(Keys.ControlKey, true);
                 f.Click(pb);
                 Assert.Equal(2, f.Owner.SelectionCount);
                 f.Click(pa);
-                ViewFixture.SetCtrl(false);
+                ViewFixture.SetKey(Keys.ControlKey, false);
                 Assert.Equal(new BaseEntity[] { b }, selected());
                 f.Click(new Point(270, 20));
                 Assert.Empty(selected());
@@ -179,9 +184,9 @@ namespace EVLibrary.Tests
 
                 // Drag the line's body: the whole selection moves by the dragged world offset.
                 f.Click(lm);
-                ViewFixture.SetCtrl(true);
+                ViewFixture.SetKey(Keys.ControlKey, true);
                 f.Click(pb);
-                ViewFixture.SetCtrl(false);
+                ViewFixture.SetKey(Keys.ControlKey, false);
                 Assert.Equal(new BaseEntity[] { line, b }, selected());
                 T3DVector bBefore = new T3DVector(b.Coords), offset = f.World(to);
                 offset.SubVector(f.World(lm));
@@ -190,6 +195,18 @@ namespace EVLibrary.Tests
                 Near(f.World(l1).Add(offset), line.CoordsList[0]);
                 f.Owner.UndoManager.Undo();
                 Near(bBefore, b.Coords);
+                Near(f.World(l1), line.CoordsList[0]);
+
+                // Shift-drag turns the line about its centre by the angle the pointer sweeps, a
+                // quarter turn here, as one committed undo step (which drops the undone drag's redo).
+                f.Click(lm);
+                ViewFixture.SetKey(Keys.ShiftKey, true);
+                f.Drag(new Point(130, 140), new Point(150, 120));
+                ViewFixture.SetKey(Keys.ShiftKey, false);
+                Near(f.World(lm), T3DVector.FindIntermediate(line.CoordsList[0], line.CoordsList[1], 0.5), 1e-3);
+                Assert.Equal(f.World(lm).X, line.CoordsList[0].X, 3);
+                Assert.False(f.Owner.UndoManager.CanRedo);
+                f.Owner.UndoManager.Undo();
                 Near(f.World(l1), line.CoordsList[0]);
 
                 f.Click(pa);

@@ -108,19 +108,21 @@ namespace EVLibrary.Tests
         public T3DVector World(Point p) => Glc.ScreenToWorld(p);
 
         /// <summary>
-        /// Holds Ctrl down for Control.ModifierKeys, which Mono reads from its X11 key state table.
+        /// Holds a modifier (Ctrl, Shift) down for Control.ModifierKeys, which Mono reads from its X11
+        /// key state table.
         /// </summary>
-        public static void SetCtrl(bool down)
+        public static void SetKey(Keys key, bool down)
         {
             Assembly swf = typeof(Control).Assembly;
             object keyboard = swf.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
             byte[] table = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
-            table[(int)Keys.ControlKey] = (byte)(down ? 0x80 : 0);
+            table[(int)key] = (byte)(down ? 0x80 : 0);
         }
 
         public void Dispose()
         {
-            SetCtrl(false);
+            SetKey(Keys.ControlKey, false);
+            SetKey(Keys.ShiftKey, false);
             Tm.OwnerForceClose = true;
             Tm.Dispose();
             View.Dispose();

@@ -59,6 +59,9 @@ namespace EVLibrary.Tests
             undo.Undo();
             Assert.Equal("1.000 2.000 3.000", Show(point.Coords));
             Assert.True(Held(owner, point));
+            // The point has no colour of its own, so after the undo it still follows its layer's.
+            layer.LayerColor = Color.Red;
+            Assert.Equal(Color.Red, point.DrawingColor);
 
             undo.Undo();
             Assert.False(Held(owner, point));
