@@ -165,6 +165,7 @@ namespace Galmevo.EVLibrary
         public EVOpenGLControl()
             :base(CreateGraphicsMode())
         {
+            InitializeComponent();
         }
 
         private static GraphicsMode CreateGraphicsMode()

@@ -18,7 +18,7 @@ namespace Galmevo.EVLibrary
 	{
 		public const double FAR_CLIP  = 50000;
 		public const double NEAR_CLIP = 10;
-		public const double ORTHO_FAR_CLIP = 500;
+		public const double ORTHO_FAR_CLIP = 9999;	// as ZoomAllAfterExtents sets, so ZoomAll takes a new view as unclipped
 		public const double ORTHO_NEAR_CLIP = 1;
 
 		#region Variables

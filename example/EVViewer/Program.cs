@@ -95,7 +95,15 @@ namespace EVViewer
         private void AddTools(params BaseTool[] tools)
         {
             foreach (BaseTool tool in tools)
+            {
+                // Design tools are check buttons of one group: pressing one releases the others.
+                if (tool.ToolType == ToolMode.Design && tool.Button is BarButtonItem item)
+                {
+                    item.ButtonStyle = BarButtonStyle.Check;
+                    item.GroupIndex = 1;
+                }
                 Tools.AddTool(tool);
+            }
         }
 
         private BarButtonItem Item(string name, string caption = null)

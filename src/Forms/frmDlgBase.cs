@@ -133,7 +133,7 @@ namespace Galmevo.EVLibrary.Forms
 
         internal static ComboBox NewChoice(object[] items, object selected)
         {
-            ComboBox cmb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+            ComboBox cmb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true };
             cmb.Items.AddRange(items);
             cmb.SelectedItem = selected;
             return cmb;

@@ -34,12 +34,11 @@ namespace Galmevo.WinForms
         protected override bool ShowWithoutActivation => true;
 
         /// <summary>
-        /// Places the box at point, given in the client coordinates of control.
+        /// Places the box beside point, a screen point (the select tools pass Cursor.Position over control).
         /// </summary>
         public void SetLocation(Control control, Point point)
         {
-            Point screen = control.PointToScreen(point);
-            Location = new Point(screen.X + OFFSET, screen.Y + OFFSET);
+            Location = new Point(point.X + OFFSET, point.Y + OFFSET);
         }
 
         protected override void OnLoad(EventArgs e)

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace DevExpress.XtraBars
@@ -17,6 +18,12 @@ namespace DevExpress.XtraBars
     public enum BarDockStyle
     {
         Top
+    }
+
+    public enum BarButtonStyle
+    {
+        Default,
+        Check
     }
 
     public class ItemClickEventArgs : EventArgs
@@ -111,7 +118,17 @@ namespace DevExpress.XtraBars
         public bool Down
         {
             get { return _Down; }
-            set { _Down = value; OnChanged(); }
+            set
+            {
+                _Down = value;
+                OnChanged();
+                if (value)
+                    OnPressed();
+            }
+        }
+
+        internal virtual void OnPressed()
+        {
         }
 
         internal override bool IsChecked
@@ -122,13 +139,30 @@ namespace DevExpress.XtraBars
 
     public class BarButtonItem : BarBaseButtonItem
     {
+        private readonly BarManager _Manager;
+
         public BarButtonItem()
         {
         }
 
         public BarButtonItem(BarManager manager, string caption)
         {
+            _Manager = manager;
             Caption = caption;
+        }
+
+        public BarButtonStyle ButtonStyle { get; set; }
+
+        /// <summary>Check buttons of the manager sharing a GroupIndex other than 0 are pressed one at a time.</summary>
+        public int GroupIndex { get; set; }
+
+        internal override void OnPressed()
+        {
+            if (ButtonStyle != BarButtonStyle.Check || GroupIndex == 0 || _Manager == null)
+                return;
+            foreach (BarButtonItem other in _Manager.Items.OfType<BarButtonItem>())
+                if (other != this && other.Down && other.ButtonStyle == BarButtonStyle.Check && other.GroupIndex == GroupIndex)
+                    other.Down = false;
         }
     }
 
@@ -497,6 +531,8 @@ namespace DevExpress.XtraBars
                     }
                 }
             }
+            // Items back from the overflow keep their overflow places until a second layout.
+            _Strip.VisibleChanged += (s, e) => ((ToolStrip)s).PerformLayout();
             Controls.Add(_Strip);
             Height = _Strip.GetPreferredSize(Size.Empty).Height;
         }

@@ -727,7 +727,7 @@ namespace DevExpress.XtraPrinting
             _PrintingSystem = ps;
             PrintControl = new PrintControl(this);
             Text = "Print Preview";
-            Size = new Size(800, 900);
+            Size = new Size(800, Math.Min(900, Screen.PrimaryScreen.WorkingArea.Height));
             StartPosition = FormStartPosition.CenterParent;
             ToolStrip strip = new ToolStrip();
             strip.Items.Add(new ToolStripButton("Print", null, (s, e) => PrintPages()));

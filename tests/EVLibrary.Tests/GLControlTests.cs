@@ -73,6 +73,24 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
+        public void FirstZoomAllFitsDataAtSiteCoordinates()
+        {
+            using (GLView view = new GLView())
+            {
+                ILayer layer = view.Owner.LayerManager.LayerByID(1);
+                layer.LayerColor = LayerColour;
+                T3DVector a = new T3DVector(391900, 6464500, 300), b = new T3DVector(391950, 6464540, 320);
+                view.Owner.AddEntity(new PolylineClass(PolylineClassType.Polyline, layer, new[] { a, b }));
+                view.Owner.RefreshViews();
+                view.Control.ZoomAll();
+
+                Assert.True(view.Control.ClientRectangle.Contains(view.Control.WorldToScreen(a)));
+                Assert.True(view.Control.ClientRectangle.Contains(view.Control.WorldToScreen(b)));
+                Assert.True(HasColourNear(view.Control.GetScreenBitmap(), view.Control.WorldToScreen(T3DVector.FindIntermediate(a, b, 0.5)), LayerColour));
+            }
+        }
+
+        [Fact]
         public void ViewWithoutDataDrawsTheNoDataText()
         {
             using (GLView view = new GLView(attach: false))

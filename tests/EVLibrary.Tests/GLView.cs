@@ -40,7 +40,6 @@ namespace EVLibrary.Tests
             glc.Perspective = false;
             glc.ShowAxes = false;
             glc.ShowGrid = false;
-            glc.BlackBackground = false;
             return glc;
         }
 
