@@ -599,6 +599,7 @@ namespace Galmevo.EVLibrary
 
             // otherwise expand outwards until we reach the end of the elevation coverage
             resultCol = new List<T3DVector>();
+            CalcElevationLocal(p2, ref Tri1);   // a point found by the walks still has P1's Z
             resultCol.Add(InvTransform(p2));
             PolarVector vec2 = new PolarVector(p2, bearing, VECHORIZ, step);
             do

@@ -102,13 +102,15 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// Right-handed rotation about axis through the origin, the same sense as T3DVector.Rotate.
-        /// The caller's axis is left unchanged.
+        /// Rotation about axis through the origin, clockwise as seen from the axis tip (the opposite
+        /// sense to T3DVector.Rotate): SelectTool measures its angle in window coordinates (y down)
+        /// and turns about the screen normal, which points at the viewer, so the selection follows
+        /// the pointer. The caller's axis is left unchanged.
         /// </summary>
         public void RotateAboutAxis(T3DVector axis, double angle)
         {
             // CreateArbitraryRotate negates the angle and normalizes its argument in place.
-            Combine(T3DTransMatrix.CreateArbitraryRotate(new T3DVector(axis), -angle));
+            Combine(T3DTransMatrix.CreateArbitraryRotate(new T3DVector(axis), angle));
         }
 
         public void Scale(double x, double y, double z)

@@ -292,7 +292,7 @@ namespace EVLibrary.Tests
 
             var p = new T3DVector(11, 20, 5);
             t.ApplyTransform(p);
-            AssertNear(10, 21, 5, p);   // right-handed: +X turns to +Y
+            AssertNear(10, 19, 5, p);   // clockwise seen from +Z: +X turns to -Y
 
             t.ApplyInversion(p);
             AssertNear(11, 20, 5, p);
@@ -313,7 +313,7 @@ namespace EVLibrary.Tests
             u.RotateAboutAxis(axis, 0.3);
             u.ReadyToUse();
             var v = new T3DTransform();
-            v.RotateAboutZ(0.3);
+            v.RotateAboutZ(-0.3);   // RotateAboutZ is right-handed, RotateAboutAxis the other way
             v.ReadyToUse();
             var q = new T3DVector(3, -1, 2);
             var expected = v.Transform(q);

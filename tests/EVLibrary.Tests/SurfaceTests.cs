@@ -54,6 +54,12 @@ namespace EVLibrary.Tests
             Assert.All(section, q => Assert.Equal(PlaneZ(q.X, q.Y), q.Z, 9));
             Assert.All(Enumerable.Range(1, section.Count - 1), i => Assert.Equal(0.1, T3DVector.Distance3D(section[i - 1], section[i]), 9));
             Assert.All(new[] { section[0], section[section.Count - 1] }, q => Assert.InRange(Math.Min(Math.Min(q.X, q.Y), Math.Min(10 - q.X, 10 - q.Y)), 0.0, 0.1));
+
+            // From a P1 off the surface the walk east finds the surface, and its first point too lies on it.
+            var flat = new EVRotatedDelaunay(new T3DTransform(), PlanePoints());
+            flat.CreateSection(new T3DVector(-5, 5, 0), Math.PI / 2, out List<T3DVector> fromOutside);
+            Assert.InRange(fromOutside[0].X, 0.0, 0.1);
+            Assert.All(fromOutside, q => Assert.Equal(PlaneZ(q.X, q.Y), q.Z, 9));
         }
 
         [Fact]

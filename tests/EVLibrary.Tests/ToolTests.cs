@@ -197,17 +197,19 @@ namespace EVLibrary.Tests
                 Near(f.World(l1), line.CoordsList[0]);
 
                 // Shift-drag turns the line about its centre by the angle the pointer sweeps, a
-                // quarter turn here, as one committed undo step: a delete after it is undone alone.
+                // quarter turn clockwise on screen here (left of the centre to above it), so the left
+                // end goes to the top and the right end to the bottom, as one committed undo step: a
+                // delete after it is undone alone.
                 f.Click(lm);
                 ViewFixture.SetKey(Keys.ShiftKey, true);
                 f.Drag(new Point(130, 140), new Point(150, 120));
                 ViewFixture.SetKey(Keys.ShiftKey, false);
-                Near(f.World(lm), T3DVector.FindIntermediate(line.CoordsList[0], line.CoordsList[1], 0.5), 1e-3);
-                Assert.Equal(f.World(lm).X, line.CoordsList[0].X, 3);
+                Near(f.World(new Point(150, 100)), line.CoordsList[0], 1e-3);
+                Near(f.World(new Point(150, 180)), line.CoordsList[1], 1e-3);
                 f.Key(Keys.Delete);
                 f.Owner.UndoManager.Undo();
                 Assert.Contains(line, f.Owner.Entities());
-                Assert.Equal(f.World(lm).X, line.CoordsList[0].X, 3);
+                Near(f.World(new Point(150, 100)), line.CoordsList[0], 1e-3);
                 f.Owner.UndoManager.Undo();
                 Near(f.World(l1), line.CoordsList[0]);
 
