@@ -514,9 +514,9 @@ namespace Galmevo.EVLibrary
 		/// <param name="rotate">The transform that translates the center of object to origin before rotation</param>
 		public override void TransformMove( T3DTransform aMoveTrans, double angle, double scale, T3DTransform rotate, bool provUndo )
 		{
-			// scale and angle are passed to the base in the opposite order from this method's own
+			// angle and scale are passed to the base in the same order as this method's own
 			// parameters.
-			base.TransformMove( aMoveTrans, scale, angle, rotate, provUndo );
+			base.TransformMove( aMoveTrans, angle, scale, rotate, provUndo );
 			aMoveTrans.ApplyTransform( this._StartCoords );
 			aMoveTrans.ApplyTransform( this._EndCoords );
 			this.MovedFlag = true;
