@@ -162,8 +162,6 @@ namespace Galmevo.EVLibrary
             double remain = dist;
             for (int i = 0; i < _Coords.Count - 1; i++)
             {
-                // Only open segments are walked here, so the closing edge a polygon adds in
-                // LineLength is never reached by the walk.
                 double length = T3DVector.Distance3D(_Coords[i], _Coords[i + 1]);
                 if (remain < length)
                 {
@@ -175,8 +173,19 @@ namespace Galmevo.EVLibrary
                 }
                 else remain -= length;
             }
-            // Reached only if the walk runs out before the total length, which can happen for a
-            // polygon whose perimeter includes the closing edge.
+            // A polygon distance left over after the open segments lies on the closing edge.
+            if (_PolylineType == PolylineClassType.Polygon)
+            {
+                double closing = T3DVector.Distance3D(_Coords[_Coords.Count - 1], _Coords[0]);
+                if (closing > 0)
+                {
+                    PolarVector pv3 = new PolarVector(_Coords[_Coords.Count - 1], _Coords[0]);
+                    pv3.StartPt.AssignData(T3DVector.FindIntermediate(_Coords[_Coords.Count - 1], _Coords[0], Math.Min(remain / closing, 1)));
+                    return pv3;
+                }
+            }
+            // Reached only if the walk runs out before the total length and no closing edge
+            // applies.
             return null;
         }
 
@@ -217,6 +226,17 @@ namespace Galmevo.EVLibrary
                 }
                 else
                     remain -= length;
+            }
+            // A polygon distance left over after the open segments lies on the closing edge.
+            if (_PolylineType == PolylineClassType.Polygon)
+            {
+                double closing = T3DVector.Distance2D(_Coords[_Coords.Count - 1], _Coords[0]);
+                if (closing > 0)
+                {
+                    PolarVector pv3 = new PolarVector(_Coords[_Coords.Count - 1], _Coords[0]);
+                    pv3.StartPt.AssignData(T3DVector.FindIntermediate(_Coords[_Coords.Count - 1], _Coords[0], Math.Min(remain / closing, 1)));
+                    return pv3;
+                }
             }
             return null;
         }
