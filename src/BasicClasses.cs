@@ -604,7 +604,14 @@ namespace Galmevo.EVLibrary
 		public override void Rotate(double angleRotate, T3DVector normal, T3DTransform trans)
 		{
 			base.Rotate(angleRotate, normal, trans);
+			T3DVector upTip = _Coords + _UpVector;
+			T3DVector normalTip = _Coords + _Normal;
 			trans.ApplyTransform(_Coords);
+			trans.ApplyTransform(upTip);
+			trans.ApplyTransform(normalTip);
+			_UpVector = upTip - _Coords;
+			_Normal = normalTip - _Coords;
+			UpdateTextExtents();
             AfterMove();
 		}
 
