@@ -159,12 +159,13 @@ namespace Galmevo.EVLibrary
         }
 
         /// <summary>
-        /// Unlike ArrowTool, Close first commits any circle spanned by the centre and current
+        /// Unlike ArrowTool, Close first commits a pending circle spanned by the centre and current
         /// point.
         /// </summary>
         protected override void mnuClose_Click(object sender, EventArgs e)
         {
-            AddEntity();
+            if (_Active)
+                AddEntity();
             _Active = false;
             _Manager.CloseTool(this);
             _Manager.EditView.RefreshViewImmediate();
@@ -183,7 +184,8 @@ namespace Galmevo.EVLibrary
 
         private void mnuFinishEntry_Click(object sender, EventArgs e)
         {
-            AddEntity();
+            if (_Active)
+                AddEntity();
             _Active = false;
             SetProgressStatus(0, "");
             _Manager.EditView.RefreshViewImmediate();

@@ -101,6 +101,20 @@ namespace EVLibrary.Tests
 
                 f.Owner.UndoManager.Undo();
                 Assert.Empty(f.Owner.Entities());
+
+                if (kind == "circle")
+                {
+                    // A circle cancelled from the popup menu is not added when the tool is closed.
+                    f.Click(P1);
+                    f.MoveTo(P2);
+                    foreach (string caption in new[] { Galmevo.EVLibrary.Properties.strResources.stCancelEntry, Galmevo.EVLibrary.Properties.strResources.stCloseTool })
+                    {
+                        f.Tm.ContextMenu.ShowPopup(f.Glc.PointToScreen(P2));
+                        ViewFixture.Press(f.Tm.ContextMenu.ItemLinks.Select(l => l.Item).Single(i => i?.Caption == caption));
+                    }
+                    Assert.Same(f.Select, f.Tm.CurrentTool);
+                    Assert.Empty(f.Owner.Entities());
+                }
             }
         }
 
