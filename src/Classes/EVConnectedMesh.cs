@@ -227,9 +227,9 @@ namespace Galmevo.EVLibrary.Classes
 
         private int WhichEdgeAdjacent(EVMeshTriRef t1, EVMeshTriRef t2)
         {
-            if (_Faces[t1._Edges[0]].Equals(t2)) return 0;
-            if (_Faces[t1._Edges[1]].Equals(t2)) return 1;
-            if (_Faces[t1._Edges[2]].Equals(t2)) return 2;
+            if (t1._Edges[0] != -1 && _Faces[t1._Edges[0]].Equals(t2)) return 0;
+            if (t1._Edges[1] != -1 && _Faces[t1._Edges[1]].Equals(t2)) return 1;
+            if (t1._Edges[2] != -1 && _Faces[t1._Edges[2]].Equals(t2)) return 2;
 
             throw new Exception("invalid adjacency");
         }
@@ -296,6 +296,9 @@ namespace Galmevo.EVLibrary.Classes
             // Deep copies, so the clone and the source never share vertex or face objects.
             _Vertices = cm._Vertices.DeepCloneList<T3DVector>();
             _Faces = cm._Faces.DeepCloneList<EVMeshTriRef>();
+            _Extents = new T3DRectPrism();
+            _ConvexHull = new List<T3DVector>();
+            SetExtents(_Extents);
         }
 
         public override void GetExtents(T3DRectPrism rect)
@@ -356,6 +359,9 @@ namespace Galmevo.EVLibrary.Classes
 
             r.ReadList("Vertices", _Vertices);
             r.ReadList("Faces", _Faces);
+            _Extents = new T3DRectPrism();
+            _ConvexHull = new List<T3DVector>();
+            SetExtents(_Extents);
         }
 
         public override void WriteXml(XmlWriter writer)
@@ -1065,13 +1071,19 @@ namespace Galmevo.EVLibrary.Classes
             t2._Edges[e2] = outOfReach;
             t2._Edges[(e2 + 2) % 3] = it1;
 
-            // Both outer neighbours are read through _Faces, so each index must be a real face and
-            // not -1.
-            EVMeshTriRef t3 = _Faces[t1._Edges[e1]];
-            t3._Edges[WhichEdgeAdjacent(t3, it2)] = it1;
+            // Both outer neighbours are read through _Faces; an open side (-1) has no neighbour
+            // to relink.
+            if (t1._Edges[e1] != -1)
+            {
+                EVMeshTriRef t3 = _Faces[t1._Edges[e1]];
+                t3._Edges[WhichEdgeAdjacent(t3, it2)] = it1;
+            }
 
-            EVMeshTriRef t4 = _Faces[t2._Edges[e2]];
-            t4._Edges[WhichEdgeAdjacent(t4, it1)] = it2;
+            if (t2._Edges[e2] != -1)
+            {
+                EVMeshTriRef t4 = _Faces[t2._Edges[e2]];
+                t4._Edges[WhichEdgeAdjacent(t4, it1)] = it2;
+            }
         }
 
         /// <summary>
@@ -1398,6 +1410,9 @@ namespace Galmevo.EVLibrary.Classes
                 if (t.IsWithin(res, out edgeIndex))
                     return res;
 
+                if (triRef._Edges[edgeIndex] == -1)
+                    return null;
+
                 triRef = _Faces[triRef._Edges[edgeIndex]];
                 t = GetSimpleTriangle(triRef);
 
@@ -1468,7 +1483,7 @@ namespace Galmevo.EVLibrary.Classes
             EVMeshTriRef oppTriRef = _Faces[triRef._Edges[(inEdge + 1) % 3]];
             SimpleTriangle oppTri = GetSimpleTriangle(oppTriRef);
 
-            while (oppTriRef != triRef)
+            while (oppTriRef != _triRef)
             {
                 p = oppTri.FindIntersectionWhichEdgeWithPlane(plane, out whichEdge);
                 if (p != null)
@@ -1477,7 +1492,9 @@ namespace Galmevo.EVLibrary.Classes
                     return p;
                 }
 
-                oppTriRef = _Faces[_triRef._Edges[(_inEdge + 1) % 3]];
+                inEdge = WhichEdgeAdjacent(oppTriRef, triRef);
+                triRef = oppTriRef;
+                oppTriRef = _Faces[triRef._Edges[(inEdge + 1) % 3]];
                 oppTri = GetSimpleTriangle(oppTriRef);
             }
             return null;
@@ -1524,6 +1541,7 @@ namespace Galmevo.EVLibrary.Classes
                         return res;
                     }
                     res.Add(inP);
+                    GetSimpleTriangle(startTriRef).FindIntersectionWhichEdgeWithPlane(plane, out whichEdge);
                 }
                 inEdge = WhichEdgeAdjacent(_Faces[startTriRef._Edges[whichEdge]], startTriRef);
                 startTriRef = _Faces[startTriRef._Edges[whichEdge]];

@@ -133,6 +133,13 @@ namespace EVLibrary.Tests
             Assert.True(mesh.Validate());
             Assert.All(faces, f => Assert.DoesNotContain(-1, f._Edges));
             Assert.Equal(24.0, mesh.GetVolume(), 9);
+
+            // A copy has the same extents and hull.
+            var copy = (EVConnectedMesh)mesh.Clone();
+            var box = new T3DRectPrism();
+            copy.GetExtents(box);
+            Assert.Equal(new[] { 0.0, 0, 0, 2, 3, 4 }, new[] { box.MinX, box.MinY, box.MinZ, box.MaxX, box.MaxY, box.MaxZ });
+            Assert.Equal(mesh.Grips().Count(), copy.Grips().Count());
         }
 
         [Fact]
