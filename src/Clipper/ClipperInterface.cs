@@ -55,9 +55,8 @@ namespace Galmevo.EVLibrary.Clipper
             PolyTree result = new PolyTree();
             clipper.Execute(ClipType.ctIntersection, result, PolyFillType.pftEvenOdd);
 
-            // Only open paths are read from the tree, so when closed is true the closed result
-            // paths are not returned.
-            List<List<IntPoint>> result2 = ClipperLib.Clipper.OpenPathsFromPolyTree(result);
+            // Open paths are read from the tree for an open polyline, closed paths for a closed one.
+            List<List<IntPoint>> result2 = closed ? ClipperLib.Clipper.ClosedPathsFromPolyTree(result) : ClipperLib.Clipper.OpenPathsFromPolyTree(result);
             List<List<T3DVector>> result3 = new List<List<T3DVector>>();
             foreach (List<IntPoint> pts in result2)
             {

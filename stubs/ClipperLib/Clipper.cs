@@ -53,11 +53,13 @@ namespace ClipperLib
     public delegate void ZFillCallback(IntPoint bot1, IntPoint top1, IntPoint bot2, IntPoint top2, ref IntPoint pt);
 
     /// <summary>
-    /// The solution of Execute as a tree; only its open paths are read (OpenPathsFromPolyTree).
+    /// The solution of Execute as a tree; its open and closed paths are read
+    /// (OpenPathsFromPolyTree, ClosedPathsFromPolyTree).
     /// </summary>
     public class PolyTree
     {
         internal List<List<IntPoint>> _Open = new List<List<IntPoint>>();
+        internal List<List<IntPoint>> _Closed = new List<List<IntPoint>>();
     }
 
     /// <summary>
@@ -264,11 +266,19 @@ namespace ClipperLib
             polytree._Open.Clear();
             foreach (C2.Path64 path in open)
                 polytree._Open.Add(FromPath64(path));
+            polytree._Closed.Clear();
+            foreach (C2.Path64 path in C2.Clipper.PolyTreeToPaths64(tree))
+                polytree._Closed.Add(FromPath64(path));
         }
 
         public static List<List<IntPoint>> OpenPathsFromPolyTree(PolyTree polytree)
         {
             return polytree._Open;
+        }
+
+        public static List<List<IntPoint>> ClosedPathsFromPolyTree(PolyTree polytree)
+        {
+            return polytree._Closed;
         }
 
         /// <summary>

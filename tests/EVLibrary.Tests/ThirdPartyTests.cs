@@ -95,8 +95,10 @@ namespace EVLibrary.Tests
             Assert.Single(own);
             Assert.Equal(new[] { 25.0, 75.0 }, own[0].OrderBy(v => v.X).Select(v => Math.Round(v.Z, 3)));
             Assert.Equal(new[] { 0.0, 10.0 }, polygon[0].OrderBy(v => v.X).Select(v => Math.Round(v.Z, 3)));
-            // A closed subject gives closed paths, which are not returned.
-            Assert.Empty(ClipperInterface.IntersectPolygonPolyline(A, B, true));
+            // A closed subject gives the closed overlap.
+            var closed = ClipperInterface.IntersectPolygonPolyline(A, B, true);
+            Assert.Single(closed);
+            Assert.Equal(25, Area(closed[0]), 3);
         }
 
         [Fact]
