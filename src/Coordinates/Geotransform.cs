@@ -29,14 +29,15 @@ namespace Galmevo.EVLibrary.Coordinates
         /// <returns></returns>
         public static Bitmap GetBitmap(string filename)
         {
-            // The stream is passed to the decoder and never closed here, so the file stays open
-            // with read sharing after the call.
-            Stream imageStreamSource = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-            TiffBitmapDecoder decoder = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.None, BitmapCacheOption.Default);
-            // Only the first page of a multi-page TIFF is used.
-            BitmapSource bitmapSource = decoder.Frames[0];
+            // The stream is passed to the decoder and closed once the bitmap has been built.
+            using (Stream imageStreamSource = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                TiffBitmapDecoder decoder = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.None, BitmapCacheOption.Default);
+                // Only the first page of a multi-page TIFF is used.
+                BitmapSource bitmapSource = decoder.Frames[0];
 
-            return BitmapFromSource(bitmapSource);
+                return BitmapFromSource(bitmapSource);
+            }
         }
 
         /// <summary>
@@ -61,6 +62,8 @@ namespace Galmevo.EVLibrary.Coordinates
 
                 // top left position
                 var tagvalues = tif.GetField(TiffTag.GEOTIFF_MODELTIEPOINTTAG);
+                if (tagvalues == null)
+                    return false;
                 // Element 1 holds the raw tie-point doubles; bytes 24 and 32 are the fourth and
                 // fifth doubles, the model X and Y tied to the raster point.
                 var tagvalue1 = tagvalues[1];
@@ -70,6 +73,8 @@ namespace Galmevo.EVLibrary.Coordinates
 
                 // Initial pixel size and origin
                 tagvalues = tif.GetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG);
+                if (tagvalues == null)
+                    return false;
                 tagvalue1 = tagvalues[1];
                 bytearray1 = tagvalue1.GetBytes();
 
@@ -103,8 +108,9 @@ namespace Galmevo.EVLibrary.Coordinates
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(source));
                 enc.Save(outStream);
-                // The stream is disposed after the Bitmap is built from it.
-                bitmap = new Bitmap(outStream);
+                // A copy is taken so the returned Bitmap does not depend on the disposed stream.
+                using (var streamBitmap = new Bitmap(outStream))
+                    bitmap = new Bitmap(streamBitmap);
             }
             return bitmap;
         }
