@@ -589,13 +589,13 @@ namespace Galmevo.EVLibrary
 				case 2:
 					{
 						T3DVector p12, p13;
-						if (p1.Y > yCutoff)
+						if (p1.Y >= yCutoff)
 						{
 							p12 = FindTriSideIntercept(p1, p2, yCutoff);
 							p13 = FindTriSideIntercept(p1, p3, yCutoff);
 							return CalcVolume(p1, p12, p13, aRef);
 						}
-						else if (p2.Y > yCutoff)
+						else if (p2.Y >= yCutoff)
 						{
 							p12 = FindTriSideIntercept(p2, p3, yCutoff);
 							p13 = FindTriSideIntercept(p2, p1, yCutoff);
