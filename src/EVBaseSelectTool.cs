@@ -171,7 +171,7 @@ namespace Galmevo.EVLibrary
       {
         if (_InfoBox != null)
         {
-          _InfoBox.Hide();
+          _InfoBox.Close();
           _InfoBox = null;
         }
         _InfoBox = new frmInfoBox();
@@ -202,7 +202,7 @@ namespace Galmevo.EVLibrary
     {
       if (_InfoBox != null)
       {
-        _InfoBox.Hide();
+        _InfoBox.Close();
         _InfoBox = null;
       }
       _InfoObject = null;

@@ -229,7 +229,7 @@ namespace Galmevo.EVLibrary
                 {
                     if (_InfoBox != null)
                     {
-                        _InfoBox.Hide();
+                        _InfoBox.Close();
                         _InfoBox = null;
                     }
 
@@ -256,7 +256,7 @@ namespace Galmevo.EVLibrary
             {
                 if (_InfoBox != null)
                 {
-                    _InfoBox.Hide();
+                    _InfoBox.Close();
                     _InfoBox = null;
                 }
 
@@ -295,7 +295,7 @@ namespace Galmevo.EVLibrary
             _InfoTimerHide.Stop();
             if (_InfoBox != null)
             {
-                _InfoBox.Hide();
+                _InfoBox.Close();
                 _InfoBox = null;
             }
 
