@@ -187,8 +187,8 @@ namespace Galmevo.EVLibrary
 
             float conversionToDisplayUnits = (float)UnitsMgr.Convert(1.0, UnitType.Distance);
             // Uses the step from the last on-screen planar draw, so the printed lines match what
-            // was shown.
-            double dGrid = _LastGridSpacing;
+            // was shown. Without one, the step is picked the same way the screen picks it.
+            double dGrid = _LastGridSpacing > 0 ? _LastGridSpacing : Math.Max(_SimpleGridSpacing, Utilities.NiceNum(height * conversionToDisplayUnits / 20.0f, false)) / conversionToDisplayUnits;
 
             Color gridColour = Color.Gray;
             Brush brushText = System.Drawing.Brushes.Gray;
@@ -624,7 +624,7 @@ namespace Galmevo.EVLibrary
                     // The loops below step outward from the start line, so a far-off start would
                     // emit a very large number of vertices.
                     if (Math.Abs(pty - gridExtents.Left) / dGrid > 100 || Math.Abs(ptz - gridExtents.Top) / dGrid > 100)
-                        return;
+                        break;
                     viewBrk = gridExtents.Left;
                     depthBrk = gridExtents.Right;
                     ytext = gridExtents.Top;
@@ -722,7 +722,7 @@ namespace Galmevo.EVLibrary
                                                  (float)height);
 
                     if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(ptz - gridExtents.Top) / dGrid > 100)
-                        return;
+                        break;
 
                     viewBrk = gridExtents.Left;
                     depthBrk = gridExtents.Right;
@@ -812,7 +812,7 @@ namespace Galmevo.EVLibrary
                             (float)height);
 
                     if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(pty - gridExtents.Top) / dGrid > 100)
-                        return;
+                        break;
 
                     viewBrk = gridExtents.Left;
                     depthBrk = gridExtents.Right;
