@@ -170,7 +170,7 @@ namespace Galmevo.EVLibrary
             foreach( var box in boxes)
             {
                 GL.LineWidth( 2);
-                GL.Begin( PrimitiveType.Polygon);
+                GL.Begin( PrimitiveType.LineStrip);
                 GL.Vertex2( box.Left, Height - box.Top);
                 GL.Vertex2( box.Right, Height - box.Top);
                 GL.Vertex2( box.Right, Height - box.Bottom);
@@ -288,12 +288,12 @@ namespace Galmevo.EVLibrary
             {
                 ScreenToViewPlane((dragRect.Left + dragRect.Right) / 2, (dragRect.Top + dragRect.Bottom) / 2, out var xCentre, out var yCentre, out var zCentre);
                 _Viewport.WorldCentre.AssignValues( xCentre, yCentre, zCentre);
-                // This uses integer division, so the ratios are truncated before they are
-                // compared. The axis with the tighter fit sets the new eye distance.
-                if( Width / dragRect.Width < Height / dragRect.Height)
-                    _Viewport.EyeDistance = (_Viewport.EyeDistance * dragRect.Height) / Height;
-                else
+                // Cross-multiplying compares aspect ratios without division. The axis with the
+                // tighter fit sets the new eye distance.
+                if( dragRect.Width * Height > dragRect.Height * Width)
                     _Viewport.EyeDistance = (_Viewport.EyeDistance * dragRect.Width) / Width;
+                else
+                    _Viewport.EyeDistance = (_Viewport.EyeDistance * dragRect.Height) / Height;
             }
             else
             {
@@ -657,8 +657,8 @@ namespace Galmevo.EVLibrary
 
         /// <summary>
         /// The extents passed in choose the centre and the fit. _DataExtents is still recomputed,
-        /// and inflated by 0.5 when it is thinner than 1 unit. In perspective mode this returns
-        /// after re-centring, with no projection update or viewport event.
+        /// and inflated by 0.5 when it is thinner than 1 unit. In perspective mode this only
+        /// re-centres the view, without fitting the extents.
         /// </summary>
         public void ZoomAll( T3DRectPrism dataExtents)
         {
@@ -670,7 +670,13 @@ namespace Galmevo.EVLibrary
             _Viewport.WorldCentre = dataExtents.Centre();
             _Viewport.WorldOrigin = _Viewport.WorldOrigin;
 
-            if( _Viewport.Perspective) return;
+            if( _Viewport.Perspective)
+            {
+                ProjectionChanged();
+                Invalidate();
+                _ViewportChanged?.Invoke( this);
+                return;
+            }
 
             if( Single.IsNaN( _Viewport.EyePoint.X))
                 _Viewport.EyePoint = OpenTK.Vector3.Add( new OpenTK.Vector3( 0, 0, 1), _Viewport.CentreView);
