@@ -822,6 +822,7 @@ namespace Galmevo.EVLibrary
 			}
 			_TextPrinter.Print(s, _Font, color, RectangleF.Empty, TextPrinterOptions.Default);
 			_TextPrinter.End();
+			_Font.Dispose();
 		}
 
 		/// <summary>
