@@ -304,7 +304,7 @@ namespace Galmevo.EVLibrary
 
             OpenTK.Vector3 c = WorldToVector3(centre);
             if (startAng < 0) startAng += Math.PI * 2;
-            if (endAng < 0) endAng += Math.PI * 2;
+            if (endAng < startAng) endAng += Math.PI * 2;
             double x = startAng;
             for (int t = 0; t < ntris + 1; ++t)
             {
@@ -522,7 +522,7 @@ namespace Galmevo.EVLibrary
                 case ViewType.Skew:
                     // An eye almost perpendicular to Z, with a dot product under 0.1, is treated
                     // as an elevation and snapped to the X/Y orientation.
-                    if (OpenTK.Vector3.Dot(vEye, Vector3.UnitZ) < 0.1) //Elevation
+                    if (Math.Abs(OpenTK.Vector3.Dot(vEye, Vector3.UnitZ)) < 0.1) //Elevation
                     {
                         _Viewport.SetOrientation(Vector3.UnitX, Vector3.UnitY);
                     }
