@@ -317,6 +317,7 @@ namespace Galmevo.EVLibrary
             GL.End();
             GL.Disable(EnableCap.Blend);
             GL.Disable(EnableCap.Texture2D);
+            GL.DeleteTexture(texture);
             // Maps the label height from texture space back to the measured text: the texture was
             // padded up to a power of two, so only size.Height of texsize.Height rows hold text.
             // Example: text 40 px high in a 64 px texture gives upSize = upvec * 40 / 64.
