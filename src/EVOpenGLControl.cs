@@ -269,9 +269,9 @@ namespace Galmevo.EVLibrary
 			string[] array = GL.GetString(StringName.Extensions).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (var item in array)
             {
-                // Hashtable.Add throws on a duplicate key, so a repeated extension name in the
-                // string would raise an exception here.
-                extensions.Add(item, item);
+                // The indexer overwrites a duplicate key, so a repeated extension name in the
+                // string is simply stored once.
+                extensions[item] = item;
             }
             return extensions.Contains("GL_ARB_texture_non_power_of_two");
         }
