@@ -659,7 +659,7 @@ namespace Galmevo.EVLibrary
 			// more than 100 means something fishy, widen the median filter until the steps are reasonable
 			do
             {
-				res = new EVPolyline(closed, points);
+				res = new EVPolyline(closed, from x in points select new T3DVector(x));
 				res.ApplyMedianFilterToElevation(filterWidth);
 				filterWidth++;
 			} while (res.MaxElevationDiff() > 50 && filterWidth < 20);
