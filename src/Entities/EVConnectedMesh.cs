@@ -372,7 +372,7 @@ namespace Galmevo.EVLibrary.Entities
             // count.
             EVDxfHelper.WriteGroup(sb, 70, 64);
             EVDxfHelper.WriteGroup(sb, 71, _Vertices.Count);
-            EVDxfHelper.WriteGroup(sb, 70, _Faces.Count);
+            EVDxfHelper.WriteGroup(sb, 72, _Faces.Count);
 
             foreach (T3DVector v in _Vertices)
             {
@@ -583,9 +583,13 @@ namespace Galmevo.EVLibrary.Entities
             base.AssignData(anObj, assignType);
 
             // Vertices and faces are deep-cloned, so the copy shares no geometry with the source.
-            // Extents and hull are not rebuilt here.
+            // Extents and hull are then rebuilt from the copied data.
             _Vertices = AdapaUtils.DeepCloneList<T3DVector>(mesh._Vertices);
             _Faces = AdapaUtils.DeepCloneList<EVMeshTriRef>(mesh._Faces);
+            _Extents = new T3DRectPrism();
+            _ConvexHull = new List<T3DVector>();
+            _Octree = null;
+            SetExtents(_Extents);
         }
 
         /// <summary>
@@ -1365,13 +1369,19 @@ namespace Galmevo.EVLibrary.Entities
             t2._Edges[(edge2 + 2) % 3] = it1;
 
             // these triangles need to be changed
-            EVMeshTriRef t2_1 = _Faces[t1._Edges[edge1]];
-            int e1 = WhichEdgeAdjacent(t2_1, it2);
-            t2_1._Edges[e1] = it1;
+            if (t1._Edges[edge1] != -1)
+            {
+                EVMeshTriRef t2_1 = _Faces[t1._Edges[edge1]];
+                int e1 = WhichEdgeAdjacent(t2_1, it2);
+                t2_1._Edges[e1] = it1;
+            }
 
-            EVMeshTriRef t1_2 = _Faces[t2._Edges[edge2]];
-            int e2 = WhichEdgeAdjacent(t1_2, it1);
-            t1_2._Edges[e2] = it2;
+            if (t2._Edges[edge2] != -1)
+            {
+                EVMeshTriRef t1_2 = _Faces[t2._Edges[edge2]];
+                int e2 = WhichEdgeAdjacent(t1_2, it1);
+                t1_2._Edges[e2] = it2;
+            }
         }
 
         public void FlipEdges()
@@ -1578,6 +1588,8 @@ namespace Galmevo.EVLibrary.Entities
                 int edge;
                 if (t.IsWithin(intP, out edge))
                     return intP;
+                if (triRef._Edges[edge] == -1)
+                    return null;
                 triRef = _Faces[triRef._Edges[edge]];
                 t = GetSimpleTriangle(triRef);
                 j++;
@@ -1644,6 +1656,7 @@ namespace Galmevo.EVLibrary.Entities
             // step finds nothing.
             EVMeshTriRef neighbourtt = _Faces[tt._Edges[(tInE + 1) % 3]];
             SimpleTriangle neighbourt = GetSimpleTriangle(neighbourtt);
+            EVMeshTriRef prevtt = tt;
             while (neighbourtt != tt)
             {
                 intP = neighbourt.FindIntersectionWhichEdgeWithPlane(plane, out outEdge);
@@ -1653,7 +1666,11 @@ namespace Galmevo.EVLibrary.Entities
                     return intP;
                 }
 
-                neighbourtt = _Faces[_triRef._Edges[(_inEdge + 1) % 3]];
+                int adjIn = neighbourtt.IndexOfEdge(_Faces.IndexOf(prevtt));
+                prevtt = neighbourtt;
+                if (neighbourtt._Edges[(adjIn + 1) % 3] == -1)
+                    return null;
+                neighbourtt = _Faces[neighbourtt._Edges[(adjIn + 1) % 3]];
                 neighbourt = GetSimpleTriangle(neighbourtt);
             }
 
