@@ -351,32 +351,9 @@ namespace Galmevo.EVLibrary.FileImport3D
         {
             if (_Type == PrototypeType.Float)
             {
-                if (_IsSingle)
-                {
-                    // A single-precision field still at a default bound is treated as unbounded
-                    // and stored at 32 bits. The constructor sets these defaults to the Single
-                    // limits, so comparing against them detects bounds that were never narrowed.
-                    if (_FloatMinimum == Single.MinValue || _FloatMaximum == Single.MaxValue)
-                    {
-                        _NumBits = 32;
-                    }
-                    else
-                    { 
-                        // Same width rule as for integers, applied to the float range. Example: 0
-                        // to 1023 gives log2(1024) = 10 bits.
-                        _NumBits = Convert.ToInt32(Math.Ceiling(Math.Log(_FloatMaximum - _FloatMinimum + 1.0, 2)));
-                    }
-                    
-                }
-                else
-                    if (_FloatMinimum == Double.MinValue || _FloatMaximum == Double.MaxValue)
-                {
-                    _NumBits = 64;
-                }
-                else
-                { 
-                    _NumBits = Convert.ToInt32(Math.Ceiling(Math.Log(_FloatMaximum - _FloatMinimum + 1.0, 2)));
-                }
+                // Float values are stored at full single- or double-precision width, whatever the
+                // declared bounds.
+                _NumBits = _IsSingle ? 32 : 64;
             }
             if (_Type == PrototypeType.Integer || _Type == PrototypeType.ScaledInteger)
             {
