@@ -50,14 +50,14 @@ namespace Galmevo.EVLibrary.FileImport3D
                 Y = reader.ReadInt32();//(required)	4 bytes signed long Unscaled Y position.* 2147483647
                 Z = reader.ReadInt32();//(required)	4 bytes signed long	Unscaled Z position.* 2147483647
                 Intensity = reader.ReadUInt16();//(Optional)	2 bytes unsigned short The integer representing the reflectance (e.g., brightness) of the last return(unsigned) 65535
-                                                //bit 1byte 11100000 Return_Number: The return number for this point. E.g. 1 to five for LAS 1.2 or 1 to 15 for LAS 1.3-r13
+                                                //bit 1byte 00000111 Return_Number: The return number for this point. E.g. 1 to five for LAS 1.2 or 1 to 15 for LAS 1.3-r13
                 byte b = reader.ReadByte();//(required)	3 bits unsigned 7
-                // Mask 224 is 11100000, so the top three bits are shifted down by 5. For example,
-                // byte 0x49 gives return number 2 and number of returns 2.
-                Return_Number = (byte)((b & 224) >> 5);
-                Number_of_Returns = (byte)((b & 28) >> 2);//bit 00011100 Number_of_Returns: 3 bits	3 bits unsigned	7
-                Scan_Direction_Flag = (byte)((b & 2) >> 1);//bit 00000010 Scan_Direction_Flag: 1 bit 3 bits unsigned	7
-                Edge_of_Flight_Line = (byte)(b & 1);//bit 00000001 Edge_of_Flight_Line: 1 bit 3 bits unsigned	7
+                // Mask 7 is 00000111, so the low three bits hold the return number. For example,
+                // byte 0x49 gives return number 1 and number of returns 1.
+                Return_Number = (byte)(b & 7);
+                Number_of_Returns = (byte)((b & 56) >> 3);//bit 00111000 Number_of_Returns: 3 bits	3 bits unsigned	7
+                Scan_Direction_Flag = (byte)((b & 64) >> 6);//bit 01000000 Scan_Direction_Flag: 1 bit 3 bits unsigned	7
+                Edge_of_Flight_Line = (byte)((b & 128) >> 7);//bit 10000000 Edge_of_Flight_Line: 1 bit 3 bits unsigned	7
                 Classification = reader.ReadByte();//(required)	1 byte unsigned char
                 // Stored as a byte here, so a signed angle such as -90 reads as 166.
                 Scan_Angle_Rank = reader.ReadByte();//(required)	1 byte, signed char	Integer representation of the rounded scan angle between -90 and + 90	degrees (-90 degrees is nadir).
@@ -216,17 +216,17 @@ namespace Galmevo.EVLibrary.FileImport3D
             Z = reader.ReadInt32();//	4 bytes signed long	Unscaled Z position.* 2147483647
             Intensity = reader.ReadUInt16();//	2 bytes, unsigned short
             byte b = reader.ReadByte();//	Return_Number: bit fields in 1 byte
-            // Mask 240 takes the high four bits, so byte 0x21 gives a return number of 2.
-            Return_Number = (byte)((b & 240) >> 4);
-            // Masking with 0 always yields 0, so Number_of_Returns is never taken from the file
+            // Mask 15 takes the low four bits, so byte 0x21 gives a return number of 1.
+            Return_Number = (byte)(b & 15);
+            // The high four bits hold Number_of_Returns, so byte 0x21 gives 2 returns
             // here.
-            Number_of_Returns = (byte)(b & 0);
+            Number_of_Returns = (byte)((b & 240) >> 4);
             b = reader.ReadByte();
-            Classification_Flags = (byte)((b & 240) >> 4);//4 bits
-            // Mask 6 covers bits 1 and 2, but the shift is by 2, so the result uses only bit 2.
-            Scanner_Channel = (byte)((b & 6) >> 2);//2 bits	2 bits unsigned
-            Scan_Direction_Flag = (byte)((b & 2) >> 1);//Scan_Direction_Flag: 1 bit
-            Edge_of_Flight_Line = (byte)(b & 1);//	Edge_of_Flight_Line: 1 bit
+            Classification_Flags = (byte)(b & 15);//4 bits
+            // Mask 48 covers bits 4 and 5, shifted down by 4.
+            Scanner_Channel = (byte)((b & 48) >> 4);//2 bits	2 bits unsigned
+            Scan_Direction_Flag = (byte)((b & 64) >> 6);//Scan_Direction_Flag: 1 bit
+            Edge_of_Flight_Line = (byte)((b & 128) >> 7);//	Edge_of_Flight_Line: 1 bit
             Classification = reader.ReadByte();//1 byte, unsigned char
             User_Data = reader.ReadByte();//	1 byte, unsigned char
             Scan_Angle = reader.ReadInt16();//2 bytes signed short
