@@ -364,10 +364,16 @@ namespace Galmevo.EVLibrary.FileImport3D
 
         public void EndReadPoints()
         {
-            _BinaryReader.Close();
-            _BinaryReader.Dispose();
-            _FileStream.Close();
-            _FileStream.Dispose();
+            if (_BinaryReader != null)
+            {
+                _BinaryReader.Close();
+                _BinaryReader.Dispose();
+            }
+            if (_FileStream != null)
+            {
+                _FileStream.Close();
+                _FileStream.Dispose();
+            }
         }
     }
 
