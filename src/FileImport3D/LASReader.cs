@@ -89,7 +89,7 @@ namespace Galmevo.EVLibrary.FileImport3D
                 return;
             }
 
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (BinaryReader br = new BinaryReader(fs, Encoding.GetEncoding("iso-8859-1")))
                 {
@@ -117,7 +117,7 @@ namespace Galmevo.EVLibrary.FileImport3D
         /// </summary>
         public void OpenFile(string filename, bool readVariable, bool readExtended, int numPointsToKeep)
         {
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (BinaryReader br = new BinaryReader(fs, Encoding.GetEncoding("iso-8859-1")))
                 {
@@ -311,7 +311,7 @@ namespace Galmevo.EVLibrary.FileImport3D
                 WriteStatus(_ErrorMesage);
                 return;
             }
-            _FileStream = new FileStream(filename, FileMode.Open);
+            _FileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             _BinaryReader = new BinaryReader(_FileStream, Encoding.GetEncoding("iso-8859-1"));
 
             if (_Header == null)

@@ -177,7 +177,7 @@ namespace Galmevo.EVLibrary.FileImport3D
         {
             Console.WriteLine("Opening " + _Filename);
 
-            using (FileStream fs = new FileStream(_Filename, FileMode.Open))
+            using (FileStream fs = new FileStream(_Filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (BinaryReader br = _Reader = new BinaryReader(fs))
             {
                 _Root = new PodFileRoot(this);
