@@ -436,8 +436,8 @@ namespace Galmevo.EVLibrary
             //    we're trying to check the angle of the line that the MOUSE WENT TO, so the grip should be this point/coord
             // in the MeasurementTool, this is an about-face
 
-            T3DVector p1 = _TargetGrip == 0 ? poly.CoordsList[0] : poly.CoordsList[_SnappedToGrip];
-            T3DVector p2 = _TargetGrip == 0 ? poly.CoordsList[1] : poly.CoordsList[_SnappedToGrip - 1];
+            T3DVector p1 = _SnappedToGrip == 0 ? poly.CoordsList[0] : poly.CoordsList[_SnappedToGrip];
+            T3DVector p2 = _SnappedToGrip == 0 ? poly.CoordsList[1] : poly.CoordsList[_SnappedToGrip - 1];
             // invert the angle when we are above the existing line compared to free drawing
             if (!GetLineSegmentForDiagonal(p1, p2, out sin, out cos))
                 return;
