@@ -334,7 +334,7 @@ namespace Galmevo.EVLibrary
                         Color txtColor = Color.Black;
                         using (Brush txtBrush = new SolidBrush(txtColor))
                         using (Font aFont = new Font(viewport.TextPrintFont.FontFamily, FontSize))
-                            gr.DrawString(this.ID, viewport.TextPrintFont, txtBrush, pts[0].X, pts[0].Y);
+                            gr.DrawString(_DisplayText, aFont, txtBrush, pts[0].X, pts[0].Y);
                     }
 
                     break;
