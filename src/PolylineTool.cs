@@ -548,8 +548,8 @@ namespace Galmevo.EVLibrary
       else
       {
         PolylineClass pline = _SnappedTo.Entity as PolylineClass;
-        if (!GetLineSegmentForDiagonal(_TargetGrip == 0 ? pline.CoordsList[0] : pline.CoordsList[_SnappedToGrip], 
-          _TargetGrip == 0 ? pline.CoordsList[1] : pline.CoordsList[_SnappedToGrip-1], out sin, out cos))
+        if (!GetLineSegmentForDiagonal(_SnappedToGrip == 0 ? pline.CoordsList[0] : pline.CoordsList[_SnappedToGrip], 
+          _SnappedToGrip == 0 ? pline.CoordsList[1] : pline.CoordsList[_SnappedToGrip-1], out sin, out cos))
           return;
       }
 
