@@ -10,8 +10,8 @@ namespace Galmevo.EVLibrary
             BrickGraphics gr = printingSystem.Graph;
             // Rendering viewport to an image.
             printingSystem.Begin();
-            // The snapshot goes into the marginal header band, not the page body.
-            gr.Modifier = BrickModifier.MarginalHeader;
+            // The snapshot goes into the page body (detail section).
+            gr.Modifier = BrickModifier.Detail;
             ImageBrick imb = new ImageBrick();
 
             imb.Image = glControl.GetScreenBitmap();
