@@ -267,6 +267,7 @@ namespace Galmevo.EVLibrary
 
             }
             gr.DrawImage(bm, clientRect);
+            bm.Dispose();
         }
     }
 
@@ -320,6 +321,7 @@ namespace Galmevo.EVLibrary
 
             }
             gr.DrawImage(bm, clientRect);
+            bm.Dispose();
         }
     }
 
