@@ -148,7 +148,7 @@ namespace Galmevo.EVLibrary
         {
             // Clone goes through AssignData, so a subclass's own fields are only copied if it
             // overrides AssignData.
-            Tagged3DVector Result = new Tagged3DVector();
+            Tagged3DVector Result = (Tagged3DVector)Activator.CreateInstance(GetType());
             Result.AssignData(this, AssignDataType.Copy);
             return Result;
         }
