@@ -411,6 +411,7 @@ namespace Galmevo.EVLibrary.ViewObjects
          GL.CallList(_DisplayList);
          GL.Disable(EnableCap.Lighting);
          GL.Disable(EnableCap.Light0);
+         GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
          if(translucent)
             GL.Disable(EnableCap.PolygonStipple);
       }
