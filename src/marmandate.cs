@@ -204,7 +204,7 @@ namespace Galmevo.EVLibrary
         p1 = p2;
       }
       p = area * 3;
-      _Centroid = new T3DVector( acc / p, cx / p, Z );
+      _Centroid = new T3DVector( acc / p, cx / p, 0.0 );
       _Centroid.AddVector( this );
       // The shoelace sum is twice the signed area, so it is halved, and the absolute value makes
       // vertex winding irrelevant.
@@ -827,7 +827,7 @@ namespace Galmevo.EVLibrary
         }
         while( q != _V.Count - 1 && newBrg <= brg );
 
-        --q;
+        if( newBrg > brg ) --q;
         _V.Insert( q, newPt );
 
         // A new first vertex means the closing copy must be replaced to match it.

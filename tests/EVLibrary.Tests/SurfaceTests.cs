@@ -155,6 +155,14 @@ namespace EVLibrary.Tests
             Assert.Equal(16.0, hole.GetPolyArea, 9);
             Assert.Equal(16.0, hole.Spacing * hole.Burden, 6);
             Assert.Equal(4, hole.RotatedRectangle.Count);
+            Assert.All(hole.RotatedRectangle, c => Assert.Equal(5.0, c.Z, 9));
+
+            // A concave area is ordered by bearing from the hole whatever order its points come in.
+            hole.StartPoly(true);
+            foreach (var c in new[] { (8, 18), (12, 18), (12, 22), (8, 22) })
+                hole.AddPolyArea(new T3DVector(c.Item1, c.Item2, 0));
+            hole.Solve();
+            Assert.Equal(16.0, hole.GetPolyArea, 9);
         }
 
         [Fact]
