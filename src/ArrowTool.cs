@@ -214,8 +214,8 @@ namespace Galmevo.EVLibrary
         {
             // Arrows shorter than 0.01 world units are dropped, so two clicks on the same point
             // add nothing.
-            double rad = EVGeometricAlgor.Distance3D(_CurrentCoords, _StartCoords);
-            if (rad < 0.01)
+            double length = EVGeometricAlgor.Distance3D(_CurrentCoords, _StartCoords);
+            if (length < 0.01)
                 return;
 
             // Add and undo mark share one transaction, so a single undo removes the arrow.

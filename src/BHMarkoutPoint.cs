@@ -186,8 +186,8 @@ namespace Galmevo.EVLibrary
         poly.Add( pp );
       }
       double p;
-      double acc = 0;
-      double cx = 0, cy = 0;
+      double sumX = 0;
+      double sumY = 0;
       double area = 0;
       // Starting from the last vertex closes the ring. The ring already repeats its first point,
       // and that closing edge adds zero.
@@ -197,14 +197,14 @@ namespace Galmevo.EVLibrary
         T3DVector p2 = poly[i];
         p = p1.X * p2.Y - p1.Y * p2.X;
         area += p;
-        // acc builds the X sum and cx builds the Y sum. For the square (0,0),(2,0),(2,2),(0,2),
-        // area sums to 8, acc and cx to 24, and 24/(3*8) puts the centroid at (1,1).
-        acc += p * (p1.X + p2.X);
-        cx += p * (p1.Y + p2.Y);
+        // For the square (0,0),(2,0),(2,2),(0,2), area sums to 8, sumX and sumY to 24, and
+        // 24/(3*8) puts the centroid at (1,1).
+        sumX += p * (p1.X + p2.X);
+        sumY += p * (p1.Y + p2.Y);
         p1 = p2;
       }
       p = area * 3;
-      _Centroid = new T3DVector( acc / p, cx / p, 0.0 );
+      _Centroid = new T3DVector( sumX / p, sumY / p, 0.0 );
       _Centroid.AddVector( this );
       // The shoelace sum is twice the signed area, so it is halved, and the absolute value makes
       // vertex winding irrelevant.
@@ -454,10 +454,10 @@ namespace Galmevo.EVLibrary
 
     public override void WriteXml( XmlWriter writer )
     {
-      XmlExtendedWriter xreader = writer as XmlExtendedWriter;
-      xreader.WriteWrapper( "TXAbstractPoint" );
+      XmlExtendedWriter xwriter = writer as XmlExtendedWriter;
+      xwriter.WriteWrapper( "TXAbstractPoint" );
       base.WriteXml( writer );
-      xreader.EndWrapper();
+      xwriter.EndWrapper();
     }
 
     public override object Clone()
@@ -800,11 +800,11 @@ namespace Galmevo.EVLibrary
 
     public override void AddPoint( T3DVector ThePt )
     {
-      bool darn;
+      bool noBearing;
       T3DVector newPt = (T3DVector)ThePt.Clone();
-      double newBrg = EVDelStruct.CalcBrg( newPt.X - _Origin.X, newPt.Y - _Origin.Y, out darn );
+      double newBrg = EVDelStruct.CalcBrg( newPt.X - _Origin.X, newPt.Y - _Origin.Y, out noBearing );
       // When CalcBrg raises its flag, the point is not added.
-      if( darn )
+      if( noBearing )
         return;
 
       if (_V.Count == 0)
@@ -822,7 +822,7 @@ namespace Galmevo.EVLibrary
         do
         {
           T3DVector p = _V[q];
-          brg = EVDelStruct.CalcBrg( p.X - _Origin.X, p.Y - _Origin.Y, out darn );
+          brg = EVDelStruct.CalcBrg( p.X - _Origin.X, p.Y - _Origin.Y, out noBearing );
           ++q;
         }
         while( q != _V.Count - 1 && newBrg <= brg );

@@ -377,15 +377,15 @@ namespace Galmevo.EVLibrary
         /// </summary>
         public void AssignData(Object anObj, AssignDataType assignType)
         {
-            BaseLayerGroup latralGrp = anObj as BaseLayerGroup;
-            if (latralGrp == null)
+            BaseLayerGroup fromGroup = anObj as BaseLayerGroup;
+            if (fromGroup == null)
                 throw (new ArgumentException(StrExceptionAssign));
 
-            _ID = latralGrp.ID;
-            _Name = latralGrp.Name;
-            _SortOrder = latralGrp.SortOrder;
+            _ID = fromGroup.ID;
+            _Name = fromGroup.Name;
+            _SortOrder = fromGroup.SortOrder;
 
-            AdapaUtils.DeepCopyList(_Layers, latralGrp._Layers);
+            AdapaUtils.DeepCopyList(_Layers, fromGroup._Layers);
             foreach (BaseLayer alayer in _Layers)
             {
                 alayer.Group = this;

@@ -509,14 +509,12 @@ namespace Galmevo.EVLibrary
 		/// Transforms the provided object by the given transformation
 		/// </summary>
 		/// <param name="aMoveTrans">The transform that is to be applied to the object</param>
-		/// <param name="angle">The radians that this entity was moved around it's Z axis - used to rotate back when illustrating translation</param>
 		/// <param name="scale">The factor by which it was scaled (relative to origin) - used to scale back when illustrating translation</param>
+		/// <param name="angle">The radians that this entity was moved around it's Z axis - used to rotate back when illustrating translation</param>
 		/// <param name="rotate">The transform that translates the center of object to origin before rotation</param>
-		public override void TransformMove( T3DTransform aMoveTrans, double angle, double scale, T3DTransform rotate, bool provUndo )
+		public override void TransformMove( T3DTransform aMoveTrans, double scale, double angle, T3DTransform rotate, bool provUndo )
 		{
-			// angle and scale are passed to the base in the same order as this method's own
-			// parameters.
-			base.TransformMove( aMoveTrans, angle, scale, rotate, provUndo );
+			base.TransformMove( aMoveTrans, scale, angle, rotate, provUndo );
 			aMoveTrans.ApplyTransform( this._StartCoords );
 			aMoveTrans.ApplyTransform( this._EndCoords );
 			this.MovedFlag = true;

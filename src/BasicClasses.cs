@@ -799,9 +799,9 @@ namespace Galmevo.EVLibrary
 
 		public override void PrintRender(Graphics gr, Rectangle rect, IScalePrintViewport viewport, float screenPrint)
 		{
-			const float mmPerInch = 1000.0f;
+			const float mmPerMetre = 1000.0f;
 			float mmScale;
-			float pixelScale = DevExpress.XtraPrinting.GraphicsUnitConverter.Convert(mmPerInch, GraphicsUnit.Millimeter, GraphicsUnit.Document);
+			float pixelScale = DevExpress.XtraPrinting.GraphicsUnitConverter.Convert(mmPerMetre, GraphicsUnit.Millimeter, GraphicsUnit.Document);
 
 			// A non-zero screenPrint gives the screen scale factor; otherwise millimetres are
 			// converted to document units. The text size is never below 0.1 world units.

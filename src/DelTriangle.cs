@@ -309,7 +309,7 @@ namespace Galmevo.EVLibrary
 		public int FindNextEdge(PolarVector Vec, int InEdge, T3DVector Pt, out bool OnVertex)
 		{
 			int NextEdge;
-			bool Int_OK;
+			bool NoInt;
 			// Edge i runs from v[i] to v[Inc3[i]]. When entering across InEdge, only the other two
 			// edges are tried, so the path never turns back.
 			if (InEdge == 0)
@@ -328,9 +328,9 @@ namespace Galmevo.EVLibrary
 			if (NextEdge > 0)
 			{
 				// Can NextEdge actually be a way out across a vertex
-				EVDelStruct.LineIntercept(Vec, _Pts.GetPt(v[NextEdge]), _Pts.GetPt(v[EVDelStruct.Inc3[NextEdge]]), Pt, out Int_OK, out OnVertex);
+				EVDelStruct.LineIntercept(Vec, _Pts.GetPt(v[NextEdge]), _Pts.GetPt(v[EVDelStruct.Inc3[NextEdge]]), Pt, out NoInt, out OnVertex);
 
-				if (Int_OK) NextEdge = 0;
+				if (NoInt) NextEdge = 0;
 			}
 			else
 				if (FindOnEdge(Vec, ref NextEdge)) // XY's

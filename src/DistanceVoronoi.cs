@@ -388,11 +388,11 @@ namespace Galmevo.EVLibrary
                     y += Math.Cos(v1.Bearing) * lambda[i];
                 }
             }
-            bool xZero;
-            double theBearing = EVDelStruct.CalcBrg(x, y, out xZero);
+            bool noBearing;
+            double theBearing = EVDelStruct.CalcBrg(x, y, out noBearing);
 
-            // When the summed vector has zero x, the bearing falls back to 0.
-            return xZero == true ? 0.0 : theBearing;
+            // When the summed vector is too short to have a bearing, the bearing falls back to 0.
+            return noBearing == true ? 0.0 : theBearing;
         }
         /// <summary>
         /// Finds the distance along the bearing where the closest hole stops being vertexIndex. The

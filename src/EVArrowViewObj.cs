@@ -16,9 +16,9 @@ namespace Galmevo.EVLibrary
                         { 
                             return Entity as ArrowClass; 
                             }}
-        public EVArrowViewObj(ArrowClass circle, IDataView viewer)
+        public EVArrowViewObj(ArrowClass arrow, IDataView viewer)
         {
-            Entity = circle;
+            Entity = arrow;
             Viewer = viewer;
         }
         /// <summary>

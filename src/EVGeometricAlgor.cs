@@ -1149,15 +1149,14 @@ namespace Galmevo.EVLibrary
                 double z = CrossProductLength(points[I1].X, points[I1].Y,
                                 points[I2].X, points[I2].Y,
                                 points[I3].X, points[I3].Y);
-                // Negative z sets pos and positive sets neg; only a mix of the two matters, and
-                // collinear triples are ignored.
+                // Only a mix of the two signs matters; collinear triples are ignored.
                 if (z < 0.0)
                 {
-                    pos = true;
+                    neg = true;
                 }
                 else if (z > 0.0)
                 {
-                    neg = true;
+                    pos = true;
                 }
 
                 // If we have both positive and negative cross products, then

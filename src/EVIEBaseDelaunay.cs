@@ -1210,27 +1210,27 @@ namespace Galmevo.EVLibrary
 			double y2p = p2.Y - pp.Y;
 			double costheta = x13 * x23 + y13 * y23;
 			double cospfi = x2p * x1p + y1p * y2p;
-			double seene, sind;					// check for close to co-linear
+			double cosThetaNorm, cosPhiNorm;					// check for close to co-linear
 
 			double uu = Math.Sqrt ( ( x13 * x13 + y13 * y13 ) * ( x23 * x23 + y23 * y23 ) );
 
 			if ( uu == 0.0 )
-				seene = 0.0;
+				cosThetaNorm = 0.0;
 
 			else
-				seene = costheta / uu;
+				cosThetaNorm = costheta / uu;
 
 			uu = Math.Sqrt ( ( x1p * x1p + y1p * y1p ) * ( x2p * x2p + y2p * y2p ) );
 
 			if ( uu == 0.0 )
-				sind = 0.0;
+				cosPhiNorm = 0.0;
 
 			else
-				sind = cospfi / uu;
+				cosPhiNorm = cospfi / uu;
 
-			if ( seene > -0.0001 && sind > -0.0001 )
+			if ( cosThetaNorm > -0.0001 && cosPhiNorm > -0.0001 )
 				{
-				if ( Math.Abs ( seene ) < 0.0001 && Math.Abs ( sind ) < 0.0001 )
+				if ( Math.Abs ( cosThetaNorm ) < 0.0001 && Math.Abs ( cosPhiNorm ) < 0.0001 )
 					{
 					// towards north or south pole where z determines the sense
 					if ( Math.Abs ( pp.Z - p3.Z ) < Math.Abs ( p1.Z - p2.Z ) )

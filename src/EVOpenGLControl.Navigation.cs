@@ -384,13 +384,13 @@ namespace Galmevo.EVLibrary
 
         public void RotateConstrained( double deltaX, double deltaY)
         {
-            var rotX = 500;
+            var pixelsPerRadian = 500;
             bool topFirst;
 
             // 500 pixels of mouse movement give one radian of rotation. Mouse Y drives rotation
             // about the horizontal axis and mouse X drives rotation about the Z axis.
-            var amountRadiansX = (float)(deltaY / rotX);
-            var amountRadiansY = (float)(deltaX / rotX);
+            var amountRadiansX = (float)(deltaY / pixelsPerRadian);
+            var amountRadiansY = (float)(deltaX / pixelsPerRadian);
 
             var look = OpenTK.Vector3.Subtract( _Viewport.EyePoint, _Viewport.CentreView);
             var viewSize = look.Length;

@@ -229,8 +229,8 @@ namespace Galmevo.EVLibrary
 
         public void DrawPie(T3DVector centre, double radius, int nsegs, Color[] colors, Color borderColor)
         {
-            const double RAD_2_DEG = Math.PI / 180;
-            double deg = 10d * RAD_2_DEG;
+            const double DEG_2_RAD = Math.PI / 180;
+            double step = 10d * DEG_2_RAD;
 
             GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
             GL.Enable(EnableCap.PolygonOffsetFill);
@@ -244,7 +244,7 @@ namespace Galmevo.EVLibrary
                 // Slice count rounds to the nearest 10° step. For example, nsegs = 4 gives 90° per
                 // slice, so ntris = 9 and 10 rim vertices. Slices narrower than 5° give ntris = 0,
                 // which leaves only the start vertex plus the centre.
-                int ntris = Convert.ToInt32((endAng - startAng) / deg);
+                int ntris = Convert.ToInt32((endAng - startAng) / step);
                 if (startAng < 0) startAng += Math.PI * 2;
                 if (endAng < 0) endAng += Math.PI * 2;
 
@@ -258,7 +258,7 @@ namespace Galmevo.EVLibrary
                 for (int t = 0; t < ntris + 1; ++t)
                 {
                     GL.Vertex3(c.X + (Math.Cos(x) * radius), c.Y + (Math.Sin(x) * radius), c.Z);
-                    x += deg;
+                    x += step;
                     // Clamping the angle to the slice end makes the last rim vertex land exactly
                     // on the boundary. When the span is not a multiple of 10°, the final step is
                     // shorter, so neighbouring slices share an edge with no gap.
@@ -288,13 +288,13 @@ namespace Galmevo.EVLibrary
 
         public void DrawPie(T3DVector centre, double radius, double startAng, double endAng, Color color, byte[] stipple)
         {
-            const double RAD_2_DEG = Math.PI / 180;
-            double deg = 10d * RAD_2_DEG;
+            const double DEG_2_RAD = Math.PI / 180;
+            double step = 10d * DEG_2_RAD;
 
             // The step count is taken before any wrap into the positive range. It therefore
             // depends on the raw start and end angles, in radians, and it assumes endAng is not
             // less than startAng.
-            int ntris = Convert.ToInt32((endAng - startAng) / deg);
+            int ntris = Convert.ToInt32((endAng - startAng) / step);
             GL.Color4(color);
             GL.Enable(EnableCap.PolygonStipple);
             GL.PolygonStipple(stipple);
@@ -309,7 +309,7 @@ namespace Galmevo.EVLibrary
             for (int t = 0; t < ntris + 1; ++t)
             {
                 GL.Vertex3(c.X + (Math.Cos(x) * radius), c.Y + (Math.Sin(x) * radius), c.Z);
-                x += deg;
+                x += step;
                 x = Math.Min(endAng, x);
             }
             GL.Vertex3(c.X, c.Y, c.Z);
@@ -328,7 +328,7 @@ namespace Galmevo.EVLibrary
             for (int t = 0; t < ntris + 1; ++t)
             {
                 GL.Vertex3(c.X + (Math.Cos(x) * radius), c.Y + (Math.Sin(x) * radius), c.Z);
-                x += deg;
+                x += step;
                 x = Math.Min(endAng, x);
             }
             GL.End();

@@ -770,10 +770,10 @@ namespace Galmevo.EVLibrary
 		public void DrawStringCached(string s, PointF p, Color color, Color background, float size, bool boxed, bool centre)
 		{
 			// A new Font of the requested size is made on every call.
-			Font _Font = new Font(_TextPrintFont.FontFamily, size);
+			Font font = new Font(_TextPrintFont.FontFamily, size);
 
 			// We want to draw a box around the text
-			TextExtents extent = _TextPrinter.Measure(s, _Font);
+			TextExtents extent = _TextPrinter.Measure(s, font);
 
 			// Convert the screen Y to the GL Y
 			// Centre the label above the screen location
@@ -820,9 +820,9 @@ namespace Galmevo.EVLibrary
 					GL.Vertex3(extent.BoundingBox.Right, extent.BoundingBox.Top, 0.01);
 				GL.End();
 			}
-			_TextPrinter.Print(s, _Font, color, RectangleF.Empty, TextPrinterOptions.Default);
+			_TextPrinter.Print(s, font, color, RectangleF.Empty, TextPrinterOptions.Default);
 			_TextPrinter.End();
-			_Font.Dispose();
+			font.Dispose();
 		}
 
 		/// <summary>

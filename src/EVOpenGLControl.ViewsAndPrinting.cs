@@ -414,14 +414,14 @@ namespace Galmevo.EVLibrary
             GL.End();
             // The tick half-lengths are 5% of the screen width and height spanned by the extents
             // rectangle. The cross is drawn at its centre.
-            int minDim = Convert.ToInt32(0.05 * (GLscreenCoords1.X - GLscreenCoords.X));
-            int maxDim = Convert.ToInt32(0.05 * (GLscreenCoords2.Y - GLscreenCoords1.Y));
+            int tickHalfX = Convert.ToInt32(0.05 * (GLscreenCoords1.X - GLscreenCoords.X));
+            int tickHalfY = Convert.ToInt32(0.05 * (GLscreenCoords2.Y - GLscreenCoords1.Y));
             int midx = (GLscreenCoords1.X + GLscreenCoords.X) / 2, midy = (GLscreenCoords1.Y + GLscreenCoords2.Y) / 2;
             GL.Begin(PrimitiveType.Lines);
-            GL.Vertex2(midx - minDim, midy);
-            GL.Vertex2(midx + minDim, midy);
-            GL.Vertex2(midx, midy - maxDim);
-            GL.Vertex2(midx, midy + maxDim);
+            GL.Vertex2(midx - tickHalfX, midy);
+            GL.Vertex2(midx + tickHalfX, midy);
+            GL.Vertex2(midx, midy - tickHalfY);
+            GL.Vertex2(midx, midy + tickHalfY);
             GL.End();
             End2DGraphics();
         }

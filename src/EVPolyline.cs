@@ -146,15 +146,15 @@ namespace Galmevo.EVLibrary
 		/// Same walk as FindPointAlong, but the direction is the unnormalised segment vector, so
 		/// its length equals the segment length.
 		/// </summary>
-		public T3DVector FindPointAlongWithVector(double dist, out T3DVector angle)
+		public T3DVector FindPointAlongWithVector(double dist, out T3DVector direction)
 		{
-			angle = null;
+			direction = null;
 			if (dist < 0 || dist > LineLength() + 0.1 || _Points.Count < 2)
 				return null;
 
 			if (dist == 0)
 			{
-				angle = _Points[1] - _Points[0];
+				direction = _Points[1] - _Points[0];
 				return new T3DVector(_Points[0]);
 			}
 
@@ -164,7 +164,7 @@ namespace Galmevo.EVLibrary
 				double segLen = T3DVector.Distance3D(_Points[i], _Points[i + 1]);
 				if (dL < segLen)
 				{
-					angle = _Points[i + 1] - _Points[i];
+					direction = _Points[i + 1] - _Points[i];
 					return T3DVector.FindIntermediate(_Points[i], _Points[i + 1], dL / segLen);
 				}
 				dL -= segLen;
@@ -172,7 +172,7 @@ namespace Galmevo.EVLibrary
 			if (Math.Abs(dL) < 0.001)
 			{
 				int ptCount = _Points.Count - 2;
-				angle = _Points[ptCount + 1] - _Points[ptCount];
+				direction = _Points[ptCount + 1] - _Points[ptCount];
 				return new T3DVector(_Points[ptCount + 1]);
 			}
 			return null;
@@ -436,21 +436,21 @@ namespace Galmevo.EVLibrary
 		public double FindDistanceAlongToPoint(T3DVector point)
 		{
 			T3DVector fp = new T3DVector();
-			double dist;
-			double dist0 = 0;
+			double fraction;
+			double passedDist = 0;
 			for (int i = 0; i < _Points.Count - 1; i++)
             {
 				double segLen = EVGeometricAlgor.Distance3D(_Points[i], _Points[i + 1]);
-				EVGeometricAlgor.FindClosestApproach3D(point, _Points[i], _Points[i + 1], fp, out dist);
+				EVGeometricAlgor.FindClosestApproach3D(point, _Points[i], _Points[i + 1], fp, out fraction);
 				// A negative fraction on the first segment means the point lies before the start,
 				// so -1 is returned.
-				if (i == 0 && dist < 0)
+				if (i == 0 && fraction < 0)
 					return -1;
 				// The first segment whose closest point lies within its end returns; later
 				// segments are not checked.
-				if (dist <= 1)
-					return dist0 + dist * segLen;
-				dist0 += segLen;
+				if (fraction <= 1)
+					return passedDist + fraction * segLen;
+				passedDist += segLen;
 			}
 			return -1;
 		}

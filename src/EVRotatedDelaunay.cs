@@ -61,8 +61,8 @@ namespace Galmevo.EVLibrary
                 SetupSuperTriangles(GetExtents(pts, constraints), 0.0);
                 foreach (T3DVector pt in pts)
                 {
-                    int triFound;
-                    InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out triFound);
+                    int index;
+                    InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out index);
                 }
             }
             else
@@ -70,8 +70,8 @@ namespace Galmevo.EVLibrary
                 SetupSuperTriangles(GetExtents(points, constraints), 0.0);
                 foreach (T3DVector pt in points)
                 {
-                    int triFound;
-                    InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out triFound);
+                    int index;
+                    InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out index);
                 }
             }
 
@@ -100,8 +100,8 @@ namespace Galmevo.EVLibrary
             SetupSuperTriangles(GetExtents(points.ToList(), constraints), 0.0);
             foreach (T3DVector pt in points)
             {
-                int triFound;
-                InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out triFound);
+                int index;
+                InsertPoint(new Tagged3DVector(Transform(pt), DelPointID.Random), out index);
             }
 
             if (constraints != null)
@@ -125,8 +125,8 @@ namespace Galmevo.EVLibrary
             SetupSuperTriangles(GetExtents(points), 0.0);
             for (int i = 0; i < points.Count; ++i)
             {
-                int trifound;
-                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), out trifound);
+                int index;
+                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), out index);
             }
 
             _TriRef.FixArraySize(_Pts.Count);
@@ -145,8 +145,8 @@ namespace Galmevo.EVLibrary
             SetupSuperTriangles(GetExtents(points), 0.0);
             for (int i = 0; i < points.Count; ++i)
             {
-                int trifound;
-                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), closestDistance, out trifound);
+                int index;
+                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), closestDistance, out index);
             }
 
             _TriRef.FixArraySize(_Pts.Count);
@@ -162,8 +162,8 @@ namespace Galmevo.EVLibrary
             SetupSuperTriangles(GetExtents(points), 0.0);
             for (int i = 0; i < points.Count; ++i)
             {
-                int trifound;
-                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), out trifound);
+                int index;
+                InsertPoint(new Tagged3DVector(Transform(points[i]), DelPointID.Random), out index);
             }
 
             _TriRef.FixArraySize(_Pts.Count);
@@ -982,11 +982,11 @@ namespace Galmevo.EVLibrary
         /// </summary>
         private static T3DTransform GetBestFitTransform(List<T3DVector> points)
         {
-            T3DVector centrePoint;
-            T3DVector normVector;
-            EVGeometricAlgor.OrthogonalPlaneFit(points, out centrePoint, out normVector);
-            T3DVector eye = normVector.Add(centrePoint);
-            T3DTransform bestFit = new T3DTransform(eye, normVector, T3DTransform.CreateUpVector(eye, normVector));
+            T3DVector normal;
+            T3DVector centroid;
+            EVGeometricAlgor.OrthogonalPlaneFit(points, out normal, out centroid);
+            T3DVector eye = centroid.Add(normal);
+            T3DTransform bestFit = new T3DTransform(eye, centroid, T3DTransform.CreateUpVector(eye, centroid));
             bestFit.ReadyToUse();
             return bestFit;
         }

@@ -11,9 +11,9 @@ namespace Galmevo.EVLibrary
     {
         private SimpleLineClass _SimpleLine { get { return (SimpleLineClass)Entity; } }
 
-        public EVSimpleLineViewObj(SimpleLineClass circle, IDataView viewer)
+        public EVSimpleLineViewObj(SimpleLineClass line, IDataView viewer)
         {
-            Entity = circle;
+            Entity = line;
             Viewer = viewer;
         }
 

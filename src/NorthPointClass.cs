@@ -332,14 +332,14 @@ namespace Galmevo.EVLibrary
             double[] ny = { 1, .2, .2, -1, -1, .2, .2 };         // unit normalized coords
             Color c = viewport.BlackAndWhite ? Color.Black : _Layer.LayerColor;
             // Arrow size on paper: 100 pixels expressed in document units.
-            float fontSize = GraphicsUnitConverter.Convert(100f, GraphicsUnit.Pixel, GraphicsUnit.Document);
+            float arrowSize = GraphicsUnitConverter.Convert(100f, GraphicsUnit.Pixel, GraphicsUnit.Document);
             float pixelsPermm = DefaultReportViewport.MMToPixel(1000.0f/(float)viewport.UserScale);
             // World length that prints at a fixed paper size whatever the plot scale is. The arrow
             // is built in world space around Coords so that WorldToRect rotates and scales it like
             // the plan.
-            float pixelSize = fontSize * 0.1f / pixelsPermm;
+            float pixelSize = arrowSize * 0.1f / pixelsPermm;
 
-            PointF center = new PointF(rect.Left + fontSize / 2.0f, rect.Top + fontSize / 2.0f);
+            PointF center = new PointF(rect.Left + arrowSize / 2.0f, rect.Top + arrowSize / 2.0f);
             PointF wCent = viewport.WorldToRect(_Coords, rect);
             // Shifts the projected arrow from Coords' position on the plan to the legend centre
             // near the rectangle's corner.

@@ -227,13 +227,12 @@ namespace Galmevo.EVLibrary
 
         public override void PrintRender(System.Drawing.Graphics gr, System.Drawing.Rectangle rect, IScalePrintViewport viewport, float screenPrint)
         {
-            // Despite its name, this value is 1000 millimetres converted to document units, so
-            // convPix is the number of document units per metre.
-            const float PIXELS_TO_MILLI = 1000f;
+            // 1000 millimetres converted to document units: the number of document units per metre.
+            const float MM_PER_METRE = 1000f;
 
             Point start = viewport.WorldToRect(_Coords, rect);
 
-            float convPix = DevExpress.XtraPrinting.GraphicsUnitConverter.Convert(PIXELS_TO_MILLI, GraphicsUnit.Millimeter, GraphicsUnit.Document);
+            float docUnitsPerMetre = DevExpress.XtraPrinting.GraphicsUnitConverter.Convert(MM_PER_METRE, GraphicsUnit.Millimeter, GraphicsUnit.Document);
 
             // At a user scale of 1, the text is printed at TextSize points with no scaling to the
             // model.
@@ -252,8 +251,8 @@ namespace Galmevo.EVLibrary
                 return;
             }
             // The text height is TextSize divided by the scale, converted to document units. For
-            // example, TextSize 10 at scale 500 gives 0.02 times convPix.
-            float textHeight = (float)(TextSize / viewport.UserScale) * convPix;
+            // example, TextSize 10 at scale 500 gives 0.02 times docUnitsPerMetre.
+            float textHeight = (float)(TextSize / viewport.UserScale) * docUnitsPerMetre;
 
             SizeF aSize = gr.MeasureString("A", viewport.TextPrintFont);
 

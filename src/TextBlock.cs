@@ -46,7 +46,7 @@ namespace Galmevo.EVLibrary
             // The width of "A" is used as a gap between the anchor and the text. The union below
             // then widens the bounds to fit the longest line.
             System.Drawing.RectangleF bounds = glControl.MeasureString("A");
-            int halfWidth = System.Convert.ToInt32(bounds.Width);
+            int charWidth = System.Convert.ToInt32(bounds.Width);
             int height = System.Convert.ToInt32(bounds.Height);
 
             foreach (var item in _Items)
@@ -63,11 +63,11 @@ namespace Galmevo.EVLibrary
                     offsy = ((height - 2) * _Items.Count + 1) / 2 + ((height - 2) / 2);
                     // A Left block ends to the left of the point, the width of its widest line
                     // plus a small gap.
-                    offsx = -System.Convert.ToInt32(bounds.Width) - halfWidth /2 - 4;
+                    offsx = -System.Convert.ToInt32(bounds.Width) - charWidth /2 - 4;
                     break;
                 case TextBlockStyle.Right:
                     offsy = ((height - 2) * _Items.Count + 1) / 2 + ((height - 2) / 2);
-                    offsx = halfWidth / 2 + 2; 
+                    offsx = charWidth / 2 + 2; 
                     break;
                 case TextBlockStyle.Top:
                     // A Top block is raised by half a line beyond its full height and centred
@@ -77,7 +77,7 @@ namespace Galmevo.EVLibrary
                     break;
                 default:
                     offsy = ((height - 2) * _Items.Count + 1) / 2 + ((height - 2) / 2);
-                    offsx = halfWidth / 2 + 2;
+                    offsx = charWidth / 2 + 2;
                     break;
             }
             Color[] foreText = new Color[_Items.Count];

@@ -87,12 +87,12 @@ namespace Galmevo.EVLibrary
         {
             // Mapping (0,0,1) and the origin and then subtracting them gives the transformed
             // direction of world up, with translation removed.
-            T3DVector  Temp = new T3DVector(0.0, 0.0, 1.0);
-            T3DVector UpPoint = new T3DVector(0.0, 0.0, 0.0);
-            ApplyTransform(Temp);
-            ApplyTransform(UpPoint);
-            Temp.SubVector(UpPoint);
-            aVert = Galmevo.EVLibrary.EVVectorLib.LimitAngleRangePI(Temp.VertAngle());
+            T3DVector  UpTip = new T3DVector(0.0, 0.0, 1.0);
+            T3DVector Origin = new T3DVector(0.0, 0.0, 0.0);
+            ApplyTransform(UpTip);
+            ApplyTransform(Origin);
+            UpTip.SubVector(Origin);
+            aVert = Galmevo.EVLibrary.EVVectorLib.LimitAngleRangePI(UpTip.VertAngle());
             aBear = Galmevo.EVLibrary.EVVectorLib.LimitAngleRange2PI(_XAxis.HorzAngle() - (Math.PI / 2.0));
         }
 
@@ -106,14 +106,14 @@ namespace Galmevo.EVLibrary
         {
             // This is the same up-direction test as GetEyeAngles, but for the tunnel orientation,
             // where the axes turn about Y.
-            T3DVector Temp = new T3DVector(0.0, 0.0, 1.0);
-            T3DVector UpPoint = new T3DVector(0.0, 0.0, 0.0);
-            ApplyTransform(Temp);
-            ApplyTransform(UpPoint);
-            Temp.SubVector(UpPoint);
+            T3DVector UpTip = new T3DVector(0.0, 0.0, 1.0);
+            T3DVector Origin = new T3DVector(0.0, 0.0, 0.0);
+            ApplyTransform(UpTip);
+            ApplyTransform(Origin);
+            UpTip.SubVector(Origin);
             // A zero-length transformed vector gives NaN here.
-            aVert = Math.Asin(Temp.Y / Temp.Magnitude());
-            aBear = Math.Asin(Temp.X / Temp.Magnitude());
+            aVert = Math.Asin(UpTip.Y / UpTip.Magnitude());
+            aBear = Math.Asin(UpTip.X / UpTip.Magnitude());
         }
         /// <summary>Assignes new values to the view axes, corrsponding to bearing and vertical angle given</summary>
         public void SetEyeAngles(double aBear, double aVert)

@@ -7,7 +7,7 @@ namespace Galmevo.EVLibrary.Classes
     /// 
     /// Implementation of a D4 vertex which takes the instruction given by the Delaunay4 Github site.
     /// 
-    /// This class is inherited from the IVertex class from MinVexHull (no additional parameters are needed).
+    /// This class is inherited from the IVertex class from MIConvexHull (no additional parameters are needed).
     /// This class is used to generate faces with a set of 4 Vertices (tetrahedron).
     /// This tetrahedron is used to generate Delaunays for a set of vertices.
     /// </summary>

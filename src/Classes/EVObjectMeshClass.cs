@@ -173,18 +173,18 @@ namespace Galmevo.EVLibrary.Classes
 
     public override void AssignData(object anObj, Galmevo.Utils.UndoManager.AssignDataType assignType)
     {
-      EVObjectMeshClass objectClone = anObj as EVObjectMeshClass;
-      if (objectClone == null)
+      EVObjectMeshClass source = anObj as EVObjectMeshClass;
+      if (source == null)
         throw new ArgumentException("Attempted AssignData from non EVObjectMeshClass object");
 
       base.AssignData(anObj, assignType);
 
       // Clones the mesh so the two entities never share mutable geometry; a source without a mesh
       // throws here.
-      this._ObjectMesh = (EVObjectMesh)objectClone._ObjectMesh.Clone();
-      _ManualTranslate.AssignData(objectClone._ManualTranslate);
-      _ManualAngle = objectClone._ManualAngle;
-      _InvertImages = objectClone._InvertImages;
+      this._ObjectMesh = (EVObjectMesh)source._ObjectMesh.Clone();
+      _ManualTranslate.AssignData(source._ManualTranslate);
+      _ManualAngle = source._ManualAngle;
+      _InvertImages = source._InvertImages;
     }
 
     public override void ReadXml(System.Xml.XmlReader reader)

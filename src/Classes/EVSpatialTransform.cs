@@ -161,17 +161,17 @@ namespace Galmevo.EVLibrary.Classes
     public void AssignData(object data)
     {
 
-      EVSpatialTransform transformPoint = data as EVSpatialTransform;
-      if (transformPoint == null)
+      EVSpatialTransform source = data as EVSpatialTransform;
+      if (source == null)
         throw new System.ArgumentException("EVSpatialTransform.AssignData anObj is not a EVSpatialTransform");
 
       // Known points are cloned so later edits on either object do not affect the other.
-      KnownPoint1 = transformPoint.KnownPoint1 == null ? null : (EVSpatialTransformKnownPoint)transformPoint.KnownPoint1.Clone();
-      KnownPoint2 = transformPoint.KnownPoint2 == null ? null : (EVSpatialTransformKnownPoint)transformPoint.KnownPoint2.Clone();
-      KnownPoint3 = transformPoint.KnownPoint3 == null ? null : (EVSpatialTransformKnownPoint)transformPoint.KnownPoint3.Clone();
-      ElevationOffset = transformPoint.ElevationOffset;
-      WktTransform = transformPoint.WktTransform;
-      UseThreeKnown = transformPoint.UseThreeKnown;
+      KnownPoint1 = source.KnownPoint1 == null ? null : (EVSpatialTransformKnownPoint)source.KnownPoint1.Clone();
+      KnownPoint2 = source.KnownPoint2 == null ? null : (EVSpatialTransformKnownPoint)source.KnownPoint2.Clone();
+      KnownPoint3 = source.KnownPoint3 == null ? null : (EVSpatialTransformKnownPoint)source.KnownPoint3.Clone();
+      ElevationOffset = source.ElevationOffset;
+      WktTransform = source.WktTransform;
+      UseThreeKnown = source.UseThreeKnown;
       // Drops any transformer cached from earlier settings.
       Invalidate();
     }

@@ -82,7 +82,7 @@ namespace Galmevo.EVLibrary.Classes
 			// Stays true unless a "# Unit: ft" comment is read. Only while it is false are
 			// coordinates multiplied by 0.3048. The comment must come before the vertices, because
 			// each vertex is converted as it is read.
-			bool convertFromFeet = true;
+			bool unitsAreMetres = true;
 
 			bool repaint = true;
 			string line;
@@ -97,7 +97,7 @@ namespace Galmevo.EVLibrary.Classes
 				{
 					case "#":
 						// Check the comment to determine whether the vertices are in FEET, or METRES.
-						if (splitLine.Length > 2 && splitLine[1] == "Unit:" && splitLine[2] == "ft") convertFromFeet = false;
+						if (splitLine.Length > 2 && splitLine[1] == "Unit:" && splitLine[2] == "ft") unitsAreMetres = false;
 						break;
 					case "mtllib":
 						// We locate all materials first in a dictionary
@@ -128,7 +128,7 @@ namespace Galmevo.EVLibrary.Classes
 							// Initialise the offset to the first vertex
 							if (offset == null) offset = new T3DVector(x, y, z);
 
-							if (convertFromFeet)
+							if (unitsAreMetres)
 								vertices.Add(new Vector3((float)(x - offset.X), (float)(y - offset.Y), (float)(z - offset.Z)));
 							else
 								vertices.Add(new Vector3((float)(x - offset.X)*0.3048f,
@@ -141,7 +141,7 @@ namespace Galmevo.EVLibrary.Classes
 							float y = float.Parse(splitLine[2], System.Globalization.CultureInfo.InvariantCulture);
 							float z = float.Parse(splitLine[3], System.Globalization.CultureInfo.InvariantCulture);
 
-							if (convertFromFeet)
+							if (unitsAreMetres)
 								vertices.Add(new Vector3(x, y, z));
 							else
 								vertices.Add(new Vector3(x*0.3048f, y*0.3048f, z*0.3048f));

@@ -194,22 +194,22 @@ namespace Galmevo.EVLibrary.Classes
 
         public object Clone()
         {
-            var theVersion = new UserDefinedColours();
+            var copy = new UserDefinedColours();
             // The assign type is not used by AssignData; the copy is always a new list with the
             // same colours.
-            theVersion.AssignData(this, AssignDataType.adRestore);
-            return theVersion;
+            copy.AssignData(this, AssignDataType.adRestore);
+            return copy;
         }
 
         public void AssignData(object anObj, AssignDataType assignType)
         {
             // Any other type, including null, throws.
-            if (!(anObj is UserDefinedColours aVersion))
+            if (!(anObj is UserDefinedColours source))
             {
                 throw new System.ArgumentException("UserDefinedColours.AssignData() argument is not a UserDefinedColours object");
             }
 
-            this._Colors = new List<Color>(aVersion._Colors);
+            this._Colors = new List<Color>(source._Colors);
         }
 
         public XmlSchema GetSchema()

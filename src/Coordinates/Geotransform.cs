@@ -335,14 +335,14 @@ namespace Galmevo.EVLibrary.Coordinates
         public void SetupTransform(string wkt)
         {
 
-            ProjNetFactory theProj4CoordSystemFactory = new ProjNetFactory();
+            ProjNetFactory coordSystemFactory = new ProjNetFactory();
 
             // Source system is always WGS84 geographic in degrees, so Transform expects longitude
             // first.
             ProjNetCoordSystem fromCS =
-                theProj4CoordSystemFactory.CreateFromWkt("GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563,AUTHORITY[\"EPSG\",\"7030\"]],AUTHORITY[\"EPSG\",\"6326\"]],PRIMEM[\"Greenwich\",0,AUTHORITY[\"EPSG\",\"8901\"]],UNIT[\"degree\",0.01745329251994328,AUTHORITY[\"EPSG\",\"9122\"]],AUTHORITY[\"EPSG\",\"4326\"]]"); //WGS84
+                coordSystemFactory.CreateFromWkt("GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563,AUTHORITY[\"EPSG\",\"7030\"]],AUTHORITY[\"EPSG\",\"6326\"]],PRIMEM[\"Greenwich\",0,AUTHORITY[\"EPSG\",\"8901\"]],UNIT[\"degree\",0.01745329251994328,AUTHORITY[\"EPSG\",\"9122\"]],AUTHORITY[\"EPSG\",\"4326\"]]"); //WGS84
             ProjNetCoordSystem toCS =
-                theProj4CoordSystemFactory.CreateFromWkt(wkt);
+                coordSystemFactory.CreateFromWkt(wkt);
 
             ProjNetTransforms.CoordinateTransformationFactory fact = new ProjNetTransforms.CoordinateTransformationFactory();
             _CoordTransformation = fact.CreateFromCoordinateSystems(fromCS, toCS);

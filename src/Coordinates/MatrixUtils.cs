@@ -88,12 +88,12 @@ namespace Galmevo.EVLibrary.Coordinates
         {
             double flat = 1 / ReciporcalFlattening;
             double m0, m1, m2, m3;
-            double ecc_cubed, ecc_squared, ecc_prime, ecc;
-            // Despite the name, this is the first eccentricity squared, f(2 - f), so ecc_squared
-            // and ecc_cubed are its 4th and 6th powers as the series coefficients expect.
-            ecc = flat * (2 - flat);
-            ecc_squared = ecc * ecc;
-            ecc_cubed = ecc_squared * ecc;
+            double e6, e4, ecc_prime, e2;
+            // e2 is the first eccentricity squared, f(2 - f); e4 and e6 are the 4th and 6th powers
+            // of the eccentricity that the series coefficients expect.
+            e2 = flat * (2 - flat);
+            e4 = e2 * e2;
+            e6 = e4 * e2;
 
             // Meridian arc length of the point after removing the false northing and the central
             // scale factor.
@@ -102,8 +102,8 @@ namespace Galmevo.EVLibrary.Coordinates
             mu_1 =
         m0 / EquatorialRadius
         /
-        (1 - ecc / 4 - 3 * ecc_squared / 64 - 5 * ecc_cubed / 256);
-            n = (1 - Math.Sqrt(1 - ecc)) / (1 + Math.Sqrt(1 - ecc));
+        (1 - e2 / 4 - 3 * e4 / 64 - 5 * e6 / 256);
+            n = (1 - Math.Sqrt(1 - e2)) / (1 + Math.Sqrt(1 - e2));
             // Footpoint latitude in radians, from the rectifying latitude mu_1 by a series in n.
             phi1 =
                 mu_1
@@ -112,11 +112,11 @@ namespace Galmevo.EVLibrary.Coordinates
                 + (151.0 * (n * n * n) / 96) * Math.Sin(6 * mu_1)
                 + (1097.0 * (n * n * n * n) / 512) * Math.Sin(8 * mu_1);
 
-            ecc_prime = ecc * (1 - (ecc * ecc));
+            ecc_prime = e2 * (1 - (e2 * e2));
             n1 = ecc_prime * Math.Cos(phi1) * Math.Cos(phi1);
             c = Math.Tan(phi1) * Math.Tan(phi1);
-            d = EquatorialRadius * (1 - ecc) / Math.Pow(1 - ecc * Math.Sin(phi1) * Math.Sin(phi1), 1.5);
-            b = EquatorialRadius / Math.Sqrt(1 - ecc * Math.Sin(phi1) * Math.Sin(phi1));
+            d = EquatorialRadius * (1 - e2) / Math.Pow(1 - e2 * Math.Sin(phi1) * Math.Sin(phi1), 1.5);
+            b = EquatorialRadius / Math.Sqrt(1 - e2 * Math.Sin(phi1) * Math.Sin(phi1));
             // Distance from the central meridian as a fraction of the prime vertical radius b,
             // unscaled.
             a = ((easting - FalseEasting) / b) / Scaling;
@@ -132,23 +132,23 @@ namespace Galmevo.EVLibrary.Coordinates
         /// </summary>
         public void GeoToUTM(double latitude, double longitude, out double easting, out double northing)
         {
-            double phi1_rad, lambda_rad, N1, psi, deltaLam, s, c, T1, ecc;
+            double phi1_rad, lambda_rad, N1, psi, deltaLam, s, c, T1, e2;
             double flat;
             flat = 1 / ReciporcalFlattening;
-            ecc = flat * (2 - flat);
-            double eccsqr, ecc_cubed;
-            eccsqr = ecc * ecc;
-            ecc_cubed = eccsqr * ecc;
+            e2 = flat * (2 - flat);
+            double e4, e6;
+            e4 = e2 * e2;
+            e6 = e4 * e2;
             phi1_rad = latitude * Math.PI / 180.0;
             lambda_rad = longitude * Math.PI / 180.0;
-            N1 = 1 / Math.Sqrt(1 - ecc * Math.Sin(phi1_rad) * Math.Sin(phi1_rad));
+            N1 = 1 / Math.Sqrt(1 - e2 * Math.Sin(phi1_rad) * Math.Sin(phi1_rad));
             // Longitude offset from the central meridian scaled by cos(latitude), the expansion
             // variable of both series below.
             deltaLam = (lambda_rad - CentralMeridian) * Math.Cos(phi1_rad);
             // Meridian arc length from the equator, in units of the equatorial radius.
-            s = (1 - ecc / 4.0 - 3 * eccsqr / 64.0 - 5 * ecc_cubed / 256.0) * phi1_rad - (3 * ecc / 8.0 + 3 * eccsqr / 32.0 + 45 * ecc_cubed / 1024.0) * Math.Sin(2 * phi1_rad) + (15 * eccsqr / 256.0 + 45 * ecc_cubed / 1024.0) * Math.Sin(4 * phi1_rad) - (35 * ecc_cubed / 3072.0) * Math.Sin(6 * phi1_rad);
+            s = (1 - e2 / 4.0 - 3 * e4 / 64.0 - 5 * e6 / 256.0) * phi1_rad - (3 * e2 / 8.0 + 3 * e4 / 32.0 + 45 * e6 / 1024.0) * Math.Sin(2 * phi1_rad) + (15 * e4 / 256.0 + 45 * e6 / 1024.0) * Math.Sin(4 * phi1_rad) - (35 * e6 / 3072.0) * Math.Sin(6 * phi1_rad);
             T1 = Math.Tan(phi1_rad) * Math.Tan(phi1_rad);
-            psi = ecc / (1 - ecc) * Math.Cos(phi1_rad) * Math.Cos(phi1_rad);
+            psi = e2 / (1 - e2) * Math.Cos(phi1_rad) * Math.Cos(phi1_rad);
             easting =
                 FalseEasting
                 + Scaling

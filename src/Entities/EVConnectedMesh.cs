@@ -1361,11 +1361,11 @@ namespace Galmevo.EVLibrary.Entities
             t1._Vertices[edge1] = t2._Vertices[(edge2 + 2) % 3];
             t2._Vertices[edge2] = t1._Vertices[(edge1 + 2) % 3];
             //crossover edges
-            int organsier = t1._Edges[(edge1 + 2) % 3];
+            int outOfReach = t1._Edges[(edge1 + 2) % 3];
             t1._Edges[edge1] = t2._Edges[(edge2 + 2) % 3];
             t1._Edges[(edge1 + 2) % 3] = it2;
 
-            t2._Edges[edge2] = organsier;
+            t2._Edges[edge2] = outOfReach;
             t2._Edges[(edge2 + 2) % 3] = it1;
 
             // these triangles need to be changed

@@ -226,8 +226,8 @@ namespace Galmevo.EVLibrary.FileImport3D
                 // other value stops the read as a format error.
                 if (_Header.Version.CompareTo(new Version(1, 0)) == 0)
                 {
-                    ushort junk = reader.ReadUInt16();
-                    if (junk != 0xCCDD)
+                    ushort startSignature = reader.ReadUInt16();
+                    if (startSignature != 0xCCDD)
                     {
                         _IsValid = false;
                         _ErrorMesage = strResources.stLasFileFormatError;
@@ -330,8 +330,8 @@ namespace Galmevo.EVLibrary.FileImport3D
             _BinaryReader.BaseStream.Seek((long)_Header.Offset_to_point_data, SeekOrigin.Begin);
             if (_Header.Version.CompareTo(new Version(1, 0)) == 0)
             {
-                ushort junk = _BinaryReader.ReadUInt16();
-                if (junk != 0xCCDD)
+                ushort startSignature = _BinaryReader.ReadUInt16();
+                if (startSignature != 0xCCDD)
                 {
                     _IsValid = false;
                     _ErrorMesage =  strResources.stLasFileFormatError;

@@ -68,7 +68,7 @@ namespace Galmevo.EVLibrary.Forms
 
                 // Snapshot taken before the dialog opens. Cancel copies it back over the live
                 // object, which undoes Apply previews as well as unsaved edits.
-                EVGradeLineObject endGradeLine = (EVGradeLineObject)glControl.GradeLineObject.Clone();
+                EVGradeLineObject originalGradeLine = (EVGradeLineObject)glControl.GradeLineObject.Clone();
 
                 if (dlg.ShowDialog(owner) == DialogResult.OK)
                 {
@@ -81,7 +81,7 @@ namespace Galmevo.EVLibrary.Forms
                 {
                     // Restore is needed because Apply may already have written into the live
                     // object; without it a cancelled dialog would leave the preview in place.
-                    glControl.GradeLineObject.AssignData(endGradeLine, AssignDataType.All);
+                    glControl.GradeLineObject.AssignData(originalGradeLine, AssignDataType.All);
                     // Redraw at once so the view no longer shows the rolled-back preview.
                     glControl.RefreshViewImmediate();
                     return (false);

@@ -12,7 +12,7 @@ namespace Galmevo.Utils
         public static double FunctionMin(double ax, double bx, double cx, double tol, Func<double, object, double> f, out double xmin, object data)
         {
             const int maxIterations = 100;
-            const double goldenRatio = 0.3819660;
+            const double goldenSection = 0.3819660;
             const double zeps = 1.0e-10;
 
             double a = Math.Min(ax, cx);
@@ -44,7 +44,7 @@ namespace Galmevo.Utils
                     if (Math.Abs(p) >= Math.Abs(0.5 * q * etemp) || p <= q * (a - x) || p >= q * (b - x))
                     {
                         e = x >= xm ? a - x : b - x;
-                        d = goldenRatio * e;
+                        d = goldenSection * e;
                     }
                     else
                     {
@@ -57,7 +57,7 @@ namespace Galmevo.Utils
                 else
                 {
                     e = x >= xm ? a - x : b - x;
-                    d = goldenRatio * e;
+                    d = goldenSection * e;
                 }
 
                 double u = Math.Abs(d) >= tol1 ? x + d : x + (d >= 0 ? tol1 : -tol1);

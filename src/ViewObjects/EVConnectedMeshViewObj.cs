@@ -16,7 +16,7 @@ namespace Galmevo.EVLibrary.ViewObjects
       private int _DisplayList = -1;
       private int _SelectDisplayList = -1;
       private int _TextureDisplayList = -1;
-      private int _TextTexture = -1;
+      private int _MeshTexture = -1;
       #endregion
 
       #region Constructors
@@ -31,7 +31,7 @@ namespace Galmevo.EVLibrary.ViewObjects
          // mode is changed to texture later, the handle stays at -1.
          if(viewer is EVOpenGLControl && mesh.DisplayMode == EVConnectedMesh.MeshDisplayMode.Texture)
          {
-            _TextTexture = GL.GenTexture();
+            _MeshTexture = GL.GenTexture();
             InitialiseTexture();
          }
       }
@@ -233,7 +233,7 @@ namespace Galmevo.EVLibrary.ViewObjects
       private void DrawTexture()
       {
          GL.Enable(EnableCap.Texture2D);
-         GL.BindTexture(TextureTarget.Texture2D, _TextTexture);
+         GL.BindTexture(TextureTarget.Texture2D, _MeshTexture);
          GL.Begin(PrimitiveType.Triangles);
          for(int i = 0; i < _Mesh.TriCount; i++)
          {
@@ -346,8 +346,8 @@ namespace Galmevo.EVLibrary.ViewObjects
          }
          try
          {
-            if(_TextTexture != -1)
-               GL.DeleteTexture(_TextTexture);
+            if(_MeshTexture != -1)
+               GL.DeleteTexture(_MeshTexture);
          }
          catch
          {
@@ -417,7 +417,7 @@ namespace Galmevo.EVLibrary.ViewObjects
       }
       private void InitialiseTexture()
       {
-         GL.BindTexture(TextureTarget.Texture2D, _TextTexture);
+         GL.BindTexture(TextureTarget.Texture2D, _MeshTexture);
 
          GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
          GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
