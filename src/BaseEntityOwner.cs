@@ -306,8 +306,7 @@ namespace Galmevo.EVLibrary
 
         public virtual bool IsSelected(BaseEntity entity)
 		{
-			bool bSelected = (entity != null && _SelectedEntities.Contains(entity));
-			return bSelected;
+			return (entity != null && _SelectedEntities.Contains(entity));
 		}
 
 		public virtual bool SelectNone(bool? redraw = null)
@@ -685,8 +684,7 @@ namespace Galmevo.EVLibrary
 		{
 			try
 			{
-				bool bAvailable=Clipboard.ContainsData("EntityStream");
-				return(bAvailable);
+				return(Clipboard.ContainsData("EntityStream"));
 			}
 			catch
 			{

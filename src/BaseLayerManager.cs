@@ -537,8 +537,7 @@ namespace Galmevo.EVLibrary
 
         public ILayerGroup CreateGroup(int id, String groupName,int sortOrder)
         {
-            BaseLayerGroup agroup = new BaseLayerGroup(this, id, groupName,sortOrder);
-            return (agroup);
+            return (new BaseLayerGroup(this, id, groupName,sortOrder));
         }
 
         public IList VisibleLayers

@@ -218,8 +218,7 @@ namespace Galmevo.EVLibrary
 		/// <returns>Coordinates in relation to Vector A</returns>
 		public T3DVector GetLocalCoords(T3DTransform transform, T3DVector coord)
 		{
-			T3DVector point = transform.Invert(coord);
-			return point;
+			return transform.Invert(coord);
 		}
 		/// <summary>
 		/// Gets the 3d coordinates in relation to Vector A as per Collar or equipment Local Co-ordinate System

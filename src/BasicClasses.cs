@@ -816,7 +816,7 @@ namespace Galmevo.EVLibrary
 			{
 				// Scales the font so that a capital A prints at the wanted height in drawing
 				// units.
-				float actualFontSize = (float)_Font.Size * mmScale / actualTextSize.Height;
+				float actualFontSize = _Font.Size * mmScale / actualTextSize.Height;
 
 				using (Font font = new Font(_Font.FontFamily, actualFontSize))
 				{

@@ -515,8 +515,8 @@ namespace Galmevo.EVLibrary
           {
             bIntersect = EVVectorLib.LineIntersection(_PolyCoords[(_PolyCoords.Count - 2)].X, _PolyCoords[(_PolyCoords.Count - 2)].Y,
               _PolyCoords[(_PolyCoords.Count - 1)].X, _PolyCoords[(_PolyCoords.Count - 1)].Y, 
-              _PolyCoords[(int)i].X, _PolyCoords[(int)i].Y,
-              _PolyCoords[(int)i + 1].X, _PolyCoords[(int)i + 1].Y, 1.0E-06, ref alpha);
+              _PolyCoords[i].X, _PolyCoords[i].Y,
+              _PolyCoords[i + 1].X, _PolyCoords[i + 1].Y, 1.0E-06, ref alpha);
             // After the loop, i is one past the index of the segment that was hit, which the
             // trimming below relies on.
             i++;
@@ -530,7 +530,7 @@ namespace Galmevo.EVLibrary
             double beta = 1.0 - alpha;
             double x = Math.Round(e.Location.X * alpha + beta * p.X);
             double y = Math.Round(e.Location.Y * alpha + beta * p.Y);
-            _PolyCoords[(int)(_PolyCoords.Count - 1)] = new Point(Convert.ToInt32(x), Convert.ToInt32(y));
+            _PolyCoords[_PolyCoords.Count - 1] = new Point(Convert.ToInt32(x), Convert.ToInt32(y));
             // Drops the leading points that lie before the crossed segment, leaving a loop that
             // starts and ends at the crossing point; the tail before the crossing is not part of
             // the enclosed area.
@@ -540,7 +540,7 @@ namespace Galmevo.EVLibrary
             }
             // First and last points both become the crossing point, so the polygon handed to
             // PointInPolygon is closed exactly where the user crossed it.
-            _PolyCoords[(int)0] = new Point(Convert.ToInt32(x), Convert.ToInt32(y));
+            _PolyCoords[0] = new Point(Convert.ToInt32(x), Convert.ToInt32(y));
             // select stuff, if not ctrl then clear all
             if ((!IsControlDown()) || (!_AllowMultipleSelect))
             {
@@ -762,7 +762,7 @@ namespace Galmevo.EVLibrary
         case ToolState.DrawPoly:
           if (_PolyVectors.Count > 1)
           {
-            _PolyVectors[(int)(_PolyVectors.Count - 1)] = v4;
+            _PolyVectors[_PolyVectors.Count - 1] = v4;
           }
           _Manager.EditView.RefreshViewImmediate(null);
           break;

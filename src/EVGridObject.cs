@@ -225,8 +225,8 @@ namespace Galmevo.EVLibrary
                         ptz = Math.Floor(glControl.Origin.Z / dGrid) * dGrid;
                         gridExtents = new RectangleF((float)(centre.Y - height / 2),
                                         (float)(centre.Z - height / 2),
-                                        (float)height,
-                                        (float)height);
+                                        height,
+                                        height);
                         // Same 100-step limit as on screen, so a start line far from the page
                         // draws nothing.
                         if (Math.Abs(pty - gridExtents.Left) / dGrid > 100 || Math.Abs(ptz - gridExtents.Top) / dGrid > 100)
@@ -305,8 +305,8 @@ namespace Galmevo.EVLibrary
 
                         gridExtents = new RectangleF((float)(centre.X - height / 2),
                                                      (float)(centre.Z - height / 2),
-                                                     (float)height,
-                                                     (float)height);
+                                                     height,
+                                                     height);
 
                         if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(ptz - gridExtents.Top) / dGrid > 100)
                             return;
@@ -382,8 +382,8 @@ namespace Galmevo.EVLibrary
 
                         gridExtents = new RectangleF((float)(centre.X - height / 2),
                                 (float)(centre.Y - height / 2),
-                                (float)height,
-                                (float)height);
+                                height,
+                                height);
 
                         if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(pty - gridExtents.Top) / dGrid > 100)
                             return;
@@ -618,8 +618,8 @@ namespace Galmevo.EVLibrary
                     ptz = Math.Floor(glControl.Origin.Z / dGrid) * dGrid - glControl.Origin.Z;
                     gridExtents = new RectangleF((float)(centre.Y - glControl.Origin.Y - height / 2),
                                     (float)(centre.Z - glControl.Origin.Z - height / 2),
-                                    (float)height,
-                                    (float)height);
+                                    height,
+                                    height);
                     // Gives up when the start line is more than 100 steps from the extents edge.
                     // The loops below step outward from the start line, so a far-off start would
                     // emit a very large number of vertices.
@@ -718,8 +718,8 @@ namespace Galmevo.EVLibrary
 
                     gridExtents = new RectangleF((float)(centre.X - glControl.Origin.X - height / 2),
                                                  (float)(centre.Z - glControl.Origin.Z - height / 2),
-                                                 (float)height,
-                                                 (float)height);
+                                                 height,
+                                                 height);
 
                     if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(ptz - gridExtents.Top) / dGrid > 100)
                         break;
@@ -808,8 +808,8 @@ namespace Galmevo.EVLibrary
 
                     gridExtents = new RectangleF((float)(centre.X - glControl.Origin.X - height / 2),
                             (float)(centre.Y - glControl.Origin.Y - height / 2),
-                            (float)height,
-                            (float)height);
+                            height,
+                            height);
 
                     if (Math.Abs(ptx - gridExtents.Left) / dGrid > 100 || Math.Abs(pty - gridExtents.Top) / dGrid > 100)
                         break;

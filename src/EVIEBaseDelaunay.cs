@@ -1023,8 +1023,7 @@ namespace Galmevo.EVLibrary
 				return notional;
 				}
 
-			double result = ( a * ( x1 - pt.X ) + b * ( y1 - pt.Y ) + c * z1 ) / c;
-			return result;
+			return ( a * ( x1 - pt.X ) + b * ( y1 - pt.Y ) + c * z1 ) / c;
 			}
 
 		/// <summary>

@@ -408,7 +408,7 @@ namespace Galmevo.EVLibrary
                 _Viewport.EyePoint = OpenTK.Vector3.Add( _Viewport.CentreView, look);
 
                 // Vertical down or up rotates about Z axis
-                var matRotZ = OpenTK.Matrix4.CreateRotationZ((float)-amountRadiansY);
+                var matRotZ = OpenTK.Matrix4.CreateRotationZ(-amountRadiansY);
                 axis = OpenTK.Vector3.Transform(axis, matRotZ.ExtractRotation());
                 // A negative Z component after rotation means the view tipped past vertical. The
                 // eye is snapped onto the Z axis so the camera cannot flip over the pole.

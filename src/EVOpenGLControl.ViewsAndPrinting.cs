@@ -324,7 +324,7 @@ namespace Galmevo.EVLibrary
             upSize = upvec * size.Height / texsize.Height;
             // Shrinks the returned xAxis the same way, so callers get the world width of the text
             // itself and not of the padded texture.
-            xAxis.Scale((float)size.Width / texsize.Width);
+            xAxis.Scale(size.Width / texsize.Width);
         }
 
         public T3DVector[] GetVisibleExtents()

@@ -244,7 +244,7 @@ namespace Galmevo.EVLibrary
                 return;
 			// The extension string is space-separated, and empty entries are dropped so double
 			// spaces add no blank names.
-			string[] extensions = GL.GetString(StringName.Extensions).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+			string[] extensions = GL.GetString(StringName.Extensions).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			_SupportsNonPowerOfTwo = extensions.Contains("GL_ARB_texture_non_power_of_two");
 			GL.GetInteger(GetPName.MaxTextureSize, out _MaxTextureSize);
         }

@@ -208,8 +208,7 @@ namespace Galmevo.EVLibrary
             }
             T3DTransform bestFit = GetBestFitTransform(pts);
 
-            EVRotatedDelaunay newDel = new EVRotatedDelaunay(bestFit, points, constraints, null, accuracy);
-            return newDel;
+            return new EVRotatedDelaunay(bestFit, points, constraints, null, accuracy);
         }
 
         public static EVRotatedDelaunay FromViewPoint(List<T3DVector> points, List<PolylineClass> constraints, PolylineClass boundary, double accuracy,
@@ -834,7 +833,7 @@ namespace Galmevo.EVLibrary
             {
                 if (!EVGeometricAlgor.Is2DPtInside(transformProfile, (tri as WorldTriangle).MidPt, EVDelStruct.ISPOINTINSIDE_TOLERANCE))
                 {
-                    (tri as BaseTriangle).Hide();
+                    tri.Hide();
                 }
             }
         }

@@ -145,7 +145,7 @@ namespace Galmevo.EVLibrary
         /// caller's vector.
         /// </summary>
         public static T3DTransMatrix CreateArbitraryRotate(T3DVector axis, double angle) {
-            double c = (double)Math.Cos(-angle), s = (double)Math.Sin(-angle), t;
+            double c = Math.Cos(-angle), s = Math.Sin(-angle), t;
 
             T3DVector v1, v2;
 

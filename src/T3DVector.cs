@@ -387,8 +387,7 @@ namespace Galmevo.EVLibrary
         /// No clamping, so alpha outside [0,1] extrapolates beyond the endpoints.
         /// </summary>
         public static T3DVector FindIntermediateFull(T3DVector apt, T3DVector bpt, double alpha) {
-            var Result = new T3DVector(apt.X * (1.0 - alpha) + bpt.X * alpha, apt.Y * (1.0 - alpha) + bpt.Y * alpha, apt.Z * (1.0 - alpha) + bpt.Z * alpha);
-            return Result;
+            return new T3DVector(apt.X * (1.0 - alpha) + bpt.X * alpha, apt.Y * (1.0 - alpha) + bpt.Y * alpha, apt.Z * (1.0 - alpha) + bpt.Z * alpha);
         }
 
         /// <summary>

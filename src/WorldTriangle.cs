@@ -165,11 +165,11 @@ namespace Galmevo.EVLibrary
             if (Side == 0)
             {
                 // Find first Side with intercept
-                var t1 = new T3DVector((T3DVector)_Pts.GetPt(v[1]));
+                var t1 = new T3DVector(_Pts.GetPt(v[1]));
                 _Transform.ApplyInversion(t1);
-                var t2 = new T3DVector((T3DVector)_Pts.GetPt(v[2]));
+                var t2 = new T3DVector(_Pts.GetPt(v[2]));
                 _Transform.ApplyInversion(t2);
-                var t3 = new T3DVector((T3DVector)_Pts.GetPt(v[3]));
+                var t3 = new T3DVector(_Pts.GetPt(v[3]));
                 _Transform.ApplyInversion(t3);
                 if (IntCheck(t1, t2, Level, out IntPt))
                     Side = 1;
@@ -181,11 +181,11 @@ namespace Galmevo.EVLibrary
             else
             {
                 //found the next triangle
-                var t1 = new T3DVector((T3DVector)_Pts.GetPt(v[EVDelStruct.Inc3[Side]]));
+                var t1 = new T3DVector(_Pts.GetPt(v[EVDelStruct.Inc3[Side]]));
                 _Transform.ApplyInversion(t1);
-                var t2 = new T3DVector((T3DVector)_Pts.GetPt(v[EVDelStruct.Dec3[Side]]));
+                var t2 = new T3DVector(_Pts.GetPt(v[EVDelStruct.Dec3[Side]]));
                 _Transform.ApplyInversion(t2);
-                var t3 = new T3DVector((T3DVector)_Pts.GetPt(v[Side]));
+                var t3 = new T3DVector(_Pts.GetPt(v[Side]));
                 _Transform.ApplyInversion(t3);
 
                 if (IntCheck(t1, t2, Level, out IntPt))
@@ -201,11 +201,11 @@ namespace Galmevo.EVLibrary
 
         protected double CalcWorldMinZ()
         {
-            var t1 = new T3DVector((T3DVector)_Pts.GetPt(v[1]));
+            var t1 = new T3DVector(_Pts.GetPt(v[1]));
             _Transform.ApplyInversion(t1);
-            var t2 = new T3DVector((T3DVector)_Pts.GetPt(v[2]));
+            var t2 = new T3DVector(_Pts.GetPt(v[2]));
             _Transform.ApplyInversion(t2);
-            var t3 = new T3DVector((T3DVector)_Pts.GetPt(v[3]));
+            var t3 = new T3DVector(_Pts.GetPt(v[3]));
             _Transform.ApplyInversion(t3);
 
             if (t1.Z < t2.Z)
@@ -216,11 +216,11 @@ namespace Galmevo.EVLibrary
 
         protected double CalcWorldMaxZ()
         {
-            var t1 = new T3DVector((T3DVector)_Pts.GetPt(v[1]));
+            var t1 = new T3DVector(_Pts.GetPt(v[1]));
             _Transform.ApplyInversion(t1);
-            var t2 = new T3DVector((T3DVector)_Pts.GetPt(v[2]));
+            var t2 = new T3DVector(_Pts.GetPt(v[2]));
             _Transform.ApplyInversion(t2);
-            var t3 = new T3DVector((T3DVector)_Pts.GetPt(v[3]));
+            var t3 = new T3DVector(_Pts.GetPt(v[3]));
             _Transform.ApplyInversion(t3);
             if (t1.Z > t2.Z)
                 return t1.Z > t3.Z ? t1.Z : t3.Z;
@@ -237,11 +237,11 @@ namespace Galmevo.EVLibrary
             base.CalcSlopeAndPlane();
             if (IsValid())
             {
-                var t1 = new T3DVector((T3DVector)_Pts.GetPt(v[1]));
+                var t1 = new T3DVector(_Pts.GetPt(v[1]));
                 _Transform.ApplyInversion(t1);
-                var t2 = new T3DVector((T3DVector)_Pts.GetPt(v[2]));
+                var t2 = new T3DVector(_Pts.GetPt(v[2]));
                 _Transform.ApplyInversion(t2);
-                var t3 = new T3DVector((T3DVector)_Pts.GetPt(v[3]));
+                var t3 = new T3DVector(_Pts.GetPt(v[3]));
                 _Transform.ApplyInversion(t3);
                 EVDelStruct.DoCalcSlopeAndPlane(t1.X, t1.Y, t1.Z, t2.X, t2.Y, t2.Z, t3.X, t3.Y, t3.Z, out _WorldSlopeValid, out _WorldPlaneEq);
                 fWorldMinZ = CalcWorldMinZ();

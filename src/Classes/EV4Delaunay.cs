@@ -119,7 +119,7 @@ namespace Galmevo.EVLibrary.Classes
         {
             // The cast assumes the created triangulation uses D4Tetrahedron cells so that their
             // faces can be enumerated in StitchMain.
-            _Triangulation = (ITriangulation<D4Vertex, D4Tetrahedron>)Triangulation.CreateDelaunay<D4Vertex, D4Tetrahedron>(vertices);
+            _Triangulation = Triangulation.CreateDelaunay<D4Vertex, D4Tetrahedron>(vertices);
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace Galmevo.EVLibrary.Classes
                 Vertices.Add(D4Vertex.FromT3DVector(vertex));
             }
 
-            _Triangulation = (ITriangulation<D4Vertex, D4Tetrahedron>)Triangulation.CreateDelaunay<D4Vertex, D4Tetrahedron>(Vertices);
+            _Triangulation = Triangulation.CreateDelaunay<D4Vertex, D4Tetrahedron>(Vertices);
         }
         #endregion
         //---------------------------------------------------------------------

@@ -225,7 +225,7 @@ namespace Galmevo.EVLibrary.FileImport3D
             }
             else
             {
-                ret = (Double)BitConverter.ToDouble(_Buffer, offset);
+                ret = BitConverter.ToDouble(_Buffer, offset);
                 offset += 8;
                 if (offset >= _Buffer.Length) _Finished = true;
             }

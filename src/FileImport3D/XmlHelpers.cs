@@ -457,8 +457,7 @@ namespace Galmevo.EVLibrary.FileImport3D
         /// </summary>
         public static XmlNodeList GetList(XmlElement element, string name)
         {
-            var list = element.GetElementsByTagName(name);
-            return list;
+            return element.GetElementsByTagName(name);
         }
 
     }

@@ -42,7 +42,7 @@ namespace Galmevo.EVLibrary.Forms
 	    {
 	        // Live updates are ignored while the window is hidden or tracking is off, so values
 	        // typed in by the user are not overwritten.
-	        if (Visible && (bool)chkTrack.Checked)
+	        if (Visible && chkTrack.Checked)
 	        {
                 ucCoords.X = coords.X;
                 ucCoords.Y = coords.Y;
@@ -52,7 +52,7 @@ namespace Galmevo.EVLibrary.Forms
 
         public void SetCoords(double x, double y, double z)
         {
-            if (Visible && (bool)chkTrack.Checked)
+            if (Visible && chkTrack.Checked)
             {
                 ucCoords.X = x;
                 ucCoords.Y = y;
@@ -71,7 +71,7 @@ namespace Galmevo.EVLibrary.Forms
             // Typed coordinates move the reference point only while tracking is off. When tracking
             // is on, SetCoords changes the editor, this handler fires again, and it must not push
             // the live mouse position back as a new reference point.
-            if (_Manager != null && !(bool)chkTrack.Checked) 
+            if (_Manager != null && !chkTrack.Checked) 
                 _Manager.SetMouseRefPoint(ucCoords.Coords, false);
         }
 

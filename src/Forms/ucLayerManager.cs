@@ -159,8 +159,6 @@ namespace Galmevo.EVLibrary.Forms
                     layers.Sort(new DynamicComparer<BaseLayer>("Name ASC"));
                     foreach (BaseLayer bl in layers)
                     {
-                        // ncount is never read. The count column shows bl.Count.
-                        int ncount = bl.Entities.Count;
                         TreeListNode node = treeListLayers.AppendNode(new object[] { bl.Name, bl.Count, bl.Visible, bl.Locked, bl.Frozen, bl.ShowLabels }, groupnode);
                         node.Tag = bl;
                         if (_SaveLayerState.ContainsKey(bl))

@@ -40,7 +40,7 @@ namespace Galmevo.Utils
         /// <summary>A new set holding the members common to this set and other.</summary>
         public Set<T> Intersect(Set<T> other)
         {
-            Set<T> result = new Set<T>((IEnumerable<T>)_Items);
+            Set<T> result = new Set<T>(_Items);
             result._Items.IntersectWith(other._Items);
             return result;
         }

@@ -142,8 +142,7 @@ namespace Galmevo.Utils.UndoManager
                 return false;
             if (!_Current.Marked.Add((obj, type)))
                 return false;
-            var op = new UndoOperation(obj, type);
-            _Current.Operations.Add(op);
+            _Current.Operations.Add(new UndoOperation(obj, type));
             _Current.Size += obj.UndoSize();
             return true;
         }
