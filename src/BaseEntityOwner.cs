@@ -87,8 +87,8 @@ namespace Galmevo.EVLibrary
 
         protected virtual void MakeDefaultLayers()
         {
-            _LayerManager.EnsureGroupExists(1, strResources.stSurveyGroupName, 30);
-            _LayerManager.EnsureLayerExists(1, 1, strResources.stSurveyLayerName);
+            _LayerManager.EnsureGroupExists(SPLayerDefs.SURVEY_GROUP, strResources.stSurveyGroupName, SPLayerDefs.SURVEY_GROUP_ORDER);
+            _LayerManager.EnsureLayerExists(SPLayerDefs.SURVEY_GROUP, SPLayerDefs.SURVEY_LAYER, strResources.stSurveyLayerName);
         }
 
         #endregion

@@ -32,7 +32,7 @@ namespace Galmevo.EVLibrary
             _Name = Properties.strResources.stNewGroup;
             _Layers = new List<BaseLayer>();
             // 700 is the same sort order that CreateGroup(String) passes for new groups.
-            _SortOrder = 700;
+            _SortOrder = SPLayerDefs.CUSTOM_GROUP_ORDER;
         }
 
         #region Internal construction from a manager
@@ -78,7 +78,7 @@ namespace Galmevo.EVLibrary
         // ------------- Our own stuff ---------
         public BaseLayer CreateLayer(String name)
         {
-            return (CreateLayer(0, name));
+            return (CreateLayer(SPLayerDefs.CUSTOM_LAYER, name));
         }
 
         private const string StrToString = "BaseLayerGroup Group {1} ID={0} #layers={2}";

@@ -58,7 +58,7 @@ namespace Galmevo.EVLibrary
         public ILayerGroup CreateGroup(String groupName)
         {
             // The group gets ID 0, which makes it custom, and the default sort order of 700.
-            return (CreateGroup(0, groupName,700));
+            return (CreateGroup(SPLayerDefs.CUSTOM_GROUP, groupName, SPLayerDefs.CUSTOM_GROUP_ORDER));
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Galmevo.EVLibrary
                     // a new custom group gets 700.
                     newGroup = GroupByName(agroup.Name);
                     if (newGroup == null)
-                        newGroup = CreateGroup(0, agroup.Name,700);
+                        newGroup = CreateGroup(SPLayerDefs.CUSTOM_GROUP, agroup.Name, SPLayerDefs.CUSTOM_GROUP_ORDER);
                 }
                 else
                 {
@@ -132,7 +132,7 @@ namespace Galmevo.EVLibrary
                             newLayer = LayerByName(alayer.Name);
                             if (newLayer == null)
                             {
-                                newLayer = newGroup.CreateLayer(0, alayer.Name);
+                                newLayer = newGroup.CreateLayer(SPLayerDefs.CUSTOM_LAYER, alayer.Name);
                                 newLayer.Visible = alayer.Visible; 
                                 newLayer.Locked = alayer.Locked; 
                                 newLayer.Frozen = alayer.Frozen;

@@ -26,8 +26,8 @@ namespace Galmevo.EVLibrary
     private PolarVector _Vector = new PolarVector();
     private int _SelectedGrip = -1;
     private EVBaseViewObject _SelectedObject;
-    private System.Timers.Timer _InfoTimerHide = new System.Timers.Timer(50.0);
-    private System.Timers.Timer _InfoTimerShow = new System.Timers.Timer(1000.0);
+    private System.Timers.Timer _InfoTimerHide = new System.Timers.Timer(INFO_DECAY_TIME);
+    private System.Timers.Timer _InfoTimerShow = new System.Timers.Timer(INFO_START_TIME);
     private frmInfoBox _InfoBox = null;
     private Point _InfoPosition = Point.Empty;
     private int _InfoGrip = -1;

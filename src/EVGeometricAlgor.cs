@@ -958,12 +958,12 @@ namespace Galmevo.EVLibrary
             double dyb = p2.Y - p1.Y;
             double LenB = Math.Sqrt(Sqr(dxb) + Sqr(dyb));
 
-            if ((LenA < 0.01) && (LenB < 0.01))
+            if ((LenA < MIN_LINE_SEGMENT) && (LenB < MIN_LINE_SEGMENT))
             {
                 pc = null;
                 return false;
             }
-            else if (LenA < 0.01)
+            else if (LenA < MIN_LINE_SEGMENT)
             {
                 dxb = dxb / LenB;
                 dyb = dyb / LenB;
@@ -974,7 +974,7 @@ namespace Galmevo.EVLibrary
                                 p1.Y - dxb * Offset, 0);
                 return true;
             }
-            else if (LenB < 0.01)
+            else if (LenB < MIN_LINE_SEGMENT)
             {
                 dxa = dxa / LenA;
                 dya = dya / LenA;

@@ -627,8 +627,8 @@ namespace Galmevo.EVLibrary
                 // The near, far and distance values must match the unclipped thresholds tested in
                 // ZoomAll.
                 _Viewport.EyeDistance = 5000;   // Set magic distance so that offsets +/- N fall into clip planes
-                _Viewport.NearClipOrtho = 1;
-                _Viewport.FarClipOrtho = 9999;
+                _Viewport.NearClipOrtho = EVOpenGLControlState.ORTHO_NEAR_CLIP;
+                _Viewport.FarClipOrtho = EVOpenGLControlState.ORTHO_FAR_CLIP;
                 // The model-view matrix must be rebuilt before CheckExtent, because CheckExtent
                 // transforms the corners with it.
                 _ModelViewMatrix = OpenTK.Matrix4.LookAt( _Viewport.EyePoint, _Viewport.CentreView, _Viewport.EyeUpVector);
@@ -681,8 +681,8 @@ namespace Galmevo.EVLibrary
             if( Single.IsNaN( _Viewport.EyePoint.X))
                 _Viewport.EyePoint = OpenTK.Vector3.Add( new OpenTK.Vector3( 0, 0, 1), _Viewport.CentreView);
             _Viewport.EyeDistance = 5000;
-            _Viewport.NearClipOrtho = 1;
-            _Viewport.FarClipOrtho = 9999;
+            _Viewport.NearClipOrtho = EVOpenGLControlState.ORTHO_NEAR_CLIP;
+            _Viewport.FarClipOrtho = EVOpenGLControlState.ORTHO_FAR_CLIP;
             _ModelViewMatrix = OpenTK.Matrix4.LookAt( _Viewport.EyePoint, _Viewport.CentreView, _Viewport.EyeUpVector);
 
             var viewExtent = new T3DRectPrism();

@@ -1001,15 +1001,15 @@ namespace Galmevo.EVLibrary
 			switch (style)
 			{
 				case BaseLayer.LayerLineStyle.Dashed:
-					GL.LineStipple(1, 0xCCCC);
+					GL.LineStipple(1, STIPPLE_DASH);
 					GL.Enable(EnableCap.LineStipple);
 					break;
 				case BaseLayer.LayerLineStyle.Dotted:
-					GL.LineStipple(1, 0xAAAA);
+					GL.LineStipple(1, STIPPLE_DOT);
 					GL.Enable(EnableCap.LineStipple);
 					break;
 				case BaseLayer.LayerLineStyle.DotDash:
-					GL.LineStipple(1, 0x4F4F);
+					GL.LineStipple(1, STIPPLE_DOT_DASH);
 					GL.Enable(EnableCap.LineStipple);
 					break;
 				case BaseLayer.LayerLineStyle.Solid:

@@ -333,7 +333,7 @@ namespace Galmevo.EVLibrary
             }
             
             Vec = null;
-            return 1;
+            return FAILED;
         }
 
 

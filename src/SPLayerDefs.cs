@@ -73,8 +73,8 @@ namespace Galmevo.EVLibrary
         /// of DESIGN_TOE_SURVEY (1001) and DIPPED_TOE_SURVEY (1002), which are separate survey
         /// layers in SURVEY_GROUP. Changing the offset must not make these values collide.
         /// </summary>
-        public const int SURFACE_DESIGN_TOE = 1001 + 2;
-        public const int SURFACE_DIPPED_TOE = 1002 + 2;
+        public const int SURFACE_DESIGN_TOE = DESIGN_TOE_SURVEY + 2;
+        public const int SURFACE_DIPPED_TOE = DIPPED_TOE_SURVEY + 2;
         /// <summary>
         /// 1005 to 1009 carry on from 1004, so the surface layers numbered above 1000 stay in one
         /// consecutive run.

@@ -76,7 +76,7 @@ namespace Galmevo.EVLibrary
           {
             // Layer 7 is the fixed layer for simple text, per the inline note; the label is added
             // only when the dialog returns true and the text is not empty.
-            text.Layer = _Manager.EntityOwner.LayerManager.LayerByID(7);//ev layer simple text
+            text.Layer = _Manager.EntityOwner.LayerManager.LayerByID(SPLayerDefs.TEXT_LAYER);//ev layer simple text
             text.Layer.Visible = true;
 
             _Manager.EntityOwner.UndoManager.BeginTransaction(Properties.strResources.stAddText);

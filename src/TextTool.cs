@@ -65,7 +65,7 @@ namespace Galmevo.EVLibrary
                 //Snap to the grid
                 _Manager.EditView.SnapPointToGrid(pt);
                 // Every new label is put on the layer with ID 7.
-                ILayer _Layer = _Manager.EntityOwner.LayerManager.LayerByID(7);
+                ILayer _Layer = _Manager.EntityOwner.LayerManager.LayerByID(SPLayerDefs.TEXT_LAYER);
                 TextClass _Text = new TextClass(pt,
                     _Manager.EditView.ScreenNormal,
                     _Manager.EditView.UpVector,

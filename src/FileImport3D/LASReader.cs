@@ -478,18 +478,18 @@ namespace Galmevo.EVLibrary.FileImport3D
                 {
                     switch (blockID)
                     {
-                        case 8000: _TargetObjectIndex = _br.ReadUnsignedInteger(blockLength); break;
-                        case 8001: _FieldOfView = _br.ReadFloat(blockLength); break;
-                        case 8002: _FarPlane = _br.ReadFloat(blockLength); break;
-                        case 8003: _NearPlane = _br.ReadFloat(blockLength); break;
-                        case 8004: _FovAnimation = _br.ReadFloatArray(blockLength); break;
+                        case PodFileReader.BLOCK_CAMERA_TARGET_OBJECT_INDEX: _TargetObjectIndex = _br.ReadUnsignedInteger(blockLength); break;
+                        case PodFileReader.BLOCK_CAMERA_FIELD_OF_VIEW: _FieldOfView = _br.ReadFloat(blockLength); break;
+                        case PodFileReader.BLOCK_CAMERA_FAR_PLANE: _FarPlane = _br.ReadFloat(blockLength); break;
+                        case PodFileReader.BLOCK_CAMERA_NEAR_PLANE: _NearPlane = _br.ReadFloat(blockLength); break;
+                        case PodFileReader.BLOCK_CAMERA_FOV_ANIMATION: _FovAnimation = _br.ReadFloatArray(blockLength); break;
                         default:  new PodFileIgnoreBlock(_br, blockID, blockLength); break;
                     }
                 }
                 else
                 {
                     _br.ReadBytes(blockLength);
-                    if (blockID == 2010)
+                    if (blockID == PodFileReader.BLOCK_CAMERA)
                     {
                         break;
                     }
@@ -650,14 +650,14 @@ namespace Galmevo.EVLibrary.FileImport3D
                         // SetType and SetSize depend on _DataType, so they run only after 9000 has
                         // been read. Until then _DataSize stays 0, and if the type is not listed
                         // in SetSize it also stays 0.
-                        case 9000: _DataType = _br.ReadUnsignedInteger(blockLength); SetType(); SetSize();break;
-                        case 9001: _NumComponents = _br.ReadUnsignedInteger(blockLength);break;
-                        case 9002: _Stride = _br.ReadUnsignedInteger(blockLength); break;
+                        case PodFileReader.BLOCK_POD_DATA_TYPE: _DataType = _br.ReadUnsignedInteger(blockLength); SetType(); SetSize();break;
+                        case PodFileReader.BLOCK_NUM_COMPONENTS: _NumComponents = _br.ReadUnsignedInteger(blockLength);break;
+                        case PodFileReader.BLOCK_STRIDE: _Stride = _br.ReadUnsignedInteger(blockLength); break;
                         // Block 9003 means different things depending on its length. A length of 1
                         // or 4 is read as a byte offset, and a length of 4 is cast to byte, so
                         // values above 255 wrap. Any other length is taken as the raw data and
                         // sets HasData.
-                        case 9003:
+                        case PodFileReader.BLOCK_DATA_BLOCK:
                             if (blockLength == 1) _Offset = _br.ReadByte();
                             else if (blockLength == 4) _Offset = (byte)_br.ReadUnsignedInteger(blockLength);
                             else
