@@ -955,7 +955,7 @@ namespace Galmevo.EVLibrary.Entities
             return edgeSets;
         }
 
-        #region 3.1	Stitching triangles together
+        #region Stitching triangles together
 
 
 
@@ -1273,7 +1273,7 @@ namespace Galmevo.EVLibrary.Entities
         }
         #endregion
 
-        #region 3.2	Main triangle stitching loop
+        #region Main triangle stitching loop
         public void StitchMain()
         {
             // Everything already in the mesh is fixed, and only faces added by stitching may later
@@ -1321,7 +1321,7 @@ namespace Galmevo.EVLibrary.Entities
         }
         #endregion
 
-        #region 3.3 Flipping triangles
+        #region Flipping triangles
 
         bool NeedSwap(int it1, int it2)
         {
@@ -1408,7 +1408,7 @@ namespace Galmevo.EVLibrary.Entities
         }
         #endregion
 
-        #region 3.4 Ray intercept
+        #region Ray intercept
         void BuildTree()
         {
             T3DRectPrism extents = new T3DRectPrism();
@@ -1599,7 +1599,7 @@ namespace Galmevo.EVLibrary.Entities
         }
         #endregion
 
-        #region 3.5	Plane intersections
+        #region Plane intersections
 
         private T3DVector PlaneIntersectionStart(SimplePlane plane)
         {

@@ -8,7 +8,7 @@ using Galmevo.EVLibrary;
 namespace EVLibrary.Tests
 {
     /// <summary>
-    /// A host as jobs.md §1 sets one up, on a GLView (shown Form, EVOpenGLControl, BaseEntityOwner):
+    /// A host set up as the example EVViewer sets one up, on a GLView (shown Form, EVOpenGLControl, BaseEntityOwner):
     /// a BarManager, the standard layers, and a ToolManager with the select tool as default. Mouse
     /// and key input is raised through the control's own On* methods, as the control would.
     /// </summary>
