@@ -173,20 +173,22 @@ namespace Galmevo.EVLibrary
                 }
                 else remain -= length;
             }
-            // A polygon distance left over after the open segments lies on the closing edge.
-            if (_PolylineType == PolylineClassType.Polygon)
-            {
-                double closing = T3DVector.Distance3D(_Coords[_Coords.Count - 1], _Coords[0]);
-                if (closing > 0)
-                {
-                    PolarVector pv3 = new PolarVector(_Coords[_Coords.Count - 1], _Coords[0]);
-                    pv3.StartPt.AssignData(T3DVector.FindIntermediate(_Coords[_Coords.Count - 1], _Coords[0], Math.Min(remain / closing, 1)));
-                    return pv3;
-                }
-            }
-            // Reached only if the walk runs out before the total length and no closing edge
-            // applies.
-            return null;
+            // A polygon distance left over after the open segments lies on the closing edge; null
+            // when the walk runs out before the total length and no closing edge applies.
+            return PointOnClosingEdge(remain, T3DVector.Distance3D(_Coords[_Coords.Count - 1], _Coords[0]));
+        }
+
+        /// <summary>
+        /// A polygon's point remain along its closing edge of the given length, or null for a
+        /// polyline or a closing edge of no length.
+        /// </summary>
+        private PolarVector PointOnClosingEdge(double remain, double closing)
+        {
+            if (_PolylineType != PolylineClassType.Polygon || closing <= 0)
+                return null;
+            PolarVector pv = new PolarVector(_Coords[_Coords.Count - 1], _Coords[0]);
+            pv.StartPt.AssignData(T3DVector.FindIntermediate(_Coords[_Coords.Count - 1], _Coords[0], Math.Min(remain / closing, 1)));
+            return pv;
         }
 
         /// <summary>
@@ -228,17 +230,7 @@ namespace Galmevo.EVLibrary
                     remain -= length;
             }
             // A polygon distance left over after the open segments lies on the closing edge.
-            if (_PolylineType == PolylineClassType.Polygon)
-            {
-                double closing = T3DVector.Distance2D(_Coords[_Coords.Count - 1], _Coords[0]);
-                if (closing > 0)
-                {
-                    PolarVector pv3 = new PolarVector(_Coords[_Coords.Count - 1], _Coords[0]);
-                    pv3.StartPt.AssignData(T3DVector.FindIntermediate(_Coords[_Coords.Count - 1], _Coords[0], Math.Min(remain / closing, 1)));
-                    return pv3;
-                }
-            }
-            return null;
+            return PointOnClosingEdge(remain, T3DVector.Distance2D(_Coords[_Coords.Count - 1], _Coords[0]));
         }
 
         /// <summary>
