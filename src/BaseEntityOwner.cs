@@ -442,7 +442,7 @@ namespace Galmevo.EVLibrary
 		public virtual void SelectInvert(bool? redraw = null)
 		{
 			var list = LayerManager.EnumerateVisibleEntities().Except(_SelectedEntities).Where(x => x.UnSelectable == false).ToList();
-			if (list.Any())
+			if (list.Any() || _SelectedEntities.Any())
 			{
 				_SelectedEntities.Clear();
 				_SelectedEntities.AddAll(list);
@@ -551,7 +551,7 @@ namespace Galmevo.EVLibrary
 		{
 			if (index < 0 || index >= _SelectedEntities.Count)
 				return null;
-			var point = _SelectedEntities.ToArray()[index];
+			var point = Selected().ElementAt(index);
 			return point.GetOrigin();
 		}
 

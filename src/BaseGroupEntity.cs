@@ -438,17 +438,15 @@ namespace Galmevo.EVLibrary
 			xmlreader.ReadWrapper();
 
 			xmlreader.ReadList("Entities", (IList)_SubEntities);
+			// Read after the list to match the write order; a missing value gives false.
+			_CompoundGroup = xmlreader.ReadBool("CompoundGroup", false);
 			foreach (var e in _SubEntities)
 			{
-				// _CompoundGroup still holds its value from before this read, because the flag is
-				// stored after the list.
 				if (!this._CompoundGroup)
 					e.UnlinkLayer();
 				e.Group = this;
 				e.AfterLoad();
 			}
-			// Read after the list to match the write order; a missing value gives false.
-			_CompoundGroup = xmlreader.ReadBool("CompoundGroup", false);
 
 			xmlreader.EndWrapper();
 		}

@@ -584,7 +584,7 @@ namespace Galmevo.EVLibrary
 		public void DeleteEntities(bool provideUndo, bool massive = false)
 		{
 			// Generate list of valid objects
-			if (provideUndo)
+			if (provideUndo && Manager != null)
 				Manager.Owner.UndoManager.BeginTransaction(strResources.stDeleteLayerObjects);
 			// Entities are copied to a list first because deleting them can change _Entities while
 			// it is being walked.
@@ -613,7 +613,7 @@ namespace Galmevo.EVLibrary
 					obj.DeletedFlag = true;
 				}
 			}
-			if (provideUndo)
+			if (provideUndo && Manager != null)
 				Manager.Owner.UndoManager.CommitTransaction();
 		}
 

@@ -177,6 +177,18 @@ namespace EVLibrary.Tests
 
             s.Owner.SelectInvert();
             AssertSameSet(new BaseEntity[] { s.P3, s.Line }, s.Selection);
+
+            s.Owner.SelectAll();
+            s.Owner.SelectInvert();
+            Assert.Equal(0, s.Owner.SelectionCount);
+
+            // Tab steps to the selected entities in the order they were selected.
+            foreach (var e in new BaseEntity[] { s.P1, s.P2, s.P3 })
+                s.Owner.Select(e, false);
+            s.Owner.Deselect(s.P1);
+            s.Owner.Select(s.Line, false);
+            Assert.Equal(new BaseEntity[] { s.P2, s.P3, s.Line }.Select(e => e.GetOrigin().X),
+                Enumerable.Range(0, 3).Select(i => s.Owner.MoveToSelected(i).X));
         }
 
         [Fact]

@@ -89,6 +89,12 @@ namespace EVLibrary.Tests
             Assert.Same(layer, layers.LayerByID(2));
             Assert.True(Held(owner, a));
             Assert.True(Held(owner, b));
+
+            // A layer in a group that no manager holds is deleted without undo.
+            var loose = new BaseLayer("Loose", 9) { Group = new BaseLayerGroup() };
+            new PointClass(new T3DVector(1, 1, 0), loose).AddToLayer();
+            Assert.True(loose.Delete(true));
+            Assert.Empty(loose.Entities);
         }
 
         [Fact]
@@ -141,6 +147,9 @@ namespace EVLibrary.Tests
             group.Layer = first;
             group.AddEntity(new PointClass(new T3DVector(7, 8, 9), first));
             owner.AddEntity(group);
+            var compound = new BaseGroupEntity(true) { Layer = second };
+            owner.AddEntity(compound);
+            compound.StoreEntity(new PointClass(new T3DVector(3, 3, 3), second));
             return owner;
         }
 
@@ -191,7 +200,7 @@ namespace EVLibrary.Tests
             reader.EndDoc();
 
             Assert.Equal("EVLibrary test project", reader.Description);
-            Assert.Equal(4, back.Count);
+            Assert.Equal(6, back.Count);
             Assert.Equal(Describe(owner), Describe(back));
             Assert.Equal(DescribeLayers(owner), DescribeLayers(back));
             Assert.All(back.Entities(), e => Assert.Same(back, e.Owner));
