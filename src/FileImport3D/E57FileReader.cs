@@ -253,6 +253,14 @@ namespace Galmevo.EVLibrary.FileImport3D
         }
 
         /// <summary>
+        /// True when numBits bits are left, so a value that runs on into the next packet is not read in part.
+        /// </summary>
+        public bool HasBits(int numBits)
+        {
+            return ((long)(_Buffer.Length - offset) * 8) - bitnum >= numBits;
+        }
+
+        /// <summary>
         /// Rounds the bit count up to whole bytes, so 12 bits needs 2 bytes.
         /// </summary>
         byte[] GetBytes(uint numBits)
@@ -571,16 +579,17 @@ namespace Galmevo.EVLibrary.FileImport3D
         }
 
         /// <summary>
-        /// Decodes records until any stream reports the end; the record in progress when that
-        /// happens is still added, even if later fields were not read.
+        /// Decodes records until any stream reports the end, holds only part of its next value, or
+        /// recordCount is reached; the record in progress when a stream ends is still added.
         /// </summary>
         public void ProcessBinary(DataPacketHeader header, List<E57Buffer> buffers)
         {
             if (Prototypes.Count == 0)
                 throw new FormatException("Point prototype has no fields");
             bool finished = false;
-            while (!finished)
+            while (!finished && (ulong)points.Count < recordCount)
             {
+                if (Prototypes.Where((p, i) => !buffers[i].HasBits(p._NumBits)).Any()) break;
                 PointRecord point = new();
                 for (int i = 0; i < Prototypes.Count; i++)
                 {
@@ -633,6 +642,9 @@ namespace Galmevo.EVLibrary.FileImport3D
             else if (fieldName == "cartesianY") p.cartesianY = val * scale + offset;
             else if (fieldName == "cartesianZ") p.cartesianZ = val * scale + offset;
             else if (fieldName == "cartesianInvalidState") p.cartesianInvalidState = (val == 1);
+            else if (fieldName == "sphericalRange") p.sphericalRange = val * scale + offset;
+            else if (fieldName == "sphericalAzimuth") p.sphericalAzimuth = val * scale + offset;
+            else if (fieldName == "sphericalElevation") p.sphericalElevation = val * scale + offset;
         }
 
         void SetField(PointRecord p, string fieldName, double val)

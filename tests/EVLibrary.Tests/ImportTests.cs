@@ -121,6 +121,17 @@ namespace EVLibrary.Tests
             var points = (E57Points)typeof(E57Data3D).GetField("points", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scan);
             points.ProcessBinary(null, new List<E57Buffer> { new E57Buffer(BitConverter.GetBytes(2.5)), new E57Buffer(new byte[] { 5 }) });
             Assert.Equal(new[] { 2.5, -2.5 }, new[] { points.points[0].cartesianX, points.points[0].cartesianY });
+            // A 5-bit value whose last bits come in the next packet is read whole.
+            points.points.Clear(); points.recordCount = 2;
+            var streams = new List<E57Buffer> { new E57Buffer(BitConverter.GetBytes(2.5).Concat(BitConverter.GetBytes(3.5)).ToArray()), new E57Buffer(new byte[] { 197 }) };
+            points.ProcessBinary(null, streams);
+            streams[0].Append(new byte[0]); streams[1].Append(new byte[] { 3 });
+            points.ProcessBinary(null, streams);
+            Assert.Equal(new[] { -2.5, 10 }, points.points.Select(p => p.cartesianY));
+            // A ScaledInteger spherical range is kept, and padding at the stream end adds no record.
+            points.points.Clear(); points.recordCount = 1; points.Prototypes.RemoveAt(0); points.Prototypes[0]._FieldName = "sphericalRange";
+            points.ProcessBinary(null, new List<E57Buffer> { new E57Buffer(new byte[] { 30, 0 }) });
+            Assert.Equal(10, points.points.Single().sphericalRange);
         }
 
         private const string E57Xml = "<e57Root type=\"Structure\" xmlns=\"http://www.astm.org/COMMIT/E57/2010-e57-v1.0\">"
