@@ -382,8 +382,8 @@ namespace Galmevo.EVLibrary.Classes
         /// <returns></returns>
         private D4Candidate GetNextFromQueue()
         {
-            // This reads the second entry, so a queue holding one candidate throws here.
-            if (_Queue.Count != 0)
+            // This reads the second entry, so a queue holding one candidate gives null.
+            if (_Queue.Count > 1)
                 return _Queue[1];
 
             return null;
@@ -459,9 +459,8 @@ namespace Galmevo.EVLibrary.Classes
                         candidate = GetFirstFromQueue();
                         break;
                     case StitchResult.False:
-                        // The rejected candidate is assumed to be the queue head, which holds only
-                        // when it came from GetFirstFromQueue.
-                        _Queue.RemoveAt(0);
+                        // The rejected candidate is removed, whether it was the head or the second entry.
+                        _Queue.Remove(candidate);
                         candidate = GetFirstFromQueue();         // try the next edge in the queue - get rid of the current edge
                         break;
                     case StitchResult.Later:
