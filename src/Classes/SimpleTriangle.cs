@@ -209,15 +209,15 @@ namespace Galmevo.EVLibrary.Classes
 			GetBarycentricCoordinates(p, out u, out v, out w);
 			if (edge == 0)
 			{
-				return (u >= 0);
+				return (w >= 0);
 			}
 			else if (edge == 1)
 			{
-				return (v >= 0);
+				return (u >= 0);
 			}
 			else
 			{
-				return (w >= 0);
+				return (v >= 0);
 			}
 		}
 

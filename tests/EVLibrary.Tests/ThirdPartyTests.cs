@@ -190,6 +190,18 @@ namespace EVLibrary.Tests
             Assert.Equal(EV3DConvexHull.Calculate3DVolumeFromHull(points), volume, 6);
         }
 
+        [Fact]
+        public void TriangleEdgeTestUsesTheEdgeNumberingOfTheOutOverload()
+        {
+            var t = new SimpleTriangle(new T3DVector(0, 0, 0), new T3DVector(1, 0, 0), new T3DVector(0, 1, 0));
+            var below = new T3DVector(0.5, -0.5, 0);
+
+            Assert.False(t.IsWithin(below, out int edge));
+            Assert.Equal(0, edge);
+            Assert.False(t.IsWithin(below, edge));
+            Assert.True(t.IsWithin(below, 1));
+        }
+
         /// <summary>The point equidistant from four points: 2(vi - v0)·c = |vi|² - |v0|².</summary>
         private static T3DVector CircumCentre(T3DVector[] v)
         {
