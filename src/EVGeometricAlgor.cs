@@ -1648,11 +1648,12 @@ namespace Galmevo.EVLibrary
                 }
 
                 // When every candidate crosses the hull, the whole build starts again from the
-                // input list with one more neighbour, so each failure costs a full new pass.
+                // input list with one more neighbour, so each failure costs a full new pass; once
+                // kk covers every other point, the result is empty.
                 if (its)
                 {
                     // All candidates intersect the hull - retry with more neighbours
-                    return GetConcaveHull(pointsList, kk + 1);
+                    return kk < pointsList.Count - 1 ? GetConcaveHull(pointsList, kk + 1) : new List<T3DVector>();
                 }
 
                 currentPoint = cPoints[i - 1];
@@ -1665,7 +1666,7 @@ namespace Galmevo.EVLibrary
             }
 
             // Any points still left in the dataset must fall inside the hull, or the build is
-            // repeated with a larger k.
+            // repeated with a larger k while one is left.
             bool allInside = true;
             foreach (T3DVector point in dataset)
             {
@@ -1677,7 +1678,7 @@ namespace Galmevo.EVLibrary
 
             if (!allInside)
             {
-                return GetConcaveHull(pointsList, kk + 1);
+                return kk < pointsList.Count - 1 ? GetConcaveHull(pointsList, kk + 1) : new List<T3DVector>();
             }
 
             Console.WriteLine();

@@ -202,6 +202,12 @@ namespace EVLibrary.Tests
             Assert.True(t.IsWithin(below, 1));
         }
 
+        [Fact]
+        public void ConcaveHullOfPointsOnALineIsEmpty()
+        {
+            Assert.Empty(EVGeometricAlgor.GetConcaveHullX(Poly(0, 0, 0, 1, 1, 0, 2, 2, 0, 3, 3, 0, 4, 4, 0), 3));
+        }
+
         /// <summary>The point equidistant from four points: 2(vi - v0)·c = |vi|² - |v0|².</summary>
         private static T3DVector CircumCentre(T3DVector[] v)
         {
