@@ -287,9 +287,9 @@ namespace Galmevo.EVLibrary
             InvertScrnPt(aPnt, Result);  //Note no zbuffer variation is allowed...
             // Removing the inverse translation row leaves only the rotation and scale part, so a
             // screen offset maps to a world displacement.
-            Result.X = Result.X - _Inverse._Coef[4, 1];
-            Result.Y = Result.Y - _Inverse._Coef[4, 2];
-            Result.Z = Result.Z - _Inverse._Coef[4, 3];
+            Result.X = Result.X - _Inverse._Coef[3, 0];
+            Result.Y = Result.Y - _Inverse._Coef[3, 1];
+            Result.Z = Result.Z - _Inverse._Coef[3, 2];
         }
 
         #endregion   ////////////////////////////////////////////////////////////////////////////////////////////////////////////
@@ -376,16 +376,15 @@ namespace Galmevo.EVLibrary
             w.WriteWrapper("T3DTransform");
             base.WriteXml(writer);
             w.EndWrapper();
-            w.EndWrapper();
-            w.WriteValue(_CentreOfView);
-            w.WriteValue(_ScaleFactor);
-            w.WriteValue(_ClipRect);
-            w.WriteValue(_ViewPort);
-            w.WriteValue(_ScreenNormal);
-            w.WriteValue(_XAxis);
-            w.WriteValue(_YAxis);
-            w.WriteValue(_XClipExtent);
-            w.WriteValue(_YClipExtent);
+            w.WriteValue("CentreOfView", _CentreOfView);
+            w.WriteValue("ScaleFactor", _ScaleFactor);
+            w.WriteValue("ClipRect", _ClipRect);
+            w.WriteValue("ViewPort", _ViewPort);
+            w.WriteValue("ScreenNormal", _ScreenNormal);
+            w.WriteValue("XAxis", _XAxis);
+            w.WriteValue("YAxis", _YAxis);
+            w.WriteValue("XClipExtent", _XClipExtent);
+            w.WriteValue("YClipExtent", _YClipExtent);
         }
         #endregion  ////////////////////////////////////////////////////////////////////////////////////////////////////////////
 

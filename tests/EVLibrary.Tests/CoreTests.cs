@@ -6,6 +6,7 @@ using System.Text;
 using Galmevo.EVLibrary;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.Utils;
+using Galmevo.Utils.IO;
 using Xunit;
 
 namespace EVLibrary.Tests
@@ -355,6 +356,24 @@ namespace EVLibrary.Tests
             AssertNear(0, 0, -10, t.Transform(new T3DVector(0, 0, 0)));
             AssertNear(0, 1, -10, t.Transform(new T3DVector(0, 0, 1)));   // up is +Y
             AssertNear(1, 0, -10, t.Transform(new T3DVector(1, 0, 0)));   // right is +X
+        }
+
+        [Fact]
+        public void OrthoViewTrans_InvertsAScreenDisplacement_AndRoundTripsThroughXml()
+        {
+            var t = new T3DOrthoViewTrans { ScaleFactor = 2, Centre = new T3DVector(10, 20, 0), ViewPort = new System.Drawing.Rectangle(0, 0, 800, 600) };
+            var d = new T3DVector();
+            t.InvertScrnDisp(new TXPoint { x = 4, y = -6 }, d);
+            AssertNear(2, 3, 0, d);   // screen y grows downward
+
+            var stream = new MemoryStream();
+            new XmlExtendedWriter(stream, Encoding.UTF8).WriteRoot(t);
+            stream.Position = 0;
+            var reader = new XmlExtendedReader(stream);
+            reader.AddDefaultClasses(null);
+            var back = (T3DOrthoViewTrans)reader.ReadRoot();
+            AssertNear(400, 300, 0, back.Transform(new T3DVector(10, 20, 0)));
+            Assert.Equal(2, back.ScaleFactor);
         }
 
         [Fact]
