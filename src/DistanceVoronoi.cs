@@ -191,7 +191,6 @@ namespace Galmevo.EVLibrary
                 return result;
             }
             // p is outside the triangle, but inside the possible to drill area
-            if (!startTri.IsValid() && !WithinOverBreak(p)) return -1;
             // This field is shared state read by Rule1, Rule2 and WithinOverBreak, so it must be
             // set before they run. Because of this, the method is not reentrant.
             _PutPointInAreaVec = new PolarVector();
@@ -199,6 +198,7 @@ namespace Galmevo.EVLibrary
             // The direction at p is a blend of the vertex bearings weighted by barycentric
             // coordinates.
             _PutPointInAreaVec.AssignFromAngles(this.BarycentricBearing(startTri, p), EVDelStruct.VECHORIZ, 1.0);
+            if (!startTri.IsValid() && !WithinOverBreak(p)) return -1;
             List<int> vertices = GetNearestVertices(startTri.FirstValidVertex(), VertexIsClose, p, _SearchRadius);
             if (vertices == null) return -1;
             List<VertDist> goodList = new List<VertDist>();

@@ -193,6 +193,10 @@ namespace EVLibrary.Tests
             Assert.All(offsetAreas, a => Assert.InRange(a, 2.0, 5.0));
             Assert.Equal(areas[4], offsetAreas[4], 9);
             Assert.InRange(offsetAreas.Sum(), 0.75 * 36.0, 36.0);
+
+            // A first query on an edge hole of a diagram without a boundary finds that hole.
+            var unbounded = new DistanceVoronoi(holes, (IEnumerable<Tagged3DVector>)null, 5.0);
+            Assert.Equal(7, unbounded.IndexOfClosest(holes[7]));
         }
 
         [Fact]
