@@ -985,7 +985,7 @@ namespace Galmevo.EVLibrary
             T3DVector centroid;
             EVGeometricAlgor.OrthogonalPlaneFit(points, out normal, out centroid);
             T3DVector eye = centroid.Add(normal);
-            T3DTransform bestFit = new T3DTransform(eye, centroid, T3DTransform.CreateUpVector(eye, centroid));
+            T3DTransform bestFit = new T3DTransform(eye, centroid, T3DTransform.CreateUpVector(eye, normal));
             bestFit.ReadyToUse();
             return bestFit;
         }

@@ -60,6 +60,12 @@ namespace EVLibrary.Tests
             flat.CreateSection(new T3DVector(-5, 5, 0), Math.PI / 2, out List<T3DVector> fromOutside);
             Assert.InRange(fromOutside[0].X, 0.0, 0.1);
             Assert.All(fromOutside, q => Assert.Equal(PlaneZ(q.X, q.Y), q.Z, 9));
+
+            // A level surface at height 0 gets a best-fit frame too.
+            var level = EVRotatedDelaunay.FromBestFitTransform(PlanePoints().Select(q => new T3DVector(q.X, q.Y, 0)).ToList(), null, 0.01);
+            var lp = new T3DVector(3.3, 4.7, 5);
+            Assert.True(level.CalcElevation(lp, ref tri));
+            Assert.Equal(0.0, lp.Z, 9);
         }
 
         [Fact]
