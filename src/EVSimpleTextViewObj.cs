@@ -104,8 +104,8 @@ namespace Galmevo.EVLibrary
             GL.Begin(PrimitiveType.Quads);
             GL.Vertex2(p.X, p.Y);
             GL.Vertex2(p.X + r.Width, p.Y);
-            GL.Vertex2(p.X + r.Width, p.Y + r.Height);
-            GL.Vertex2(p.X, p.Y + r.Height);
+            GL.Vertex2(p.X + r.Width, p.Y - r.Height);
+            GL.Vertex2(p.X, p.Y - r.Height);
             GL.End();
             glControl.End2DGraphics();
             glControl.SetLineStyle(BaseLayer.LayerLineStyle.Solid);

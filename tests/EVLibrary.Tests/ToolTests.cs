@@ -246,6 +246,28 @@ namespace EVLibrary.Tests
         }
 
         [Fact]
+        public void SelectToolDragOutlineOfATextLiesOverTheText()
+        {
+            using (ViewFixture f = new ViewFixture())
+            {
+                // The text is drawn down the screen from its anchor, and so is its dashed outline while dragged.
+                f.Owner.LayerManager.DefaultLayer.LayerColor = Color.Red;
+                f.Owner.AddEntity(new SimpleText(f.World(P1), f.Owner.LayerManager.DefaultLayer, "WWWW"));
+                f.Owner.RefreshViews();
+                f.Glc.GetScreenBitmap();
+                Point on = new Point(P1.X + 10, P1.Y + 5);
+                f.Click(on);
+                f.Down(on);
+                f.MoveTo(new Point(on.X, on.Y + 30), MouseButtons.Left);
+                f.MoveTo(new Point(on.X, on.Y + 60), MouseButtons.Left);
+                Bitmap bmp = f.Glc.GetScreenBitmap();
+                Func<int, int, bool> red = (y0, y1) => Enumerable.Range(P1.X - 2, 4).Any(x => Enumerable.Range(y0, y1 - y0).Any(y => bmp.GetPixel(x, y).ToArgb() == Color.Red.ToArgb()));
+                Assert.True(red(P1.Y + 61, P1.Y + 72));
+                Assert.False(red(P1.Y + 48, P1.Y + 59));
+            }
+        }
+
+        [Fact]
         public void ViewToolsZoomPanAndStepBack()
         {
             using (ViewFixture f = new ViewFixture())

@@ -75,6 +75,8 @@ namespace EVLibrary.Tests
 
         public void MoveTo(Point p, MouseButtons b = MouseButtons.None) => Raise("OnMouseMove", Args(p, b, 0));
 
+        public void Down(Point p) => Raise("OnMouseDown", Args(p));
+
         public void Key(Keys key) => Raise("OnKeyDown", new KeyEventArgs(key));
 
         /// <summary>Move onto the point, press, click and release.</summary>
