@@ -65,9 +65,7 @@ namespace Galmevo.EVLibrary
         public int TextSize
         {
             get { return Convert.ToInt32(_Viewport.TextPrintFont.Size); }
-            // The stored size is 1.5 times the value set, so reading TextSize back returns more
-            // than was set, e.g. set 8 gives a 12 font and reads back 12.
-            set { _Viewport.TextPrintFont = new Font(_Viewport.TextPrintFont.FontFamily, value * 3 / 2); }
+            set { _Viewport.TextPrintFont = new Font(_Viewport.TextPrintFont.FontFamily, value); }
         }
 
         void IBasePrintable.Initialize(IPrintingSystem printingSystem, ILink link)

@@ -22,6 +22,10 @@ namespace EVLibrary.Tests
                 var manager = new ViewPrintManager(new PrintingSystem(), new EntityPrinter(view.Owner, view.Control), view.Control);
                 manager.PaperSize = new PaperSize("A5", 583, 827) { RawKind = (int)PaperKind.A5 };
                 manager.SetPrintScale(500);
+                manager.TextSize = manager.TextSize;
+                Assert.Equal(EVOpenGLControl.DEFAULT_TEXT_PRINT_FONT_SIZE, view.Control.TextPrintFont.Size);
+                manager.TextSize = 10;
+                Assert.Equal(10, manager.TextSize);
                 manager.ExportDocument(file);
             }
             string pdf = File.ReadAllText(file, System.Text.Encoding.GetEncoding("ISO-8859-1"));
