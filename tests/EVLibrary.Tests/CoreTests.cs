@@ -6,7 +6,6 @@ using System.Text;
 using Galmevo.EVLibrary;
 using Galmevo.EVLibrary.Classes;
 using Galmevo.Utils;
-using Galmevo.Utils.IO;
 using Xunit;
 
 namespace EVLibrary.Tests
@@ -366,12 +365,7 @@ namespace EVLibrary.Tests
             t.InvertScrnDisp(new TXPoint { x = 4, y = -6 }, d);
             AssertNear(2, 3, 0, d);   // screen y grows downward
 
-            var stream = new MemoryStream();
-            new XmlExtendedWriter(stream, Encoding.UTF8).WriteRoot(t);
-            stream.Position = 0;
-            var reader = new XmlExtendedReader(stream);
-            reader.AddDefaultClasses(null);
-            var back = (T3DOrthoViewTrans)reader.ReadRoot();
+            var back = XmlUndoTests.ReadBack<T3DOrthoViewTrans>(t);
             AssertNear(400, 300, 0, back.Transform(new T3DVector(10, 20, 0)));
             Assert.Equal(2, back.ScaleFactor);
         }

@@ -1,11 +1,8 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
 using Galmevo.EVLibrary;
-using Galmevo.Utils.IO;
 using Galmevo.WinForms;
 using OpenTK;
 using Xunit;
@@ -203,12 +200,7 @@ namespace EVLibrary.Tests
             state.SetOrientation(Vector3.UnitX, Vector3.UnitZ);
             state.WorldCentre = new T3DVector(1, 2, 3);
 
-            MemoryStream stream = new MemoryStream();
-            new XmlExtendedWriter(stream, Encoding.UTF8).WriteRoot(state);
-            stream.Position = 0;
-            XmlExtendedReader reader = new XmlExtendedReader(stream);
-            reader.AddDefaultClasses(null);
-            EVOpenGLControlState back = (EVOpenGLControlState)reader.ReadRoot();
+            EVOpenGLControlState back = XmlUndoTests.ReadBack<EVOpenGLControlState>(state);
 
             Assert.False(back.Perspective);
             Assert.Equal(123.5, back.OrthoScale);

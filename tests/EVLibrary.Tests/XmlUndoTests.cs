@@ -166,6 +166,17 @@ namespace EVLibrary.Tests
             return stream;
         }
 
+        /// <summary>Writes root as a document of its own and reads it back.</summary>
+        internal static T ReadBack<T>(object root)
+        {
+            var stream = new MemoryStream();
+            new XmlExtendedWriter(stream, Encoding.UTF8).WriteRoot(root);
+            stream.Position = 0;
+            var reader = new XmlExtendedReader(stream);
+            reader.AddDefaultClasses(null);
+            return (T)reader.ReadRoot();
+        }
+
         private static string Describe(BaseEntity e)
         {
             string text = e.GetType().Name + " #" + e.Handle + " on " + e.Layer.Name + ":";
