@@ -404,8 +404,10 @@ namespace Galmevo.EVLibrary
                 throw new System.ArgumentException("Attempted AssignData from non T3DBaseViewTrans object");
             }
             base.AssignData(ATrans, assignType);
-            // The clip rectangle, viewport and clip extents are not copied here, so a clone keeps
-            // the constructor defaults for them.
+            _ClipRect = ATrans._ClipRect;
+            _ViewPort = ATrans._ViewPort;
+            _XClipExtent = ATrans._XClipExtent;
+            _YClipExtent = ATrans._YClipExtent;
             _CentreOfView.AssignData(ATrans._CentreOfView);
             _ScaleFactor = ATrans._ScaleFactor;
             _XAxis.AssignData(ATrans._XAxis);

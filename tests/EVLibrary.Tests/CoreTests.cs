@@ -368,6 +368,11 @@ namespace EVLibrary.Tests
             var back = XmlUndoTests.ReadBack<T3DOrthoViewTrans>(t);
             AssertNear(400, 300, 0, back.Transform(new T3DVector(10, 20, 0)));
             Assert.Equal(2, back.ScaleFactor);
+
+            // A clone keeps the viewport, so a change of scale still centres the view in it.
+            var copy = (T3DOrthoViewTrans)t.Clone();
+            copy.ScaleFactor = 4;
+            AssertNear(400, 300, 0, copy.Transform(new T3DVector(10, 20, 0)));
         }
 
         [Fact]
